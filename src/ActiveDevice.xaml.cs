@@ -30,7 +30,6 @@ using SelteRio.Properties;
 using System.Resources;
 using System.Data;
 using System.Windows.Markup;
-using DACommsStabWrap;
 using System.IO.Ports;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;

@@ -28,7 +28,6 @@ namespace SelteRio
         private IntPtr m_hNotifyDevNodeRndis;
         private Expander expUpdates;
         private Expander expTrialApps;
-        private Button btnSelectTrial;
         private Expander expTrialApplicationsTab;
         private CheckBox chkShowAll;
         private Expander expNewReleases;

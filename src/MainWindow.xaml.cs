@@ -1,6 +1,5 @@
 using SelteRio.Properties;
 using DAWebServiceAWS;
-using FTChipID;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,7 +16,7 @@ using System.Windows.Threading;
 
 namespace SelteRio
 {
-    public partial class Window1 : Window, IProgressContext, System.Windows.Markup.IComponentConnector
+    public partial class Window1 : Window, IProgressContext
     {
         #region Methods
 

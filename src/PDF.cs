@@ -88,11 +88,11 @@ namespace SelteRio
 
             if (isBold)
             {
-                font = new XFont("Arial", 7, XFontStyle.Bold);
+                font = new XFont("Arial", 7, XFontStyleEx.Bold);
             }
             else
             {
-                font = new XFont("Arial", 7, XFontStyle.Regular);
+                font = new XFont("Arial", 7, XFontStyleEx.Regular);
             }
             // The layout box is 10 points high and as wide as the page, with TopLeft alignment, so
             // text starts 2 points right of and below the given position.
@@ -106,11 +106,11 @@ namespace SelteRio
 
             if (isBold)
             {
-                font = new XFont("Arial", fontSize, XFontStyle.Bold);
+                font = new XFont("Arial", fontSize, XFontStyleEx.Bold);
             }
             else
             {
-                font = new XFont("Arial", fontSize, XFontStyle.Regular);
+                font = new XFont("Arial", fontSize, XFontStyleEx.Regular);
             }
 
             // For Chinese, the glyphs need a font with CJK coverage, so the Arial font chosen
@@ -119,11 +119,11 @@ namespace SelteRio
             {
                 if (isBold)
                 {
-                    font = new XFont("Arial Unicode MS", fontSize, XFontStyle.Bold);
+                    font = new XFont("Arial Unicode MS", fontSize, XFontStyleEx.Bold);
                 }
                 else
                 {
-                    font = new XFont("Arial Unicode MS", fontSize, XFontStyle.Regular);
+                    font = new XFont("Arial Unicode MS", fontSize, XFontStyleEx.Regular);
                 }
             }
 
@@ -140,15 +140,15 @@ namespace SelteRio
 
             if (isBold)
             {
-                font = new XFont("Arial", fontSize, XFontStyle.Bold);
+                font = new XFont("Arial", fontSize, XFontStyleEx.Bold);
             }
             else if (isItalic)
             {
-                font = new XFont("Arial", fontSize, XFontStyle.Italic);
+                font = new XFont("Arial", fontSize, XFontStyleEx.Italic);
             }
             else
             {
-                font = new XFont("Arial", fontSize, XFontStyle.Regular);
+                font = new XFont("Arial", fontSize, XFontStyleEx.Regular);
             }
             gfx.DrawString(text, font, XBrushes.Black,
               new XRect(horizontalPos + 2, verticalPos + 2, page.Width, 10), XStringFormats.TopLeft);
@@ -160,11 +160,11 @@ namespace SelteRio
 
             if (isBold)
             {
-                font = new XFont("Arial", 7, XFontStyle.Bold);
+                font = new XFont("Arial", 7, XFontStyleEx.Bold);
             }
             else
             {
-                font = new XFont("Arial", 7, XFontStyle.Regular);
+                font = new XFont("Arial", 7, XFontStyleEx.Regular);
             }
             gfx.DrawString(text, font, XBrushes.White,
               new XRect(horizontalPos + 2, verticalPos + 2, page.Width, 10), XStringFormats.TopLeft);
@@ -228,7 +228,7 @@ namespace SelteRio
             string imagePath = AppDomain.CurrentDomain.BaseDirectory + "\\Images\\DA.BMP";
             DrawImage(gfx, 0, imagePath, 400, 30);
 
-            XFont boldFont = new XFont("Arial", 12, XFontStyle.Underline);
+            XFont boldFont = new XFont("Arial", 12, XFontStyleEx.Underline);
             
             try
             {
@@ -536,6 +536,12 @@ namespace SelteRio
                 // Near the end, the rest is taken whole. Example: with max 50 and a space at index
                 // 47, the first line is characters 0 to 47.
                 currentIndex = lastWrap + maxLineLength > text.Length ? text.Length : (text.LastIndexOfAny(new[] {' ', ',', '.', '?', '!', ':', ';', '-', '\n', '\r', '\t'}, Math.Min(text.Length - 1, lastWrap + maxLineLength)) + 1);
+                // When no break character is found in range, LastIndexOfAny returns -1 and
+                // currentIndex would not move forward (nor when the break found lies before
+                // lastWrap). A hard cut at maxLineLength, made before the slice is taken, keeps the
+                // loop advancing.
+                if (currentIndex <= lastWrap)
+                    currentIndex = Math.Min(lastWrap + maxLineLength, text.Length);
                 // A CRLF inside the candidate line cuts it at the line break, so the report keeps
                 // the text's own lines.
                 if (text.Substring(lastWrap, currentIndex - lastWrap).Contains("\r\n"))
@@ -549,11 +555,6 @@ namespace SelteRio
                     }
                     currentIndex = lastWrap + indexOfNewLine;
                 }
-                // When no break character is found in range, LastIndexOfAny returns -1 and
-                // currentIndex would not move forward. A hard cut at maxLineLength keeps the loop
-                // advancing.
-                if (currentIndex <= lastWrap)
-                    currentIndex = Math.Min(lastWrap + maxLineLength, text.Length);
 
                 // Each line is trimmed of spaces, tabs and CR/LF, so a line can be shorter than
                 // its slice, or empty.

@@ -1,13 +1,6 @@
-using DACloudFlash.Account;
-using DACloudFlash.Devices;
-using DACloudFlash.Updates;
-using DA.Utility;
-using DACommsWrapper;
-using DAObjects.Devices;
-using DAObjects.Updates;
+using ZENBERA.Utility;
 using DAWebServiceAWS;
 using FTD2XX_NET;
-using IntelHex;
 using Microsoft.Win32;
 using System;
 using System.Collections;
@@ -32,7 +25,6 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using System.Security.Principal;
-using SelteRio70.appname;
 
 namespace SelteRio
 {

@@ -19,19 +19,16 @@ using System.IO.Compression;
 
 using FTD2XX_NET;
 using System.Windows.Threading;
-using DAWebService;
 using System.Management;
 using System.Web.Services.Protocols;
 
 using System.Security.Principal;
 using System.Web.Services;
 
-using IntelHex;
 using Microsoft.Win32;
 
 using System.Security.Cryptography;
 
-using FTChipIDNet;
 using System.Linq;
 
 namespace SelteRio

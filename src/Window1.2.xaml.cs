@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using DACommsDevice;
 
 namespace SelteRio
 {

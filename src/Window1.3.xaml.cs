@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using FTD2XX_NET;
 using System.IO;
 using System.Net.Sockets;
-using IntelHex;
 using System.Windows.Input;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -21,15 +21,12 @@ using System.Net.Mail;
 
 using WinSCP;
 
-using IntelHex;
 using System.Xml.Linq;
 using System.Security.Principal;
 using System.Reflection;
 using FTD2XX_NET;
 using PdfSharp.Pdf;
-using FTChipID_CS_DotNet;
 using Microsoft.Win32;
-using DalvaTec;
 using System.Windows.Media.Imaging;
 using System.Resources;
 using System.Globalization;
@@ -44,7 +41,7 @@ using Brushes = System.Windows.Media.Brushes;
 
 namespace SelteRio
 {
-    public partial class Window1 : System.Windows.Window, IProgressContext, System.Windows.Markup.IComponentConnector
+    public partial class Window1 : System.Windows.Window, IProgressContext
     {
         private WebReference1.DA _WebService = null;
         private DAWebServiceAWS.DA_AWS _WebServiceAWS = null;
@@ -65,14 +62,14 @@ namespace SelteRio
         private List<string> DoIPDeviceList = new List<string>() { "DAPN0166", "DAPN0175", "JLR00010", "DAPN0338", "DAPN0330" };
         public MemoryStream stream = null;
         private bool isFirstConnection = true;
-        private string applicationSwName = string.Empty;
+        private string ApplicationSwName = string.Empty;
 
         private DAFLASH FirmwareInfo = null;
         private BackgroundWorker BworkerThread = null;
         private BackgroundWorker BworkerThread512 = null;
         private bool canceled = false;
         protected StreamReader Reader;
-        private string firmwareName = string.Empty;
+        private string FirmwareName = string.Empty;
         private BackgroundWorker BworkerThreadBanners = null;
         private BackgroundWorker BworkerThread512SessionData = null;
         public Dictionary<string, PAGCodes> pagCodes = new Dictionary<string, PAGCodes>();
@@ -83,16 +80,17 @@ namespace SelteRio
         #region GENERAL TAB
         public Window1() : base()
         {
-            string RegistryLocation = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Diagnostic Associates Ltd\\DA App Hub\\Lang";
-            string RegistryLocationWow64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Diagnostic Associates Ltd\\DA App Hub\\Lang";
+            string RegistryLocation = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ValteLio Ltd\\DA App Hub\\Lang";
+            string RegistryLocationWow64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\ValteLio Ltd\\DA App Hub\\Lang";
             string da_app_culture;
             string culture;
 
             try
             {
-                // The 64-bit key is read first and the Wow6432Node key only when the value is
-                // missing. If a key itself is absent, GetValue returns null, ToString throws, and
-                // the catch falls back to en-US.
+                // "cul" is read from the same Lang key as PDF() and the language preferences: the
+                // 64-bit key first and the Wow6432Node key only when the value is missing. If a
+                // key itself is absent, GetValue returns null, ToString throws, and the catch
+                // falls back to en-US.
                 da_app_culture = Microsoft.Win32.Registry.GetValue(RegistryLocation, "cul", "not_found").ToString();
                 if (da_app_culture == "not_found")
                 {
@@ -216,21 +214,7 @@ namespace SelteRio
                 appClass.InternetStatus = AppClass.InternetConnectionState.INTERNET_CONNECTION_ONLINE;
             }
 
-            if (appClass.InternetStatus == AppClass.InternetConnectionState.INTERNET_CONNECTION_ONLINE)
-            {
-                // The web service references are taken only when online, so both stay null in
-                // offline mode.
-                this._WebService = appClass.daService;
-                this._WebServiceAWS = appClass.daServiceAWS;
-                imageWorld.ToolTip = res_man.GetString("TXT_INTERNET_CONNECTED", cul);
-                imageWorld.Source = new BitmapImage(new Uri("/PriteTo;component/Images/World.png", UriKind.Relative));
-            }
-            else
-            {
-                // DiscoWorld
-                imageWorld.ToolTip = res_man.GetString("TXT_INTERNET_NOT_CONNECTED", cul);
-                imageWorld.Source = new BitmapImage(new Uri("/PriteTo;component/Images/DiscoWorld.png", UriKind.Relative));
-            }
+            ShowInternetStatus();
 
             appClass.isValidationBuild = false;
             
@@ -441,6 +425,8 @@ namespace SelteRio
                 TextBlock myBannersHdTextBlock = new TextBlock();
                 myBannersHdTextBlock.Text = res_man.GetString("TXT_UPDATE_APPLICATIONS", cul);
                 myBannersHdTextBlock.FontWeight = FontWeights.Bold;
+                // Clicking the header text opens the tab of the same name.
+                myBannersHdTextBlock.MouseLeftButtonUp += btnGoToUpdateApplications_OnClick;
                 myBannersHdTextBlock.Margin = new Thickness(20, 0, 0, 0);
                 myBulletDecoratorHd.Child = myBannersHdTextBlock;
                 expUpdates.Header = myBulletDecoratorHd;
@@ -453,6 +439,7 @@ namespace SelteRio
                 TextBlock myBannersHdTextBlockTrial = new TextBlock();
                 myBannersHdTextBlockTrial.Text = res_man.GetString("TXT_TRIAL_APPLICATIONS", cul);
                 myBannersHdTextBlockTrial.FontWeight = FontWeights.Bold;
+                myBannersHdTextBlockTrial.MouseLeftButtonUp += btnGoToTrialApplications_OnClick;
                 myBannersHdTextBlockTrial.Margin = new Thickness(20, 0, 0, 0);
                 myBulletDecoratorHdTrial.Child = myBannersHdTextBlockTrial;
                 expTrialApps.Header = myBulletDecoratorHdTrial;

@@ -29,7 +29,7 @@ namespace SelteRio
     /// <summary>
     /// Interaction logic for Window1.xaml
     /// </summary>
-    public partial class Window1 : System.Windows.Window, IProgressContext, System.Windows.Markup.IComponentConnector
+    public partial class Window1 : System.Windows.Window, IProgressContext
     {
         /// <summary>
         /// Runs on a BackgroundWorker thread, so every UI change goes through the dispatcher or the
@@ -45,8 +45,8 @@ namespace SelteRio
                     {
                         #region 512 processing
 
-                        // Disables the form for the whole run. Nothing in this method enables it
-                        // again.
+                        // Disables the form for the whole run. BworkerThread512_RunWorkerCompleted
+                        // enables it again.
                         Bworker512DisableForm(false);
 
                         // All per-run flags are cleared first so that nothing from an earlier run

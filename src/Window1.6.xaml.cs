@@ -23,7 +23,6 @@ using System.Threading;
 using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using System.Media;
-using ZENBERA.DataLogging;
 
 namespace SelteRio
 {

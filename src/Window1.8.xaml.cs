@@ -2,7 +2,6 @@ using System;
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
-using IntelHexFormatReader;
 using System.Data;
 using System.Net.NetworkInformation;
 using System.CodeDom.Compiler;
@@ -25,7 +24,6 @@ using System.Data.SqlClient;
 using SelteRio.WebReference1;
 using System.Security.Cryptography;
 using DAWebServiceAWS;
-using FTChipID;
 
 namespace SelteRio
 {

@@ -1,4 +1,3 @@
-using IntelHexFormatReader;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -14,9 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Xml.Serialization;
-using _WebService = DAWebServiceAWS.DAWebServiceAWS;
-using _WebServiceAWS = DAWebServiceAWS.DAWebServiceAWS;
-using SBSLib;
 
 namespace SelteRio
 {

@@ -1,0 +1,6 @@
+namespace SelteRio
+{
+    public interface IProgressContext
+    {
+    }
+}
