@@ -421,7 +421,7 @@ namespace SelteRio
         /// 7 carry the app number (big-endian), byte 8 the trial flag and byte 9 the trial number.
         /// The reply's byte 3 is 0x00 on success and, when reading, byte 4 the uses (0xFF when
         /// none were counted). Returns 0 after a set, the uses after a read, -1 on failure. The
-        /// device is reset afterwards, like after set_apps_inactive.
+        /// callers reset the device afterwards.
         /// </summary>
         private unsafe int Set512Status(int appNumber, bool isTrial, int trialNumber, bool readTrialUses)
         {
@@ -478,19 +478,6 @@ namespace SelteRio
                         }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                string msg = ex.Message;
-            }
-
-            try
-            {
-                Thread.Sleep(1000);
-                DACommsWrapper._ResetDevice();
-                appClass.isDAVINAHostConfigureOK = false;
-                appClass.isListDevicesOK = false;
-                Thread.Sleep(1000);
             }
             catch (Exception ex)
             {

@@ -289,7 +289,7 @@ namespace SelteRio
             tbPurchase.Inlines.Add(run01);
             tbPurchase.Inlines.Add(link4);
             tbPurchase.Inlines.Add(run03);
-            tbPurchase.Inlines.Add(run04);
+            tbPurchase.Inlines.Add(link5);
             tbPurchase.Inlines.Add(run05);
             tbPurchase.Inlines.Add(link6);
             tbPurchase.Inlines.Add(run07);

@@ -449,7 +449,8 @@ namespace SelteRio
 
                 gridTrialApplications.Children.Clear();
                 gridNewReleases.Children.Clear();
-                gridHome.Children.Clear();
+                // Only the expanders' scroll viewer goes: the adverts and the registration form stay.
+                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList()) gridHome.Children.Remove(sv);
 
                 // The expanders are set to null so that cbxApplications_SelectionChanged builds
                 // them again for the next device.
@@ -635,7 +636,8 @@ namespace SelteRio
             {
                 gridNewReleases.Children.Clear();
                 
-                gridHome.Children.Clear();
+                // Only the expanders' scroll viewer goes: the adverts and the registration form stay.
+                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList()) gridHome.Children.Remove(sv);
 
                 expUpdates = null;
                 expTrialApps = null;

@@ -310,9 +310,9 @@ namespace SelteRio
                         bRetVal = false;
                     }
 
-                    // The update flags change only for a host and domain that match this naming.
-                    // Otherwise they are left untouched.
-                    if (appClass.hostname.ToLower().Contains("update") && appClass.domain.ToLower().Contains("vendor-lan.example"))
+                    // The automatic update (GetApplications) runs on this host and domain only; its
+                    // flags are cleared here. Elsewhere they are left untouched.
+                    if (appClass.hostname.ToLower().Contains("update") && appClass.domain.ToLower().Contains("vendor-office.example"))
                     {
                         appClass.isDeviceUpdating = false;
                         appClass.isDeviceUpdated = true;
