@@ -202,7 +202,7 @@ namespace SelteRio
         {
             appClass.PartNumber = string.Empty;
             appClass.DeviceID = string.Empty;
-            appClass.isConnected = appClass.isRNDIS ? ReadDoIPIdentity() : ReadUSBIdentity() && GetFTDI();
+            appClass.isConnected = appClass.isRNDIS ? ReadDoIPIdentity() : ReadUSBIdentity();
             if (!appClass.isConnected)
             {
                 return;
@@ -298,17 +298,17 @@ namespace SelteRio
         }
 
         /// <summary>
-        /// Reads the USB adapter's EEPROM where SetFTDI writes it: the description is the
-        /// application, then the serial number, and the user area starts with the version, high
-        /// byte first.
+        /// Takes the device id (GetFTDI), then reads the USB adapter's EEPROM where SetFTDI writes
+        /// it: the description is the application, then the serial number, and the user area
+        /// starts with the version, high byte first.
         /// </summary>
         private bool ReadUSBIdentity()
         {
-            string chipSerial = FindFtdiAdapter();
-            if (chipSerial == null)
+            if (!GetFTDI())
             {
                 return false;
             }
+            string chipSerial = appClass.DeviceID;
 
             FTD2XX_NET.FTDI ftdi = new FTD2XX_NET.FTDI();
             try
