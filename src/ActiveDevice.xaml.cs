@@ -565,6 +565,9 @@ namespace SelteRio
             {
                 if (ValidateRegistrationForm())
                 {
+                    // A franchised install sends the town it checked, from the combo box.
+                    string town = appClass.isFranchised ? cbxTownText.Text : txtTownText.Text;
+
                     // These device types have their write protection switched over USB and
                     // confirmed before the details are sent; all others go through the branch
                     // further down.
@@ -606,7 +609,7 @@ namespace SelteRio
                                                             string.Empty,
                                                             myTI.ToTitleCase(txtLine1Text.Text.Trim().ToLower()),
                                                             myTI.ToTitleCase(txtLine2Text.Text.Trim().ToLower()),
-                                                            myTI.ToTitleCase(txtTownText.Text.Trim().ToLower()),
+                                                            myTI.ToTitleCase(town.Trim().ToLower()),
                                                             myTI.ToTitleCase(txtCountyText.Text.Trim().ToLower()),
                                                             txtPostcodeText.Text.ToUpper().Trim(),
                                                             myTI.ToTitleCase(cbxCountryText.SelectedItem.ToString().Trim().ToLower()));
@@ -745,9 +748,9 @@ namespace SelteRio
                             returnID = 0;
                             DataSet ds1;
                             if (appClass.isAWSDatabase)
-                                ds1 = _WebServiceAWS.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), txtTownText.Text.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim(), null);
+                                ds1 = _WebServiceAWS.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim(), null);
                             else
-                                ds1 = _WebService.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), txtTownText.Text.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim());
+                                ds1 = _WebService.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim());
 
                             System.Data.DataView dataView1 = null;
                             System.Data.DataTable table1 = null;

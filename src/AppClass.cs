@@ -195,7 +195,6 @@ namespace SelteRio
         #region Device features
 
         public bool isBRATAVIK;
-        public bool isJLR;
         public bool isJLRSST;
         public bool isChinese;
         public bool isTurkish;

@@ -704,7 +704,7 @@ namespace SelteRio
                         {
                             // When the application is unchanged, only these two part numbers get
                             // the description rewritten.
-                            if (appClass.PartNumber == "JLR00010" || appClass.PartNumber == "DAPN0330")
+                            if (appClass.PartNumber == "BRATAVIK00010" || appClass.PartNumber == "DAPN0330")
                             {
                                 doWriteDescription = true;
                             }

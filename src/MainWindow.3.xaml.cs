@@ -425,11 +425,11 @@ namespace SelteRio
                 DataTable dataTable2 = null;
                 DataSet ds2;
                 // The DoIP web-service lookup is used only for RNDIS devices with part number
-                // JLR00010. Every other device goes through GetAppAndVersionByProduct on
+                // BRATAVIK00010. Every other device goes through GetAppAndVersionByProduct on
                 // _WebService.
                 if (appClass.isRNDIS)
                 {
-                    if (appClass.PartNumber == "JLR00010")
+                    if (appClass.PartNumber == "BRATAVIK00010")
                     {
                         // find version of dtc application
                         if (string.IsNullOrEmpty(appClass.DeviceID))

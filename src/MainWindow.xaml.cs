@@ -1127,7 +1127,7 @@ namespace SelteRio
             bool flag = false;
             // Only these three part numbers take the DoIP path, and only when RNDIS is in use. All
             // others use Enable or Disable.
-            if (appClass.isRNDIS && (appClass.PartNumber == "JLR00010" || appClass.PartNumber == "DAPN0338" || appClass.PartNumber == "DAPN0330"))
+            if (appClass.isRNDIS && (appClass.PartNumber == "BRATAVIK00010" || appClass.PartNumber == "DAPN0338" || appClass.PartNumber == "DAPN0330"))
             {
                 flag = true;
             }

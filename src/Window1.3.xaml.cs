@@ -39,7 +39,7 @@ namespace SelteRio
                     {
                         if (item1.AppSwName.Contains("-menu-"))
                         {
-                            appClass.isJLR = true;
+                            appClass.isBRATAVIK = true;
                             appClass.isRTCSupported = true;
                             break;
                         }

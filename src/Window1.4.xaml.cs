@@ -59,7 +59,7 @@ namespace SelteRio
         private BackgroundWorker BworkerThreadDoIPDongle = null;
         private BackgroundWorker BworkerThreadDoIPVCI = null;
 
-        private List<string> DoIPDeviceList = new List<string>() { "DAPN0166", "DAPN0175", "JLR00010", "DAPN0338", "DAPN0330" };
+        private List<string> DoIPDeviceList = new List<string>() { "DAPN0166", "DAPN0175", "BRATAVIK00010", "DAPN0338", "DAPN0330" };
         public MemoryStream stream = null;
         private bool isFirstConnection = true;
         private string ApplicationSwName = string.Empty;

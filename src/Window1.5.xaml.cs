@@ -177,7 +177,7 @@ namespace SelteRio
 
                         // On its own, the "da-id" device name is not enough; the manufacturer flag
                         // must also be set.
-                        if ((MenuVersion > 7 || appClass.currentDevice.ToLower() == "da-id") && appClass.isJLR)
+                        if ((MenuVersion > 7 || appClass.currentDevice.ToLower() == "da-id") && appClass.isBRATAVIK)
                         {
                             installJLRMenu = true;
                         }
@@ -318,7 +318,7 @@ namespace SelteRio
                                                         installJLRMenu = true; // needed for running from VSM
                                                         appClass.isMultiLanguage = true;
                                                     }
-                                                    else if (app.Key.ToString().ToLower() == "menu application [jlr sst]")
+                                                    else if (app.Key.ToString().ToLower() == "menu application [bratavik sst]")
                                                     {
                                                         appClass.isServiceMenuApp = true;
                                                         appClass.MenuAppVersion =
@@ -335,7 +335,7 @@ namespace SelteRio
                                                         appClass.MenuAppVersion =
                                                             Convert.ToInt32(avApp.Value.VersionNumber);
 
-                                                        if (appClass.MenuAppVersion > 7 && appClass.isJLR)
+                                                        if (appClass.MenuAppVersion > 7 && appClass.isBRATAVIK)
                                                             installJLRMenu = true; // needed for running from VSM
                                                         else
                                                             installJLRMenu = false; // needed for running from VSM
@@ -468,7 +468,7 @@ namespace SelteRio
                             if (appClass.text.isMenuTextUpdateReq && appClass.isServiceMenuApp)
                             {
                                 //need to pull from cloud and display in the firmware update.
-                                if (appClass.MenuAppVersion > 7 || appClass.currentDevice.ToLower() == "da-id" || appClass.currentDevice.ToLower().Contains("jlr sst"))
+                                if (appClass.MenuAppVersion > 7 || appClass.currentDevice.ToLower() == "da-id" || appClass.currentDevice.ToLower().Contains("bratavik sst"))
                                 {
                                     UpdateInfoWindowText(res_man.GetString("TXT_ERASING_SESSION_DATA", cul));
                                     bool eraseSessionOk = false;

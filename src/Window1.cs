@@ -673,7 +673,9 @@ namespace SelteRio
             this.btnDownloadApp = AddTo(this.gridWindow, new Button());
             this.btnDownloadApp.Click += btnDownloadApp_Click;
             this.lbxAvailable = AddTo(this.gridWindow, new ListBox());
+            this.lbxAvailable.SelectionMode = SelectionMode.Multiple;
             this.lbxAssigned = AddTo(this.gridWindow, new ListBox());
+            this.lbxAssigned.SelectionMode = SelectionMode.Multiple;
             this.lbxAssigned.SelectionChanged += lbxAssigned_SelectionChanged;
             this.lblAvailSoftware = AddTo(this.gridWindow, new Label());
             this.lblLoadedSoftware = AddTo(this.gridWindow, new Label());
