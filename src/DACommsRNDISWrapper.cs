@@ -36,6 +36,9 @@ namespace SelteRio
 
 		[DllImport("DACommsRNDISWin32.dll")]
 		public static extern int _S19ReFlash();			/* Loads in the S19 files ready for dumping into the device */
+
+		[DllImport("DACommsRNDISWin32.dll")]
+		public unsafe static extern int _FlashLinearWrite(byte* pBuffer, int iNoBytes, bool bS19Data);	/* Sends data to the Flash Memory */
 		#endregion
 
 		#region FTDI EEPROM

@@ -41,10 +41,15 @@ namespace SelteRio
                     case AppClass.DADeviceType.ST512:
                     case AppClass.DADeviceType.DOIP_VCI:
                         // The basic form hides the lists, so the updates ApplicationInfo selected
-                        // in lbxAvailable are assigned here, as btnAdd does on the advanced form.
+                        // in lbxAvailable are assigned here, as btnAdd does on the advanced form,
+                        // and every app of the device goes into the run.
                         if (!appClass.isAdvanced512Form)
                         {
                             AddAssignedApps(lbxAvailable.SelectedItems);
+                            foreach (var theView in appClass.apps512)
+                            {
+                                theView.Value.isSelectedForUpdate = true;
+                            }
                         }
                         Bworker512DisableForm(false);
                         if (appClass.DADevice == AppClass.DADeviceType.ST512)
@@ -334,7 +339,7 @@ namespace SelteRio
         }
 
         /// <summary>
-        /// Writes the data to the adapter's flash through _FlashLinearWrite: the first binaryLength
+        /// Writes the data to the adapter's flash through FlashLinearWriteBlock: the first binaryLength
         /// characters as one binary block (each character is one byte), then one S-record per
         /// call. True only when there was data and every write returned 0. The bar runs from 0 to
         /// 100 and is moved from any thread through the dispatcher.
@@ -367,7 +372,7 @@ namespace SelteRio
                 {
                     fixed (byte* p = header)
                     {
-                        if (DACommsWrapper._FlashLinearWrite(p, header.Length, false) != 0)
+                        if (FlashLinearWriteBlock(p, header.Length, false) != 0)
                         {
                             return false;
                         }
@@ -384,7 +389,7 @@ namespace SelteRio
                     }
                     fixed (byte* p = record)
                     {
-                        if (DACommsWrapper._FlashLinearWrite(p, record.Length, true) != 0)
+                        if (FlashLinearWriteBlock(p, record.Length, true) != 0)
                         {
                             return false;
                         }
@@ -410,6 +415,19 @@ namespace SelteRio
             return true;
         }
 
+        /// <summary>
+        /// One _FlashLinearWrite through the library of the unit's link, as the erase, review and
+        /// reflash steps choose it.
+        /// </summary>
+        private unsafe int FlashLinearWriteBlock(byte* pBuffer, int iNoBytes, bool bS19Data)
+        {
+            if (appClass.isRNDIS)
+            {
+                return DACommsRNDISWrapper._FlashLinearWrite(pBuffer, iNoBytes, bS19Data);
+            }
+            return DACommsWrapper._FlashLinearWrite(pBuffer, iNoBytes, bS19Data);
+        }
+
         #endregion
 
         #region ST512 app status
@@ -417,11 +435,13 @@ namespace SelteRio
         /// <summary>
         /// Sets the status of app appNumber on the ST512, a full licence or a trial of trialNumber
         /// uses, or with readTrialUses reads back the trial uses the app has had. A 0x5E app
-        /// command like set_apps_inactive's: byte 1 selects set (0x03) or read (0x04), bytes 6 and
-        /// 7 carry the app number (big-endian), byte 8 the trial flag and byte 9 the trial number.
-        /// The reply's byte 3 is 0x00 on success and, when reading, byte 4 the uses (0xFF when
-        /// none were counted). Returns 0 after a set, the uses after a read, -1 on failure. The
-        /// callers reset the device afterwards.
+        /// command like set_apps_inactive's, in the format [CMD RxLEN STATUS FLAGS TXLEN TIMEOUT
+        /// BYTE 1..128]: RxLEN 2 (the status and uses bytes of the reply), TXLEN 5 for the bytes
+        /// after TIMEOUT, which select set (0x03) or read (0x04), carry the app number
+        /// (big-endian), the trial flag and the trial number. The reply's byte 3 is 0x00 on
+        /// success and, when reading, byte 4 the uses (0xFF when none were counted). Returns 0
+        /// after a set, the uses after a read, -1 on failure. The callers reset the device
+        /// afterwards.
         /// </summary>
         private unsafe int Set512Status(int appNumber, bool isTrial, int trialNumber, bool readTrialUses)
         {
@@ -457,14 +477,15 @@ namespace SelteRio
                 if (appClass.isDAVINAHostConfigureOK)
                 {
                     byte[] message = new byte[300];
-                    message[0] = 0x5E; message[1] = (byte)(readTrialUses ? 0x04 : 0x03); message[2] = 0x00; message[3] = 0x00; message[4] = 0x01; message[5] = 0x00;
-                    message[6] = (byte)((appNumber >> 8) & 0xFF);
-                    message[7] = (byte)(appNumber & 0xFF);
-                    message[8] = (byte)(isTrial ? 0x01 : 0x00);
-                    message[9] = (byte)(trialNumber & 0xFF);
+                    message[0] = 0x5E; message[1] = 0x02; message[2] = 0x00; message[3] = 0x00; message[4] = 0x05; message[5] = 0x00;
+                    message[6] = (byte)(readTrialUses ? 0x04 : 0x03);
+                    message[7] = (byte)((appNumber >> 8) & 0xFF);
+                    message[8] = (byte)(appNumber & 0xFF);
+                    message[9] = (byte)(isTrial ? 0x01 : 0x00);
+                    message[10] = (byte)(trialNumber & 0xFF);
                     fixed (byte* replydata = message)
                     {
-                        if (DACommsWrapper._FlashTest(replydata, 10) != 0)
+                        if (DACommsWrapper._FlashTest(replydata, 11) != 0)
                         {
                             UpdateInfoWindowText("USB error 15\r\n");
                         }
@@ -544,9 +565,8 @@ namespace SelteRio
         }
 
         /// <summary>
-        /// Sends the file through Flash (appClass.S19File is cleared so SendS19 takes FirmwareName)
-        /// and, when it was accepted and the file names its application, makes that name the
-        /// adapter's description with SetFTDISilent, which restarts the adapter.
+        /// Sends the file through Flash (appClass.S19File is cleared so SendS19 takes FirmwareName),
+        /// shown under the application name the file holds.
         /// </summary>
         private void BworkerThreadS19_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -558,14 +578,7 @@ namespace SelteRio
                 appClass.S19File = string.Empty;
                 appClass.currentApplication = ApplicationSwName;
 
-                if (Flash(s19Type.s19) && !String.IsNullOrEmpty(ApplicationSwName) && ApplicationSwName != "N/A")
-                {
-                    appClass.Application = ApplicationSwName;
-                    if (SetFTDISilent(ApplicationSwName, appClass.Version, false))
-                    {
-                        isFirstConnection = true;
-                    }
-                }
+                Flash(s19Type.s19);
             }
             catch (Exception ex)
             {
