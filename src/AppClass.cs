@@ -60,7 +60,7 @@ namespace SelteRio
         }
 
         /// <summary>An entry of the assigned and available application lists.</summary>
-        public class STApps
+        public class STApps : IComparable<STApps>
         {
             public string Name;
             public string Description;
@@ -84,6 +84,14 @@ namespace SelteRio
             {
                 string version = !String.IsNullOrEmpty(SelectedVersion) ? SelectedVersion : Version512;
                 return String.IsNullOrEmpty(version) ? Name : Name + " " + version;
+            }
+
+            /// <summary>
+            /// The assigned list's order: by sortOrder, the menu app first and J2534 last.
+            /// </summary>
+            public int CompareTo(STApps other)
+            {
+                return sortOrder.CompareTo(other.sortOrder);
             }
         }
 

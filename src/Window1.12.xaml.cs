@@ -484,8 +484,9 @@ namespace SelteRio
         #region EXPANDERS
 
         /// <summary>
-        /// Builds the New releases tab: one line per application of the device with its newest
-        /// version (the first listed) and its description. UpdateFormDeviceDisconnected clears it.
+        /// Builds the New releases tab: each application of the device with its description, then
+        /// a line per version with its release date and comment. UpdateFormDeviceDisconnected
+        /// clears it.
         /// </summary>
         private void CreateNewReleasesExpander()
         {
@@ -497,13 +498,11 @@ namespace SelteRio
                     foreach (KeyValuePair<string, AppClass.App> app in appClass.apps)
                     {
                         TextBlock line = new TextBlock();
-                        line.Text = app.Key;
+                        line.Text = app.Key + "  " + app.Value.Description;
                         foreach (KeyValuePair<string, AppClass.App.AppVers> version in app.Value.appver)
                         {
-                            line.Text += " V" + version.Value.VersionNumber;
-                            break;
+                            line.Text += "\n    V" + version.Value.VersionNumber + "  " + version.Value.ReleaseDate + "  " + version.Value.Comment;
                         }
-                        line.Text += "  " + app.Value.Description;
                         line.Margin = new Thickness(20, 0, 0, 0);
                         releases.Children.Add(line);
                     }

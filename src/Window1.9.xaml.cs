@@ -450,7 +450,10 @@ namespace SelteRio
                 gridTrialApplications.Children.Clear();
                 gridNewReleases.Children.Clear();
                 // Only the expanders' scroll viewer goes: the adverts and the registration form stay.
-                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList()) gridHome.Children.Remove(sv);
+                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList())
+                {
+                    gridHome.Children.Remove(sv);
+                }
 
                 // The expanders are set to null so that cbxApplications_SelectionChanged builds
                 // them again for the next device.
@@ -637,7 +640,10 @@ namespace SelteRio
                 gridNewReleases.Children.Clear();
                 
                 // Only the expanders' scroll viewer goes: the adverts and the registration form stay.
-                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList()) gridHome.Children.Remove(sv);
+                foreach (ScrollViewer sv in gridHome.Children.OfType<ScrollViewer>().ToList())
+                {
+                    gridHome.Children.Remove(sv);
+                }
 
                 expUpdates = null;
                 expTrialApps = null;
