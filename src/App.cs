@@ -7,6 +7,8 @@ namespace SelteRio
         [STAThread]
         public static void Main()
         {
+            // The PDF report's Arial comes from the Windows font folder.
+            PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
             new App().Run(new Window1());
         }
     }
