@@ -179,7 +179,7 @@ namespace SelteRio
             }
             catch (Exception ex)
             {
-
+                UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
             }
 
         }
@@ -344,11 +344,18 @@ namespace SelteRio
                     {
                         UpdateInfoWindowText(res_man.GetString("TXT_CONN_FAILED", cul) + "\r\n");
                     }
-                    // This status and message are shown even when the remote delete or the
-                    // connection failed. Those failures only appear in the info window.
-                    lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_OK", cul);
-                    Thread.Sleep(2000);
-                    MessageBox.Show(res_man.GetString("TXT_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_ERASED_SUCCESS", cul) + "\n", "DA App Hub", MessageBoxButton.OK, MessageBoxImage.Asterisk);                    
+                    // OK and the completion message only follow a connection, remount and remote
+                    // delete that all succeeded; otherwise the status shows the error.
+                    if (ret)
+                    {
+                        lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_OK", cul);
+                        Thread.Sleep(2000);
+                        MessageBox.Show(res_man.GetString("TXT_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_ERASED_SUCCESS", cul) + "\n", "DA App Hub", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    }
+                    else
+                    {
+                        lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_ERROR", cul);
+                    }
                 }
                 catch(Exception ex)
                 {

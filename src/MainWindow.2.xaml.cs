@@ -308,6 +308,8 @@ namespace SelteRio
                                     }), null);
                                 }
                             }
+                            else
+                                return false;
                         }
 
                         //Get Download Session

@@ -58,7 +58,7 @@ namespace SelteRio
                 // it fails, and that case falls through to the append branch as well.
                 string oldReg = LoadVehicleXML(vin);
                 // Replacement happens only for a stored VIN whose registration differs from the
-                // new one. Every other case goes to the append branch.
+                // new one, and only a VIN not stored yet is appended.
                 if (oldReg != registration && oldReg != string.Empty)
                 {
                     // replace registration for existing VIN
@@ -77,7 +77,7 @@ namespace SelteRio
                         }
                     }
                 }
-                else
+                else if (oldReg == string.Empty)
                 {
                     // create new VIN registration XML element
                     XmlElement elemVehicle = doc.CreateElement("Vehicle");
@@ -325,6 +325,7 @@ namespace SelteRio
                         }
                     }
 
+                    int retVal = -1;
                     if (appClass.isDAVINAHostConfigureOK)
                     {
                         data[0] = 100;
@@ -332,7 +333,7 @@ namespace SelteRio
                         data[1] = (byte)(slotNum - 1);
                         fixed (byte* p = &data[0])
                         {
-                            int retVal = DACommsWrapper._FlashTest(p, 2);
+                            retVal = DACommsWrapper._FlashTest(p, 2);
                             if (retVal != 0)
                             {
                                 UpdateInfoWindowText("USB error 7\r\n");
@@ -350,11 +351,20 @@ namespace SelteRio
                     DACommsWrapper._ResetDevice();
                     appClass.isDAVINAHostConfigureOK = false;
                     appClass.isListDevicesOK = false;
-                    lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_OK", cul);
-                    // This pause comes after the reset and before the completion message and tab
-                    // refresh.
-                    System.Threading.Thread.Sleep(2000);
-                    System.Windows.MessageBox.Show(res_man.GetString("TXT_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_ERASED_SUCCESS", cul) + "\n", "DA App Hub", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    // OK and the completion message only follow an erase that the device
+                    // accepted.
+                    if (retVal == 0)
+                    {
+                        lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_OK", cul);
+                        // This pause comes after the reset and before the completion message and
+                        // tab refresh.
+                        System.Threading.Thread.Sleep(2000);
+                        System.Windows.MessageBox.Show(res_man.GetString("TXT_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_ERASED_SUCCESS", cul) + "\n", "DA App Hub", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    }
+                    else
+                    {
+                        lblDTCInformation.Content = res_man.GetString("TXT_ERASING_SAVED_DTC", cul) + slotNum.ToString() + " - " + res_man.GetString("TXT_ERROR", cul);
+                    }
                 }
                 catch (Exception)
                 {
@@ -509,6 +519,7 @@ namespace SelteRio
             catch (Exception)
             {
                 lblDTCInformation.Content = res_man.GetString("TXT_CREATE_SAVED_DTC", cul) + dtcSlotNumber.ToString() + res_man.GetString("TXT_PDF_ERROR", cul);
+                return;
             }
             // for clearing the PDF created string
             lblDTCInformation.Content = string.Empty;
@@ -777,10 +788,8 @@ namespace SelteRio
             catch (Exception)
             {
                 lblDTCInformation.Content = res_man.GetString("TXT_DECODING_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_ERROR", cul);
-                // nothing
+                return;
             }
-            // This runs after the catch as well, so the label always ends on the OK text, even
-            // after a decode error.
             lblDTCInformation.Content = res_man.GetString("TXT_DECODING_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_OK", cul);
         }
 

@@ -39,8 +39,7 @@ namespace SelteRio
         /// <summary>
         /// Picks the report language from the registry, trying the native key and then the
         /// Wow6432Node key. It falls back to en-US when neither has "cul" or the read fails.
-        /// GetValue returns null when the key itself is missing, so ToString throws and the catch
-        /// applies the same fallback.
+        /// GetValue returns null when the key itself is missing, which counts as "not_found".
         /// </summary>
         public PDF()
         {
@@ -53,11 +52,11 @@ namespace SelteRio
             String rm = String.Empty;
             try
             {
-                rm = Microsoft.Win32.Registry.GetValue(install_dir, "cul", "not_found").ToString();
+                rm = (Microsoft.Win32.Registry.GetValue(install_dir, "cul", "not_found") ?? "not_found").ToString();
 
                 if (rm == "not_found")
                 {
-                    rm = Microsoft.Win32.Registry.GetValue(install_dir_32_64, "cul", "not_found").ToString();
+                    rm = (Microsoft.Win32.Registry.GetValue(install_dir_32_64, "cul", "not_found") ?? "not_found").ToString();
                 }
                 if (rm == "not_found")
                 {
@@ -215,8 +214,8 @@ namespace SelteRio
         /// <summary>
         /// Builds the DTC report for one slot of appClass.dtcInfo: the dealer address block,
         /// vehicle and software details, then one table row per DTC, paging as needed. The file is
-        /// saved only if the user confirms the save dialog. Any exception, including a cancelled or
-        /// failed save, is swallowed, so the caller gets no error.
+        /// saved only if the user confirms the save dialog. Any exception, such as a failed save, is
+        /// passed on to the caller; a cancelled dialog is not an error.
         /// </summary>
         public void CreateDTCPDF(int dtcSlotNum, string VIN, bool previewPDF, DateTime dtcReadDateTime, string partName, string serialNumber, string dlrCompanyName, string dlrLine1, string dlrLine2, string dlrTown, string dlrCounty, string dlrCountry, string dlrPostCode, string dtcAppVersion, string menuAppVersion, string menuAppType, string registration)
         {
@@ -419,36 +418,36 @@ namespace SelteRio
                             DrawText(page, gfx, rowPosition, columnDist, false, keyValue.Value.distance, 10);
                         }
 
-                        if (keyValue.Value.dtcStatus != string.Empty)
+                        // The status is translated into a copy, so the slot's dtcInfo entry
+                        // keeps its raw code for later reports.
+                        string dtcStatus = keyValue.Value.dtcStatus;
+                        if (dtcStatus != string.Empty)
                         {
                             // These two exact codes are matched before the first-character switch;
                             // otherwise "03" would fall to the default and "01235" would be read
                             // by its leading "0".
-                            if ((keyValue.Value.dtcStatus == "03") || (keyValue.Value.dtcStatus == "01235"))
+                            if ((dtcStatus == "03") || (dtcStatus == "01235"))
                             {
-                                // The status is overwritten in the shared dtcInfo entry. Later
-                                // reads of the same slot see the translated text, not the raw
-                                // code.
-                                keyValue.Value.dtcStatus = res_man.GetString("TXT_PERMANENT", cul);
+                                dtcStatus = res_man.GetString("TXT_PERMANENT", cul);
                             }
                             else
                             {
-                                switch (keyValue.Value.dtcStatus[0].ToString())   // take first character
+                                switch (dtcStatus[0].ToString())   // take first character
                                 {
                                     case "3":
-                                        keyValue.Value.dtcStatus = res_man.GetString("TXT_INTERMITTENT", cul);
+                                        dtcStatus = res_man.GetString("TXT_INTERMITTENT", cul);
                                         break;
                                     case "2":
-                                        keyValue.Value.dtcStatus = res_man.GetString("TXT_TEMPORARY", cul);
+                                        dtcStatus = res_man.GetString("TXT_TEMPORARY", cul);
                                         break;
                                     case "5":
-                                        keyValue.Value.dtcStatus = res_man.GetString("TXT_HISTORIC", cul);
+                                        dtcStatus = res_man.GetString("TXT_HISTORIC", cul);
                                         break;
                                     case "7":
-                                        keyValue.Value.dtcStatus = res_man.GetString("TXT_WARNING_LAMP", cul);
+                                        dtcStatus = res_man.GetString("TXT_WARNING_LAMP", cul);
                                         break;
                                     default:
-                                        keyValue.Value.dtcStatus = string.Empty;
+                                        dtcStatus = string.Empty;
                                         break;
                                 }
                             }
@@ -456,13 +455,13 @@ namespace SelteRio
 
                         // Warning-lamp status is drawn at size 9, apparently to fit the 60-point
                         // status column.
-                        if (keyValue.Value.dtcStatus != res_man.GetString("TXT_WARNING_LAMP", cul))
+                        if (dtcStatus != res_man.GetString("TXT_WARNING_LAMP", cul))
                         {
-                            DrawText(page, gfx, rowPosition, columnStatus - 2, false, keyValue.Value.dtcStatus, 10);
+                            DrawText(page, gfx, rowPosition, columnStatus - 2, false, dtcStatus, 10);
                         }
                         else
                         {
-                            DrawText(page, gfx, rowPosition, columnStatus - 2, false, keyValue.Value.dtcStatus, 9);
+                            DrawText(page, gfx, rowPosition, columnStatus - 2, false, dtcStatus, 9);
                         }
                         foreach (string segment in description)
                         {
@@ -508,6 +507,7 @@ namespace SelteRio
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -542,18 +542,13 @@ namespace SelteRio
                 // loop advancing.
                 if (currentIndex <= lastWrap)
                     currentIndex = Math.Min(lastWrap + maxLineLength, text.Length);
-                // A CRLF inside the candidate line cuts it at the line break, so the report keeps
-                // the text's own lines.
+                // A CRLF inside the candidate line cuts it just after the line break, so the report
+                // keeps the text's own lines; Trim then removes the CRLF, and a CRLF at the very
+                // start gives an empty line.
                 if (text.Substring(lastWrap, currentIndex - lastWrap).Contains("\r\n"))
                 {
                     int indexOfNewLine = text.Substring(lastWrap, currentIndex - lastWrap).IndexOf("\r\n");
-                    // A CRLF at the very start would give a zero-length cut and no progress, so
-                    // the cut moves one character in; Trim then removes the leftover newline.
-                    if( indexOfNewLine == 0 )
-                    {
-                        ++indexOfNewLine;
-                    }
-                    currentIndex = lastWrap + indexOfNewLine;
+                    currentIndex = lastWrap + indexOfNewLine + 2;
                 }
 
                 // Each line is trimmed of spaces, tabs and CR/LF, so a line can be shorter than

@@ -564,16 +564,18 @@ namespace SelteRio
                     UpdateInfoWindowText(res_man.GetString("TXT_CONN_FAILED", cul) + "\r\n");
                 }
 
-                // The adapter is always reset and both flags cleared, so the next read repeats
-                // listing and configuration from scratch.
-                DACommsWrapper._ResetDevice();
-                appClass.isDAVINAHostConfigureOK = false;
-                appClass.isListDevicesOK = false;
-
                 //read the encoded DTC information ok
                 lblDTCInformation.Content = res_man.GetString("TXT_READ_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_OK", cul);
             }
             catch (Exception ex1) { lblDTCInformation.Content = res_man.GetString("TXT_READ_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_ERROR", cul); }
+            finally
+            {
+                // The adapter is always reset and both flags cleared, even after an exception, so
+                // the next read repeats listing and configuration from scratch.
+                DACommsWrapper._ResetDevice();
+                appClass.isDAVINAHostConfigureOK = false;
+                appClass.isListDevicesOK = false;
+            }
 
         }
 
@@ -764,11 +766,14 @@ namespace SelteRio
                 {
                     UpdateInfoWindowText(res_man.GetString("TXT_CONN_FAILED", cul) + "\r\n");
                 }
+            }
+            catch (Exception ex) { UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n"); }
+            finally
+            {
                 DACommsWrapper._ResetDevice();
                 appClass.isDAVINAHostConfigureOK = false;
                 appClass.isListDevicesOK = false;
             }
-            catch (Exception ex) { }
 
         }
 
@@ -841,8 +846,8 @@ namespace SelteRio
 
         /// <summary>
         /// Fills one slot's row of controls from a 23-byte header. slotNum is 0-based here, while
-        /// dtcInfo keys are slotNum+1. Any exception, such as an unparsable date or a missing
-        /// dtcInfo key, is swallowed, so the row may be only partly filled.
+        /// dtcInfo keys are slotNum+1. Any exception, such as a missing dtcInfo key, leaves the row
+        /// only partly filled and is reported in the info window.
         /// </summary>
         private void PopulateDTCInf(byte[] data, int slotNum)
         {
@@ -874,13 +879,12 @@ namespace SelteRio
                         txtSlot1VIN.Text = txtSlot1VIN.Text.Replace("?", "x");
 
                         // A date byte of 0xFF marks an unwritten date, which is left blank. The
-                        // date is built as "d/m/y" text and parsed by Convert.ToDateTime under the
+                        // date is built as "d/m/y" text and parsed in that order, whatever the
                         // current culture.
                         if (date[0] != 0xFF && date[1] != 0xFF && date[2] != 0xFF)
                         {
-                            // Example: bytes 5,3,24 give "5/3/24", which reads as 5 March or 3 May
-                            // depending on the culture in use.
-                            DateTime date_time_date = Convert.ToDateTime(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString());
+                            // Example: bytes 5,3,24 give "5/3/24", which reads as 5 March 2024.
+                            DateTime date_time_date = DateTime.ParseExact(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString(), "d/M/y", System.Globalization.CultureInfo.InvariantCulture);
                             DateTime date_time_time = Convert.ToDateTime(time[0].ToString() + ":" + time[1].ToString() + ":" + time[2].ToString());
                             txtSlot1Date.Text = date_time_date.ToShortDateString() + " " + date_time_time.ToShortTimeString();
                             appClass.dtcInfo[1].date = date_time_date.ToShortDateString();
@@ -909,7 +913,7 @@ namespace SelteRio
                         txtSlot2VIN.Text = txtSlot2VIN.Text.Replace("?", "x");
                         if (date[0] != 0xFF && date[1] != 0xFF && date[2] != 0xFF)
                         {
-                            DateTime date_time_date = Convert.ToDateTime(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString());
+                            DateTime date_time_date = DateTime.ParseExact(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString(), "d/M/y", System.Globalization.CultureInfo.InvariantCulture);
                             DateTime date_time_time = Convert.ToDateTime(time[0].ToString() + ":" + time[1].ToString() + ":" + time[2].ToString());
                             txtSlot2Date.Text = date_time_date.ToShortDateString() + " " + date_time_time.ToShortTimeString();
                             appClass.dtcInfo[2].date = date_time_date.ToShortDateString();
@@ -936,7 +940,7 @@ namespace SelteRio
 
                         if (date[0] != 0xFF && date[1] != 0xFF && date[2] != 0xFF)
                         {
-                            DateTime date_time_date = Convert.ToDateTime(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString());
+                            DateTime date_time_date = DateTime.ParseExact(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString(), "d/M/y", System.Globalization.CultureInfo.InvariantCulture);
                             DateTime date_time_time = Convert.ToDateTime(time[0].ToString() + ":" + time[1].ToString() + ":" + time[2].ToString());
                             txtSlot3Date.Text = date_time_date.ToShortDateString() + " " + date_time_time.ToShortTimeString();
                             appClass.dtcInfo[3].date = date_time_date.ToShortDateString();
@@ -963,7 +967,7 @@ namespace SelteRio
 
                         if (date[0] != 0xFF && date[1] != 0xFF && date[2] != 0xFF)
                         {
-                            DateTime date_time_date = Convert.ToDateTime(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString());
+                            DateTime date_time_date = DateTime.ParseExact(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString(), "d/M/y", System.Globalization.CultureInfo.InvariantCulture);
                             DateTime date_time_time = Convert.ToDateTime(time[0].ToString() + ":" + time[1].ToString() + ":" + time[2].ToString());
                             txtSlot4Date.Text = date_time_date.ToShortDateString() + " " + date_time_time.ToShortTimeString();
                             appClass.dtcInfo[4].date = date_time_date.ToShortDateString();
@@ -988,7 +992,7 @@ namespace SelteRio
 
                         if (date[0] != 0xFF && date[1] != 0xFF && date[2] != 0xFF)
                         {
-                            DateTime date_time_date = Convert.ToDateTime(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString());
+                            DateTime date_time_date = DateTime.ParseExact(date[0].ToString() + "/" + date[1].ToString() + "/" + date[2].ToString(), "d/M/y", System.Globalization.CultureInfo.InvariantCulture);
                             DateTime date_time_time = Convert.ToDateTime(time[0].ToString() + ":" + time[1].ToString() + ":" + time[2].ToString());
                             txtSlot5Date.Text = date_time_date.ToShortDateString() + " " + date_time_time.ToShortTimeString();
                             appClass.dtcInfo[5].date = date_time_date.ToShortDateString();
@@ -1008,7 +1012,7 @@ namespace SelteRio
                         break;
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { UpdateInfoWindowText(res_man.GetString("TXT_READ_SAVED_DTC", cul) + (slotNum + 1).ToString() + res_man.GetString("TXT_INFORMATION_ERROR", cul) + "\r\n"); }
         }
     }
 }
