@@ -815,6 +815,8 @@ namespace SelteRio
             {
                 string strMessageError = ex.Message;
                 System.Diagnostics.Trace.WriteLine("btnSubmitRegistration_Click exception: " + ex.ToString());
+                ClearInfoWindowText();
+                UpdateInfoWindowText(res_man.GetString("TXT_ERROR_ACTIVATING", cul) + appClass.currentDevice + res_man.GetString("TXT_CONTACT_DA_ASSISTANCE", cul) + "\n");
             }
         }
 
@@ -894,10 +896,10 @@ namespace SelteRio
                         fixed (byte* pnt_s = sTXbuffer)
                         {
                             int iIsReadOnly = DACommsWrapper._FlashTest(pnt_s, 6);
-                            // Success is read from byte 3 of the same buffer after the call, so
-                            // the request bytes written above are expected to be overwritten by
-                            // the reply.
-                            if (pnt_s[3] == 0x01)
+                            // Success needs a zero return and is read from byte 3 of the same
+                            // buffer after the call, so the request bytes written above are
+                            // expected to be overwritten by the reply.
+                            if (iIsReadOnly == 0 && pnt_s[3] == 0x01)
                             {
                                 ret = true;
                             }

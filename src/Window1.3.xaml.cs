@@ -51,8 +51,8 @@ namespace SelteRio
                     }
                 }
 
-                // Also add the 2534 app as separate entry every time.
-                AppClass.STApps syndiagArd2534Stapp = new AppClass.STApps();
+                // Also add the 2534 app as separate entry, when there is one.
+                AppClass.STApps syndiagArd2534Stapp = null;
 
                 foreach (KeyValuePair<String, AppClass.App> entry in appClass.apps)
                 {
@@ -697,7 +697,7 @@ namespace SelteRio
                             string OldText = key + appClass.wifiConfig.Name;
                             string NewText = key + txtWifiName.Text;
                             string cmd = "sed -i 's/" + SedPatternEscape(OldText) + "/" + SedReplacementEscape(NewText) + "/g' " + wifiConfigFile;
-                            b = appClass.winSCP.DoCommand(cmd);
+                            b = b && appClass.winSCP.DoCommand(cmd);
                             if (b)
                             {
                                 appClass.wifiConfig.Name = txtWifiName.Text;
@@ -738,7 +738,7 @@ namespace SelteRio
                                 string OldText = key + appClass.wifiConfig.Security;
                                 string NewText = key + newTag;
                                 string cmd = "sed -i 's/" + SedPatternEscape(OldText) + "/" + SedReplacementEscape(NewText) + "/g' " + wifiConfigFile;
-                                b = appClass.winSCP.DoCommand(cmd);
+                                b = b && appClass.winSCP.DoCommand(cmd);
                                 if (b)
                                 {
                                     appClass.wifiConfig.Security = newTag;
@@ -767,7 +767,7 @@ namespace SelteRio
                                 string OldText = key + appClass.wifiConfig.Passphrase;
                                 string NewText = key + txtWifiPassword.Text;
                                 string cmd = "sed -i 's/" + SedPatternEscape(OldText) + "/" + SedReplacementEscape(NewText) + "/g' " + wifiConfigFile;
-                                b = appClass.winSCP.DoCommand(cmd);
+                                b = b && appClass.winSCP.DoCommand(cmd);
                                 if (b)
                                 {
                                     appClass.wifiConfig.Passphrase = txtWifiPassword.Text;
@@ -795,7 +795,7 @@ namespace SelteRio
                         // replaced. The key lines below are appended with '>>' in a fixed order:
                         // Name, Security, Passphrase.
                         string cmd = "echo -e '[service_home]\nType=wifi' > " + wifiConfigFile;
-                        b = appClass.winSCP.DoCommand(cmd);
+                        b = b && appClass.winSCP.DoCommand(cmd);
                         updated = true;
 
                         if (b)
@@ -847,12 +847,12 @@ namespace SelteRio
                         }
                     }
 
-                    // After any change, files matching wifi_* in the same folder are removed. This
-                    // removal sets b, so its result also decides the success message.
+                    // After any change, files matching wifi_* in the same folder are removed. The
+                    // removal's result joins b, so both decide the success message.
                     if (updated)
                     {
                         string backupFiles = wifi_config_folder + "wifi_*";
-                        b = appClass.winSCP.RemoveRemoteFiles(backupFiles);
+                        b = appClass.winSCP.RemoveRemoteFiles(backupFiles) && b;
                         appClass.winSCP.DoCommand("sync");
                     }
 
@@ -949,6 +949,7 @@ namespace SelteRio
                             // Update
                             string cmd = "sed -i 's/" + SedPatternEscape(curip_minus_end) + "/" + SedReplacementEscape(newip_minus_end) + "/g' " + interfacesFile;
                             isSSHConnected = appClass.winSCP.DoCommand(cmd);
+                            bool isInterfacesUpdated = isSSHConnected;
                             if (isSSHConnected && appClass.domain.ToLower().Contains("corp-lan.example"))
                             {
                                 Trace.WriteLine("Updated interfaces file OK.");
@@ -964,7 +965,7 @@ namespace SelteRio
 
                             appClass.winSCP.DoCommand("sync");
 
-                            ret = true;
+                            ret = isInterfacesUpdated && isSSHConnected;
                         }
 
                         if (appClass.isReadOnlyFS && isReadWrite)

@@ -597,9 +597,9 @@ namespace SelteRio
                                 }
                                 else
                                 {
-                                    // The loop ends once fewer than 125 characters remain. A
-                                    // remainder of exactly 125 is still cut at a space.
-                                    if (longDescription.Length < 125)
+                                    // The loop ends once at most 125 characters remain, so a
+                                    // remainder of exactly 125 is written whole.
+                                    if (longDescription.Length <= 125)
                                     {
                                         expTrialApplicationsTab.Content += longDescription;
                                         expTrialApplicationsTab.Content += "\n";
@@ -650,7 +650,7 @@ namespace SelteRio
             }
             catch (Exception myError)
             {
-                return res;
+                return false;
             }
             return res;
         }

@@ -1065,6 +1065,13 @@ namespace SelteRio
                                                         appClass.isWebserviceAvailable = false;
                                                         return;
                                                     }
+                                                    catch (Exception)
+                                                    {
+                                                        // Any other failure of the service, such as a
+                                                        // SOAP fault, also ends this tick without
+                                                        // changing the banner.
+                                                        return;
+                                                    }
 
                                                     if (null != ds)
                                                     {
@@ -1094,6 +1101,13 @@ namespace SelteRio
                                                             count++;
                                                         }
                                                     }
+                                                }
+
+                                                // With no banner rows there is no image to show, so
+                                                // the tick ends here and the next one asks again.
+                                                if (appClass.adverts.Count == 0)
+                                                {
+                                                    return;
                                                 }
 
                                                 double inc = 0.0001;

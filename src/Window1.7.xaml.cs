@@ -359,17 +359,16 @@ namespace SelteRio
                                         {
                                             // The first row meets an app with no name, so nothing
                                             // is stored yet. If the name is already in the
-                                            // dictionary, the current app object is kept and
-                                            // overwritten by the next row. Its versions then carry
-                                            // over into that next application.
+                                            // dictionary, the finished app is not stored again, but
+                                            // the next application still starts afresh.
                                             if (app.Name != string.Empty)
                                             {
                                                 if (!appClass.apps.ContainsKey(app.Name))
                                                 {
                                                     appClass.apps.Add(app.Name, app);
-                                                    app = new AppClass.App();
-                                                    appVer = new AppClass.App.AppVers();
                                                 }
+                                                app = new AppClass.App();
+                                                appVer = new AppClass.App.AppVers();
                                             }
                                         }
 
@@ -1000,8 +999,8 @@ namespace SelteRio
                         }
 
                         // The WinSCP session stays open through the file-system, Wi-Fi, enable,
-                        // log and clock steps, and is closed at line 1017. An exception in between
-                        // leaves it open.
+                        // log and clock steps, and is closed after them. An exception in between
+                        // closes it in the outer catch.
                         appClass.winSCP.Connect();
 
                         if (lblPartNumberText.Content.ToString().ToUpper() == "BRATAVIK00010" || lblPartNumberText.Content.ToString().ToUpper() == "DAPN0330")
@@ -1259,6 +1258,7 @@ namespace SelteRio
             catch (Exception exception)
             {
                 System.Diagnostics.Trace.WriteLine("GetApplications ex1 = " + exception.ToString());
+                appClass.winSCP.Disconnect();
 
                 // The firewall hint is shown only for this exact exception message while the
                 // connection state is online.

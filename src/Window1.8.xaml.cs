@@ -449,15 +449,14 @@ namespace SelteRio
                         {
                             if (availableApp.Name != string.Empty)
                             {
-                                // If the name is already present, availableApp is not replaced.
-                                // The next id's fields then overwrite it and its versions merge
-                                // into the stored object.
+                                // If the name is already present, availableApp is not stored
+                                // again, but the next id still starts a fresh app.
                                 if (!appClass.apps512.ContainsKey(availableApp.Name))
                                 {
                                     appClass.apps512.Add(availableApp.Name, availableApp);
-                                    availableApp = new AppClass.App();
-                                    avavail = new AppClass.App.AppVers();
                                 }
+                                availableApp = new AppClass.App();
+                                avavail = new AppClass.App.AppVers();
                             }
                         }
                         availableApp.id = Convert.ToInt32(drview["id"]);
@@ -519,7 +518,7 @@ namespace SelteRio
 
                     try
                     {
-                        AppClass.STApps DAIDApp = new AppClass.STApps();
+                        AppClass.STApps DAIDApp = null;
 
                         // Builds one STApps per stored app. The Version and avid arrays are sized
                         // to the version count, but only index 0 is filled, with the last version
@@ -580,8 +579,8 @@ namespace SelteRio
 
                         }
 
-                        // DAIDApp is constructed non-null, so an empty STApps is always appended
-                        // when no "2534" app was found.
+                        // DAIDApp stays null, and nothing is appended, when no "2534" app was
+                        // found.
                         if(DAIDApp != null)
                         {
                             availableApps.Add(DAIDApp);
@@ -599,6 +598,7 @@ namespace SelteRio
             catch (Exception ex)
             {
                 string tex = ex.Message;
+                UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
             }
 
             return availableApps;
@@ -679,9 +679,9 @@ namespace SelteRio
                                 if (!appClass.apps512Existing.ContainsKey(availableApp.Name))
                                 {
                                     appClass.apps512Existing.Add(availableApp.Name, availableApp);
-                                    availableApp = new AppClass.App();
-                                    avavail = new AppClass.App.AppVers();
                                 }
+                                availableApp = new AppClass.App();
+                                avavail = new AppClass.App.AppVers();
                             }
                         }
                         availableApp.id = Convert.ToInt32(drview["id"]);
@@ -728,8 +728,8 @@ namespace SelteRio
                             availApp.trial = entry.Value.trial;
 
                             // The name from the dictionary key may already carry the trial suffix
-                            // added during grouping, so trial apps can show it twice here.
-                            if (entry.Value.trial != -1)
+                            // added during grouping; it is then not added a second time.
+                            if (entry.Value.trial != -1 && !availApp.Name.Contains(" (" + res_man.GetString("TXT_TRIAL", cul) + ":"))
                             {
                                 availApp.Name += " (" + res_man.GetString("TXT_TRIAL", cul) + ":" + availApp.trial.ToString() + " " + res_man.GetString("TXT_USES", cul) + ")";
                             }
@@ -753,16 +753,15 @@ namespace SelteRio
                             {
                                 availApp.Version512 = "V" + mstverz;
                             }
-                            // The first character of the version string is dropped, for example
-                            // "V12" gives "12". An empty version makes Remove throw, which the
-                            // inner catch swallows and stops the loop.
-                            avavail.VersionNumber = mstverz.Remove(0, 1);
+                            // The version keys are the plain numbers, for example "12", and are
+                            // taken as they are.
+                            avavail.VersionNumber = mstverz;
                             avavail.avid = mavidk;
                             availApp.avid = new int[count];
                             availApp.avid[0] = mavidk;
 
                             availApp.Version = new string[count];
-                            availApp.Version[0] = mstverz.Remove(0, 1);
+                            availApp.Version[0] = mstverz;
 
                             availableApps.Add(availApp);
                         }
@@ -818,11 +817,11 @@ namespace SelteRio
                                 appClass.isBRATAVIK = false;
                             }
 
-                            // Version512 has the form "V<n>", and n must parse as an integer. For
-                            // example, "V8" gives 8, which is over 7 and enables RTC. A null or
-                            // non-numeric value throws into the outer catch, and lbxAvailable is
-                            // not bound.
-                            if (Convert.ToInt32(s.Version512.Remove(0, 1)) > 7 || appClass.DADevice == AppClass.DADeviceType.DOIP_VCI)
+                            // Version512 has the form "V<n>". For example, "V8" gives 8, which is
+                            // over 7 and enables RTC. A null or non-numeric value counts as not
+                            // over 7.
+                            int menuVersion;
+                            if ((s.Version512 != null && Int32.TryParse(s.Version512.Remove(0, 1), out menuVersion) && menuVersion > 7) || appClass.DADevice == AppClass.DADeviceType.DOIP_VCI)
                             {
                                 appClass.isRTCSupported = true;
                                 break;
@@ -841,7 +840,7 @@ namespace SelteRio
                     }
                 }
 
-                AppClass.STApps DAIDApp = new AppClass.STApps();
+                AppClass.STApps DAIDApp = null;
                 foreach (KeyValuePair<string, AppClass.App> entry in appClass.apps)
                 {
                     AppClass.STApps availApp = new AppClass.STApps();
@@ -911,8 +910,7 @@ namespace SelteRio
                     }
                 }
 
-                // DAIDApp is never null here, so an empty entry is appended when no "2534" app
-                // exists.
+                // DAIDApp stays null, and nothing is appended, when no "2534" app exists.
                 if (DAIDApp != null)
                 {
                     availableApps.Add(DAIDApp);
