@@ -77,6 +77,9 @@ namespace SelteRio
             {
                 appClass.currentApplication = "application text";
                 appClass.S19File = string.Empty;
+                // Cleared so that an empty result does not flash the previous section's table.
+                S19File = string.Empty;
+                text = string.Empty;
                 try
                 {
                     DataView dataView2 = null;
@@ -152,6 +155,8 @@ namespace SelteRio
                             break;
                     }
                     appClass.S19File = string.Empty;
+                    S19File = string.Empty;
+                    text = string.Empty;
                     try
                     {
                         DataView dataView3 = null;
@@ -504,9 +509,13 @@ namespace SelteRio
                         UpdateInfoWindowText(res_man.GetString("TXT_CONNECTION_FAILED", cul) + "\r\n");
                     }
                 }
-                else if (!isHomeTab)
+                else
                 {
-                    UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    if (!isHomeTab)
+                    {
+                        UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    }
+                    result = false;
                 }
                 // Runs on every path, success or failure: wait 5 s, reset, clear both flags, wait
                 // 5 s. So every call adds at least about 10 s and the next call starts with a
@@ -679,9 +688,13 @@ namespace SelteRio
                         UpdateInfoWindowText(res_man.GetString("TXT_CONNECTION_FAILED", cul) + "\r\n");
                     }
                 }
-                else if (!isHomeTab)
+                else
                 {
-                    UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    if (!isHomeTab)
+                    {
+                        UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    }
+                    result = false;
                 }
                 try
                 {
@@ -851,9 +864,13 @@ namespace SelteRio
                         UpdateInfoWindowText(res_man.GetString("TXT_CONNECTION_FAILED", cul) + "\r\n");
                     }
                 }
-                else if (!isHomeTab)
+                else
                 {
-                    UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    if (!isHomeTab)
+                    {
+                        UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    }
+                    result = false;
                 }
                 try
                 {
@@ -1094,6 +1111,7 @@ namespace SelteRio
                 else
                 {
                     UpdateInfoWindowText(res_man.GetString("TXT_FAILED_TO_COMMUNICATE", cul) + "\r\n");
+                    result = false;
                 }
                 try
                 {

@@ -42,11 +42,12 @@ namespace SelteRio
         private string DecodeApp(string app)
         {
             string appName = string.Empty;
+            string appLookup = app;
             // The lookup is sent as J2534 for this code, so the service is asked about the J2534
             // entry.
             if (app.ToUpper() == "DAVINA2")
             {
-                app = "J2534";
+                appLookup = "J2534";
             }
             try
             {
@@ -60,11 +61,11 @@ namespace SelteRio
                     // to be non-null for the call to work.
                     if (appClass.isAWSDatabase)
                     {
-                        apps = this._WebServiceAWS.GetAppName(app);
+                        apps = this._WebServiceAWS.GetAppName(appLookup);
                     }
                     else
                     {
-                        apps = this._WebService.GetAppName(app);
+                        apps = this._WebService.GetAppName(appLookup);
                     }
 
                     if (apps != null)
@@ -232,6 +233,7 @@ namespace SelteRio
         private int GetApplicationSwNumFromS19()
         {
             int appSwNum = 0;
+            HexFile hex8 = null;
             try
             {
                 if (!String.IsNullOrEmpty(FirmwareName))
@@ -239,7 +241,7 @@ namespace SelteRio
                     // Set before the file is opened, so a failure further on leaves "N/A" rather
                     // than the previous file's name.
                     ApplicationSwName = "N/A";
-                    HexFile hex8 = HexFile.Create(FirmwareName);
+                    hex8 = HexFile.Create(FirmwareName);
                     if (hex8 != null)
                     {
                         if (hex8.OpenHexFile(FirmwareName))
@@ -292,7 +294,11 @@ namespace SelteRio
             }
             catch
             {
-                // do nothing
+                // The hex file is closed on a read error as well.
+                if (hex8 != null)
+                {
+                    hex8.CloseHexFile();
+                }
             }
             return appSwNum;
         }
@@ -303,7 +309,7 @@ namespace SelteRio
         /// </summary>
         private int Delete512App(int app_No)
         {
-            int res = 0;
+            int res = -1;
             try
             {
                 byte[] buf = new byte[300];
@@ -830,6 +836,8 @@ namespace SelteRio
                     app.Name = theView.Value.Name;
                     app.trial = theView.Value.trial;
                     app.Description = theView.Value.Description;
+                    app.appNumber = theView.Value.appNumber;
+                    app.AppSwName = theView.Value.AppSwName;
                     // The update and delete flags are copied so the rebuilt entries keep the
                     // user's earlier choices.
                     app.isSelectedForUpdate = theView.Value.isSelectedForUpdate;

@@ -202,14 +202,15 @@ namespace SelteRio
                                 if (DACommsRNDISWrapper._ListDevices(true) == 1)
                                 {
                                     appClass.isListDevicesOK = true;
+                                    checkOK = true;
                                     break;
                                 }
                                 else
                                 {
                                     appClass.isListDevicesOK = false;
-                                    // checkOK is cleared on each miss and never set back to true
-                                    // by a later hit. One failed attempt therefore blocks the
-                                    // steps below even if the device is found on a retry.
+                                    // checkOK is cleared on each miss and set back to true by a
+                                    // later hit, so only a listing that never succeeds blocks the
+                                    // steps below.
                                     checkOK = false;
                                     Thread.Sleep(250);
                                 }
@@ -222,6 +223,7 @@ namespace SelteRio
                                 if (DACommsWrapper._ListDevices() == 1)
                                 {
                                     appClass.isListDevicesOK = true;
+                                    checkOK = true;
                                     break;
                                 }
                                 else
@@ -248,13 +250,14 @@ namespace SelteRio
                                     if (DACommsRNDISWrapper._HostConfigure(0) == 0)
                                     {
                                         appClass.isDAVINAHostConfigureOK = true;
+                                        checkOK = true;
                                         break;
                                     }
                                     else
                                     {
                                         appClass.isDAVINAHostConfigureOK = false;
-                                        // As with listing, a single failed configure attempt
-                                        // leaves checkOK false even if a later retry succeeds.
+                                        // As with listing, a later successful retry sets
+                                        // checkOK back to true.
                                         checkOK = false;
                                     }
                                 }
@@ -263,6 +266,7 @@ namespace SelteRio
                                     if (DACommsWrapper._HostConfigure(0) == 0)
                                     {
                                         appClass.isDAVINAHostConfigureOK = true;
+                                        checkOK = true;
                                         break;
                                     }
                                     else

@@ -89,12 +89,11 @@ namespace SelteRio
             {
                 // "cul" is read from the same Lang key as PDF() and the language preferences: the
                 // 64-bit key first and the Wow6432Node key only when the value is missing. If a
-                // key itself is absent, GetValue returns null, ToString throws, and the catch
-                // falls back to en-US.
-                da_app_culture = Microsoft.Win32.Registry.GetValue(RegistryLocation, "cul", "not_found").ToString();
+                // key itself is absent, GetValue returns null, which counts as a missing value.
+                da_app_culture = (Microsoft.Win32.Registry.GetValue(RegistryLocation, "cul", "not_found") ?? "not_found").ToString();
                 if (da_app_culture == "not_found")
                 {
-                    da_app_culture = Microsoft.Win32.Registry.GetValue(RegistryLocationWow64, "cul", "not_found").ToString();
+                    da_app_culture = (Microsoft.Win32.Registry.GetValue(RegistryLocationWow64, "cul", "not_found") ?? "not_found").ToString();
                 }
                 // The "not_found" default marks a missing value. When neither location has it, the
                 // language defaults to en-US.

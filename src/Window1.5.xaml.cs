@@ -35,8 +35,8 @@ namespace SelteRio
         /// Runs on a BackgroundWorker thread, so every UI change goes through the dispatcher or the
         /// helper methods. Order: remove deselected apps, flash the selected ones (menu app first),
         /// flash the data tables and texts, reset the handset, then reconnect over FTDI. Any
-        /// exception escaping the steps below is swallowed by the outer catch, which also skips the
-        /// reset and reconnect.
+        /// exception escaping the steps below ends in the outer catch, which reports the failure
+        /// and resets a configured handset but skips the reconnect.
         /// </summary>
         private void BworkerThread512_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -70,6 +70,7 @@ namespace SelteRio
 
                         // Deletion runs before installation, so space is freed before new images
                         // are written.
+                        bool isRemovalOk = true;
                         if (appClass.apps512ForDeletion != null)
                         {
                             // Stops at the first disconnect. Apps after that one are left on the
@@ -88,12 +89,14 @@ namespace SelteRio
                                             try
                                             {
                                                 // A failed download leaves S19File empty, and that
-                                                // version is then skipped without any message.
+                                                // version is then skipped after a failure message.
                                                 appClass.S19File = _WebService.GetAppS19Data(avApp.Value.avid);
                                             }
                                             catch (Exception exc)
                                             {
                                                 string aa = exc.Message;
+                                                UpdateInfoWindowText(res_man.GetString("TXT_REMOVING", cul) + appClass.currentApplication + res_man.GetString("TXT_REMOVING_PLEASE_WAIT", cul) + "  " + res_man.GetString("TXT_FAILED", cul) + "\r\n");
+                                                isRemovalOk = false;
                                             }
 
                                             if (appClass.S19File != string.Empty)
@@ -123,6 +126,7 @@ namespace SelteRio
                                                 {
                                                     System.Threading.Thread.Sleep(500);
                                                     UpdateInfoWindowText("  " + res_man.GetString("TXT_FAILED", cul) + "\r\n");
+                                                    isRemovalOk = false;
                                                 }
                                             }
 
@@ -134,6 +138,7 @@ namespace SelteRio
                                 else
                                 {
                                     UpdateInfoWindowText("\n" + "\n" + res_man.GetString("TXT_DEVICE_DISCONNECTED", cul) + "\n");
+                                    isRemovalOk = false;
                                     break;
                                 }
                             }
@@ -477,8 +482,8 @@ namespace SelteRio
 
                                     try
                                     {
-                                        // At most three erase attempts are made. "OK" is printed
-                                        // even when all three fail.
+                                        // At most three erase attempts are made. "Failed" is
+                                        // printed when all three fail.
                                         while (!eraseSessionOk)
                                         {
                                             if (x > 2)
@@ -487,7 +492,7 @@ namespace SelteRio
                                             x++;
                                         }
 
-                                        UpdateInfoWindowText("  " + res_man.GetString("TXT_OK", cul) + "\r\n");
+                                        UpdateInfoWindowText("  " + res_man.GetString(eraseSessionOk ? "TXT_OK" : "TXT_FAILED", cul) + "\r\n");
 
                                     }
                                     catch (Exception exc)
@@ -660,8 +665,8 @@ namespace SelteRio
                         }
 
                         // If nothing was installed but deletions were requested, the run was a
-                        // removal only, and it reports that.
-                        if (count == 0 && appClass.apps512ForDeletion != null)
+                        // removal only, and it reports that when every removal succeeded.
+                        if (count == 0 && appClass.apps512ForDeletion != null && isRemovalOk)
                         {
                             System.Threading.Thread.Sleep(2500); //let's relax for a second 
                             UpdateInfoWindowText(res_man.GetString("TXT_APP_REMOVAL_SUCCESS", cul) + "\n" + res_man.GetString("TXT_PLEASE_WAIT_DOTDOTDOT", cul) + "\r\n" + "\n");
@@ -757,12 +762,20 @@ namespace SelteRio
                     catch (Exception exc)
                     {
                         string abcde = exc.Message;
+                        UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
+                        if (appClass.isDAVINAHostConfigureOK)
+                        {
+                            DACommsWrapper._ResetDevice();
+                            appClass.isDAVINAHostConfigureOK = false;
+                            appClass.isListDevicesOK = false;
+                        }
                     }
         }
         /// <summary>
         /// Flashes the Chinese text tables. Each section downloads one table, keeps the last
         /// returned row, converts its first 200 characters with HexToString, and flashes it as a
-        /// lookup. A failure in one section is swallowed, and the next section still runs.
+        /// lookup. A failure in one section is swallowed, and the next section still runs. Each
+        /// section clears StrLookup first, so an empty result does not reflash the previous table.
         /// </summary>
         private void Update512TextChinese()
         {
@@ -829,6 +842,7 @@ namespace SelteRio
             #region text index
             appClass.currentApplication = "text index";
             appClass.S19File = string.Empty;
+            StrLookup = string.Empty;
 
             try
             {
@@ -868,6 +882,7 @@ namespace SelteRio
             #region text character
             appClass.currentApplication = "text character";
             appClass.S19File = string.Empty;
+            StrLookup = string.Empty;
 
             try
             {
@@ -912,6 +927,7 @@ namespace SelteRio
                 #region text DTC
                 appClass.currentApplication = "text DTC";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -951,6 +967,7 @@ namespace SelteRio
                 #region text DTC index
                 appClass.currentApplication = "text DTC index";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -991,6 +1008,7 @@ namespace SelteRio
                 #region text DTC type
                 appClass.currentApplication = "text DTC type";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -1030,6 +1048,7 @@ namespace SelteRio
                 #region text DTC type index
                 appClass.currentApplication = "text DTC type index";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -1070,6 +1089,7 @@ namespace SelteRio
                 #region text ECU
                 appClass.currentApplication = "text ECU";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -1109,6 +1129,7 @@ namespace SelteRio
                 #region text ECU index
                 appClass.currentApplication = "text ECU index";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -1154,6 +1175,7 @@ namespace SelteRio
                 #region menu text
                 appClass.currentApplication = "menu text";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {
@@ -1198,6 +1220,7 @@ namespace SelteRio
                 #region application text
                 appClass.currentApplication = "application text";
                 appClass.S19File = string.Empty;
+                StrLookup = string.Empty;
 
                 try
                 {

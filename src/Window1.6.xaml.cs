@@ -634,10 +634,10 @@ namespace SelteRio
                                 if (isWrite)
                                 {
                                     int val = AppVersion;
-                                    // For versions up to 255 only the low byte is replaced and
-                                    // byte 0 keeps its old value. Example: AppVersion 7 over
-                                    // stored 0x01 0x02 gives 0x01 0x07; AppVersion 0x0105 gives
-                                    // 0x01 0x05.
+                                    // The version is stored big-endian in bytes 0 and 1; for
+                                    // versions up to 255 byte 0 is cleared. Example: AppVersion 7
+                                    // over stored 0x01 0x02 gives 0x00 0x07; AppVersion 0x0105
+                                    // gives 0x01 0x05.
                                     if (val > 0xFF)
                                     {
                                         readbuffer[0] = Convert.ToByte((val >> 8) & 0xFF);
@@ -645,6 +645,7 @@ namespace SelteRio
                                     }
                                     else
                                     {
+                                        readbuffer[0] = 0;
                                         readbuffer[1] = Convert.ToByte(val);
                                     }
 
@@ -786,6 +787,11 @@ namespace SelteRio
             {
                 string exStr = ex.Message;
                 retVal = false;
+            }
+            finally
+            {
+                if (null != FT232RDevice)
+                    FT232RDevice.Close();
             }
             return retVal;
         }

@@ -269,7 +269,8 @@ namespace SelteRio
                             string namekey32 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ValteLio Ltd\DA App Hub\Lang";
 
                             // if it's a 64 bit PC, 'cul' will be in the HKEY_LOCAL_MACHINE\SOFTWARE\ValteLio Ltd\DA App Hub as set in the install file
-                            string regData = Microsoft.Win32.Registry.GetValue(namekey64, "cul", "not_found").ToString();
+                            // GetValue returns null while the Lang key does not exist yet, e.g. on first use.
+                            string regData = (Microsoft.Win32.Registry.GetValue(namekey64, "cul", "not_found") ?? "not_found").ToString();
                             bool savedOkay = false;
                             if (regData != "not_found")
                             {
@@ -339,9 +340,9 @@ namespace SelteRio
                 string subkey64 = @"HKEY_LOCAL_MACHINE\SOFTWARE\ValteLio Ltd\DA App Hub\Lang";
                 string subkey32 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ValteLio Ltd\DA App Hub\Lang";
 
-                // The native key is tried first. If the value is missing there, the Wow6432Node
-                // key is read with "english" as its default.
-                lang512 = Microsoft.Win32.Registry.GetValue(subkey64, "512Lang", "not_found").ToString();
+                // The native key is tried first. If the value or the key is missing there, the
+                // Wow6432Node key is read with "english" as its default.
+                lang512 = (Microsoft.Win32.Registry.GetValue(subkey64, "512Lang", "not_found") ?? "not_found").ToString();
                 // otherwise it's a 32 bit PC and that same data will be in 'HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ValteLio Ltd\DA App Hub' 
                 if (lang512 == "not_found")
                 {
@@ -533,6 +534,8 @@ namespace SelteRio
             }
             catch (Exception)
             {
+                progressBar1.IsIndeterminate = false;
+                UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
             }
         }
 

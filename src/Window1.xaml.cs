@@ -161,6 +161,10 @@ namespace SelteRio
 
         private void BworkerThreadDoIPDongle_DoWork(object sender, DoWorkEventArgs e)
         {
+            // This flag records whether this run made the root filesystem writable. Only then
+            // is it remounted read-only afterwards, so a filesystem that was already writable
+            // is left as it was.
+            bool m_IsRORemounted = false;
             try
             {
 
@@ -169,10 +173,6 @@ namespace SelteRio
 
                 DoEvents();
                 UpdateInfoWindowText(res_man.GetString("TXT_PLEASE_ENSURE_NOT_DISCO", cul) + "\n");
-                // This flag records whether this run made the root filesystem writable. Only then
-                // is it remounted read-only afterwards, so a filesystem that was already writable
-                // is left as it was.
-                bool m_IsRORemounted = false;
                 if (appClass.isReadOnlyFS && !m_IsRORemounted)
                 {
                     bRetVal = (appClass.winSCP.IsConnected()) ? true : appClass.winSCP.Connect();
@@ -227,8 +227,11 @@ namespace SelteRio
 
                             bool FlashRet = false;
 
-                            //Then Flash required applicaton
-                            FlashRet = FlashDoIPDongle();
+                            //Then Flash required applicaton, unless the removal above failed
+                            if (bRetVal)
+                            {
+                                FlashRet = FlashDoIPDongle();
+                            }
 
                             if (bRetVal && FlashRet)
                             {
@@ -331,6 +334,11 @@ namespace SelteRio
             catch (Exception ex)
             {
                 string msg = ex.Message;
+                UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
+                if (appClass.isReadOnlyFS && m_IsRORemounted)
+                {
+                    appClass.winSCP.DoCommand("mount -o remount,ro /");
+                }
             }
         }
 
@@ -422,6 +430,7 @@ namespace SelteRio
             catch (Exception ex)
             {
                 string msg = ex.Message;
+                RetVal = -1;
             }
             return RetVal;
         }
@@ -710,9 +719,8 @@ namespace SelteRio
                     if (isWrite == true)
                     {
                         int v1 = AppVersion;
-                        // Versions that fit in one byte only set byte 1. Byte 0 keeps whatever the
-                        // chip already held. Larger values are split big-endian across bytes 0 and
-                        // 1.
+                        // Versions that fit in one byte set byte 1 and clear byte 0. Larger values
+                        // are split big-endian across bytes 0 and 1.
                         if (v1 > 255)
                         {
                             userArea[0] = Convert.ToByte((v1 >> 8) & 0xFF);
@@ -720,6 +728,7 @@ namespace SelteRio
                         }
                         else
                         {
+                            userArea[0] = 0;
                             userArea[1] = Convert.ToByte(v1);
                         }
                         if (appClass.isValidationBuild)
@@ -768,6 +777,7 @@ namespace SelteRio
             catch (Exception ex)
             {
                 string msg = ex.Message;
+                return status;
             }
             finally
             {
