@@ -28,13 +28,13 @@ namespace SelteRio
         private void Update512Text(string language)
         {
             string S19File = string.Empty;
-            string text = string.Empty;
-            string text2 = string.Empty;
+            string lookup = string.Empty;
+            string prefix = string.Empty;
             // For JLR the table keys carry no prefix, e.g. "dtc". For any other manufacturer the
             // name is put in front, e.g. "Xdtc" for manufacturer "X".
             if (appClass.manufacturer != "JLR")
             {
-                text2 = appClass.manufacturer;
+                prefix = appClass.manufacturer;
             }
             if (appClass.text.isMenuTextUpdateReq)
             {
@@ -79,36 +79,36 @@ namespace SelteRio
                 appClass.S19File = string.Empty;
                 // Cleared so that an empty result does not flash the previous section's table.
                 S19File = string.Empty;
-                text = string.Empty;
+                lookup = string.Empty;
                 try
                 {
-                    DataView dataView2 = null;
-                    DataTable dataTable2 = null;
-                    DataSet textS19Data2 = _WebService.GetTextS19Data("app", language);
-                    if (textS19Data2 != null)
+                    DataView dataView = null;
+                    DataTable dataTable = null;
+                    DataSet textS19Data = _WebService.GetTextS19Data("app", language);
+                    if (textS19Data != null)
                     {
-                        dataTable2 = textS19Data2.Tables[0];
+                        dataTable = textS19Data.Tables[0];
                     }
-                    if (dataTable2 != null)
+                    if (dataTable != null)
                     {
-                        dataView2 = dataTable2.DefaultView;
+                        dataView = dataTable.DefaultView;
                     }
-                    if (dataView2 != null)
+                    if (dataView != null)
                     {
-                        foreach (DataRowView item2 in dataView2)
+                        foreach (DataRowView item in dataView)
                         {
-                            S19File = item2["S19Text"].ToString();
-                            text = item2["S19Lookup"].ToString();
+                            S19File = item["S19Text"].ToString();
+                            lookup = item["S19Lookup"].ToString();
                             // The first 200 characters of the lookup are hex-encoded and become
                             // 100 characters after HexToString; the rest is used as is. A lookup
                             // shorter than 200 characters throws, and the catch skips both flashes
                             // for this table.
-                            string valueNoSpace = text.Substring(0, 200);
+                            string s19FirstTwoHundred = lookup.Substring(0, 200);
                             // Takes everything after the 200-character hex prefix unchanged, so
                             // the result is the decoded 100 characters followed by this tail.
-                            string text3 = text.Substring(200, text.Length - 200);
-                            valueNoSpace = HexToString(valueNoSpace);
-                            text = valueNoSpace + text3;
+                            string s19Remainder = lookup.Substring(200, lookup.Length - 200);
+                            s19FirstTwoHundred = HexToString(s19FirstTwoHundred);
+                            lookup = s19FirstTwoHundred + s19Remainder;
                         }
                     }
                     appClass.S19File = S19File;
@@ -116,12 +116,12 @@ namespace SelteRio
                     // The table text is flashed first, then its lookup as part-binary. The " data"
                     // suffix changes only the progress label for the second transfer.
                     appClass.currentApplication += " data";
-                    appClass.S19File = text;
+                    appClass.S19File = lookup;
                     Flash(s19Type.Lookup);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    string message2 = ex2.Message;
+                    string message = ex.Message;
                 }
             }
             if (appClass.text.isDTCTextUpdateReq)
@@ -156,44 +156,44 @@ namespace SelteRio
                     }
                     appClass.S19File = string.Empty;
                     S19File = string.Empty;
-                    text = string.Empty;
+                    lookup = string.Empty;
                     try
                     {
-                        DataView dataView3 = null;
-                        DataTable dataTable3 = null;
+                        DataView dataView = null;
+                        DataTable dataTable = null;
                         DataSet dataSet = null;
                         // Key by index: 0 gives "dtc", 1 gives "dtctype", 2 or more gives "ecu",
                         // each with the manufacturer prefix.
-                        dataSet = ((i == 0) ? _WebService.GetTextS19Data(text2 + "dtc", language) : ((i != 1) ? _WebService.GetTextS19Data(text2 + "ecu", language) : _WebService.GetTextS19Data(text2 + "dtctype", language)));
+                        dataSet = ((i == 0) ? _WebService.GetTextS19Data(prefix + "dtc", language) : ((i != 1) ? _WebService.GetTextS19Data(prefix + "ecu", language) : _WebService.GetTextS19Data(prefix + "dtctype", language)));
                         if (dataSet != null)
                         {
-                            dataTable3 = dataSet.Tables[0];
+                            dataTable = dataSet.Tables[0];
                         }
-                        if (dataTable3 != null)
+                        if (dataTable != null)
                         {
-                            dataView3 = dataTable3.DefaultView;
+                            dataView = dataTable.DefaultView;
                         }
-                        if (dataView3 != null)
+                        if (dataView != null)
                         {
-                            foreach (DataRowView item3 in dataView3)
+                            foreach (DataRowView item in dataView)
                             {
-                                S19File = item3["S19Text"].ToString();
-                                text = item3["S19Lookup"].ToString();
-                                string valueNoSpace2 = text.Substring(0, 200);
-                                string text4 = text.Substring(200, text.Length - 200);
-                                valueNoSpace2 = HexToString(valueNoSpace2);
-                                text = valueNoSpace2 + text4;
+                                S19File = item["S19Text"].ToString();
+                                lookup = item["S19Lookup"].ToString();
+                                string s19FirstTwoHundred = lookup.Substring(0, 200);
+                                string s19Remainder = lookup.Substring(200, lookup.Length - 200);
+                                s19FirstTwoHundred = HexToString(s19FirstTwoHundred);
+                                lookup = s19FirstTwoHundred + s19Remainder;
                             }
                         }
                         appClass.S19File = S19File;
                         Flash(s19Type.Text);
-                        appClass.S19File = text;
+                        appClass.S19File = lookup;
                         appClass.currentApplication += " data";
                         Flash(s19Type.Lookup);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        string message3 = ex3.Message;
+                        string message = ex.Message;
                     }
                 }
             }
@@ -203,71 +203,71 @@ namespace SelteRio
             }
             appClass.currentApplication = "live data text";
             appClass.S19File = string.Empty;
-            text = string.Empty;
+            lookup = string.Empty;
             try
             {
-                DataView dataView4 = null;
-                DataTable dataTable4 = null;
-                DataSet dataSet2 = null;
+                DataView dataView = null;
+                DataTable dataTable = null;
+                DataSet dataSet = null;
                 // Checks whether live data exists in the language stored in the registry. If that
                 // query returns at least one row, that language replaces the passed-in one;
                 // English and an empty result keep the argument.
-                string text5 = Get512LanguageFromReg().ToString().ToLower();
-                if (text5 != "english")
+                string regLanguage = Get512LanguageFromReg().ToString().ToLower();
+                if (regLanguage != "english")
                 {
-                    dataSet2 = _WebService.GetTextS19Data(text2 + "livedata", text5);
-                    if (dataSet2 != null)
+                    dataSet = _WebService.GetTextS19Data(prefix + "livedata", regLanguage);
+                    if (dataSet != null)
                     {
-                        dataTable4 = dataSet2.Tables[0];
+                        dataTable = dataSet.Tables[0];
                     }
-                    if (dataTable4 != null)
+                    if (dataTable != null)
                     {
-                        dataView4 = dataTable4.DefaultView;
+                        dataView = dataTable.DefaultView;
                     }
-                    if (dataView4 != null)
+                    if (dataView != null)
                     {
-                        foreach (DataRowView item4 in dataView4)
+                        foreach (DataRowView item in dataView)
                         {
                             // Any row at all counts as a match; the content of the row is not
                             // read.
-                            language = text5;
+                            language = regLanguage;
                         }
                     }
                 }
-                dataView4 = null;
-                dataTable4 = null;
+                dataView = null;
+                dataTable = null;
                 // The lookup is fetched again in whichever language was chosen above. Only
                 // S19Lookup is flashed for live data; no Text transfer is made.
-                dataSet2 = _WebService.GetTextS19Data(text2 + "livedata", language);
-                if (dataSet2 != null)
+                dataSet = _WebService.GetTextS19Data(prefix + "livedata", language);
+                if (dataSet != null)
                 {
-                    dataTable4 = dataSet2.Tables[0];
+                    dataTable = dataSet.Tables[0];
                 }
-                if (dataTable4 != null)
+                if (dataTable != null)
                 {
-                    dataView4 = dataTable4.DefaultView;
+                    dataView = dataTable.DefaultView;
                 }
-                if (dataView4 != null)
+                if (dataView != null)
                 {
-                    foreach (DataRowView item5 in dataView4)
+                    foreach (DataRowView item in dataView)
                     {
-                        text = item5["S19Lookup"].ToString();
-                        string valueNoSpace3 = text.Substring(0, 200);
-                        string text6 = text.Substring(200, text.Length - 200);
-                        valueNoSpace3 = HexToString(valueNoSpace3);
-                        text = valueNoSpace3 + text6;
+                        lookup = item["S19Lookup"].ToString();
+                        string s19FirstTwoHundred = lookup.Substring(0, 200);
+                        string s19Remainder = lookup.Substring(200, lookup.Length - 200);
+                        s19FirstTwoHundred = HexToString(s19FirstTwoHundred);
+                        lookup = s19FirstTwoHundred + s19Remainder;
                     }
                 }
                 appClass.currentApplication += " data";
-                appClass.S19File = text;
+                appClass.S19File = lookup;
                 Flash(s19Type.Lookup);
                 // The live-data flag is cleared only on success; an exception keeps it set so the
                 // next call tries again. The other three flags are never cleared in this method.
                 appClass.text.isLiveDataTextUpdateReq = false;
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                string message4 = ex4.Message;
+                string message = ex.Message;
             }
         }
 
@@ -310,8 +310,8 @@ namespace SelteRio
                 appClass.isDAVINAHostConfigureOK = false;
                 appClass.isListDevicesOK = false;
                 Thread.Sleep(1000);
-                int num2 = 0;
-                while (num2 < 250)
+                int listTries = 0;
+                while (listTries < 250)
                 {
                     // Succeeds only when exactly one interface is found. Zero devices or several
                     // devices both keep the loop retrying.
@@ -321,16 +321,16 @@ namespace SelteRio
                         result = true;
                         break;
                     }
-                    num2++;
+                    listTries++;
                     Thread.Sleep(250);
                 }
                 if (result)
                 {
                     result = false;
-                    int num3 = 0;
+                    int configureTries = 0;
                     if (!appClass.isDAVINAHostConfigureOK)
                     {
-                        while (num3 < 5)
+                        while (configureTries < 5)
                         {
                             if (DACommsWrapper._HostConfigure(0u) == 0)
                             {
@@ -338,7 +338,7 @@ namespace SelteRio
                                 appClass.isDAVINAHostConfigureOK = true;
                                 break;
                             }
-                            num3++;
+                            configureTries++;
                             Thread.Sleep(250);
                         }
                     }
@@ -354,7 +354,7 @@ namespace SelteRio
         /// <summary>
         /// Flashes a part-binary lookup through SendS19PlatformXMLPartBinary. When isHomeTab is
         /// true, no info-window text is written and only progressBarHome is filled. Other flash
-        /// types leave flag false and are reported as failed.
+        /// types leave sent false and are reported as failed.
         /// </summary>
         private bool FlashPDIPlus(s19Type flashType, bool isHomeTab)
         {
@@ -383,10 +383,10 @@ namespace SelteRio
                     if (result)
                     {
                         result = false;
-                        int num = 0;
+                        int configureTries = 0;
                         if (!appClass.isDAVINAHostConfigureOK)
                         {
-                            while (num < 5)
+                            while (configureTries < 5)
                             {
                                 if (DACommsWrapper._HostConfigure(0u) == 0)
                                 {
@@ -394,7 +394,7 @@ namespace SelteRio
                                     appClass.isDAVINAHostConfigureOK = true;
                                     break;
                                 }
-                                num++;
+                                configureTries++;
                                 Thread.Sleep(250);
                             }
                         }
@@ -408,20 +408,20 @@ namespace SelteRio
                     // this call.
                     if (appClass.isDAVINAHostConfigureOK)
                     {
-                        int num2 = 0;
-                        // num2 is always 0 here, so this only repeats the configured check.
-                        if (num2 == 0 && appClass.isDAVINAHostConfigureOK)
+                        int reply = 0;
+                        // reply is always 0 here, so this only repeats the configured check.
+                        if (reply == 0 && appClass.isDAVINAHostConfigureOK)
                         {
                             if (!isHomeTab)
                             {
                                 UpdateInfoWindowText(res_man.GetString("TXT_TRANSFERRING", cul) + appClass.currentApplication + res_man.GetString("TXT_DOT_PLEASE_WAIT_DOTDOTDOT", cul));
                             }
-                            bool flag = false;
+                            bool sent = false;
                             if (flashType == s19Type.Lookup)
                             {
-                                flag = SendS19PlatformXMLPartBinary(isHomeTab);
+                                sent = SendS19PlatformXMLPartBinary(isHomeTab);
                             }
-                            if (flag)
+                            if (sent)
                             {
                                 if (!isHomeTab)
                                 {
@@ -437,14 +437,14 @@ namespace SelteRio
                                 }
                                 // The transfer is verified on the device before it is reported OK.
                                 // _S19ReFlash runs afterwards only for the menu application.
-                                num2 = DACommsWrapper._S19FlashReview();
-                                if (num2 == 0)
+                                reply = DACommsWrapper._S19FlashReview();
+                                if (reply == 0)
                                 {
                                     if (appClass.isMenuApplication)
                                     {
-                                        num2 = DACommsWrapper._S19ReFlash();
+                                        reply = DACommsWrapper._S19ReFlash();
                                     }
-                                    if (num2 == 0)
+                                    if (reply == 0)
                                     {
                                         if (!isHomeTab)
                                         {
@@ -534,9 +534,9 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _ = ex2.Message;
+                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -571,10 +571,10 @@ namespace SelteRio
                     if (result)
                     {
                         result = false;
-                        int num = 0;
+                        int configureTries = 0;
                         if (!appClass.isDAVINAHostConfigureOK)
                         {
-                            while (num < 5)
+                            while (configureTries < 5)
                             {
                                 if (DACommsWrapper._HostConfigure(0u) == 0)
                                 {
@@ -582,7 +582,7 @@ namespace SelteRio
                                     appClass.isDAVINAHostConfigureOK = true;
                                     break;
                                 }
-                                num++;
+                                configureTries++;
                                 Thread.Sleep(250);
                             }
                         }
@@ -593,19 +593,19 @@ namespace SelteRio
                     }
                     if (appClass.isDAVINAHostConfigureOK)
                     {
-                        int num2 = 0;
-                        if (num2 == 0 && appClass.isDAVINAHostConfigureOK)
+                        int reply = 0;
+                        if (reply == 0 && appClass.isDAVINAHostConfigureOK)
                         {
                             if (!isHomeTab)
                             {
                                 UpdateInfoWindowText(res_man.GetString("TXT_TRANSFERRING", cul) + appClass.currentApplication + res_man.GetString("TXT_DOT_PLEASE_WAIT_DOTDOTDOT", cul));
                             }
-                            bool flag = false;
+                            bool sent = false;
                             if (flashType == s19Type.Lookup)
                             {
-                                flag = SendS19PlatformXMLPartBinary(isHomeTab);
+                                sent = SendS19PlatformXMLPartBinary(isHomeTab);
                             }
-                            if (flag)
+                            if (sent)
                             {
                                 if (!isHomeTab)
                                 {
@@ -619,14 +619,14 @@ namespace SelteRio
                                         UpdateInfoWindowText(res_man.GetString("TXT_VERIFYING", cul) + appClass.currentApplication + res_man.GetString("TXT_SW_PLEASE_WAIT", cul));
                                     }
                                 }
-                                num2 = DACommsWrapper._S19FlashReview();
-                                if (num2 == 0)
+                                reply = DACommsWrapper._S19FlashReview();
+                                if (reply == 0)
                                 {
                                     if (appClass.isMenuApplication)
                                     {
-                                        num2 = DACommsWrapper._S19ReFlash();
+                                        reply = DACommsWrapper._S19ReFlash();
                                     }
-                                    if (num2 == 0)
+                                    if (reply == 0)
                                     {
                                         if (!isHomeTab)
                                         {
@@ -710,9 +710,9 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _ = ex2.Message;
+                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -747,10 +747,10 @@ namespace SelteRio
                     if (result)
                     {
                         result = false;
-                        int num = 0;
+                        int configureTries = 0;
                         if (!appClass.isDAVINAHostConfigureOK)
                         {
-                            while (num < 5)
+                            while (configureTries < 5)
                             {
                                 if (DACommsWrapper._HostConfigure(0u) == 0)
                                 {
@@ -758,7 +758,7 @@ namespace SelteRio
                                     appClass.isDAVINAHostConfigureOK = true;
                                     break;
                                 }
-                                num++;
+                                configureTries++;
                                 Thread.Sleep(250);
                             }
                         }
@@ -769,19 +769,19 @@ namespace SelteRio
                     }
                     if (appClass.isDAVINAHostConfigureOK)
                     {
-                        int num2 = 0;
-                        if (num2 == 0 && appClass.isDAVINAHostConfigureOK)
+                        int reply = 0;
+                        if (reply == 0 && appClass.isDAVINAHostConfigureOK)
                         {
                             if (!isHomeTab)
                             {
                                 UpdateInfoWindowText(res_man.GetString("TXT_TRANSFERRING", cul) + appClass.currentApplication + res_man.GetString("TXT_DOT_PLEASE_WAIT_DOTDOTDOT", cul));
                             }
-                            bool flag = false;
+                            bool sent = false;
                             if (flashType == s19Type.Lookup)
                             {
-                                flag = SendS19PlatformXMLPartBinary(isHomeTab);
+                                sent = SendS19PlatformXMLPartBinary(isHomeTab);
                             }
-                            if (flag)
+                            if (sent)
                             {
                                 if (!isHomeTab)
                                 {
@@ -795,14 +795,14 @@ namespace SelteRio
                                         UpdateInfoWindowText(res_man.GetString("TXT_VERIFYING", cul) + appClass.currentApplication + res_man.GetString("TXT_SW_PLEASE_WAIT", cul));
                                     }
                                 }
-                                num2 = DACommsWrapper._S19FlashReview();
-                                if (num2 == 0)
+                                reply = DACommsWrapper._S19FlashReview();
+                                if (reply == 0)
                                 {
                                     if (appClass.isMenuApplication)
                                     {
-                                        num2 = DACommsWrapper._S19ReFlash();
+                                        reply = DACommsWrapper._S19ReFlash();
                                     }
-                                    if (num2 == 0)
+                                    if (reply == 0)
                                     {
                                         if (!isHomeTab)
                                         {
@@ -886,9 +886,9 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _ = ex2.Message;
+                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -924,10 +924,10 @@ namespace SelteRio
                     if (result)
                     {
                         result = false;
-                        int num = 0;
+                        int configureTries = 0;
                         if (!appClass.isDAVINAHostConfigureOK)
                         {
-                            while (num < 5)
+                            while (configureTries < 5)
                             {
                                 if (DACommsWrapper._HostConfigure(0u) == 0)
                                 {
@@ -935,7 +935,7 @@ namespace SelteRio
                                     appClass.isDAVINAHostConfigureOK = true;
                                     break;
                                 }
-                                num++;
+                                configureTries++;
                                 Thread.Sleep(250);
                             }
                         }
@@ -946,7 +946,7 @@ namespace SelteRio
                     }
                     if (appClass.isDAVINAHostConfigureOK)
                     {
-                        int num2 = 0;
+                        int reply = 0;
                         // A full erase is done once, when requested, and the flag is cleared
                         // before it starts. Erasing drops the connection, so ResetReconnectDevice
                         // must succeed before any transfer. If it fails, the method returns
@@ -959,14 +959,14 @@ namespace SelteRio
                             {
                                 progressBar1.IsIndeterminate = true;
                             }, null);
-                            num2 = DACommsWrapper._FlashFullErase();
+                            reply = DACommsWrapper._FlashFullErase();
                             Dispatcher.BeginInvoke(DispatcherPriority.Background, (SendOrPostCallback)delegate
                             {
                                 progressBar1.IsIndeterminate = false;
                             }, null);
                             // A non-zero erase result prints no failure text. It falls through to
-                            // the num2 check below and is reported as TXT_FAILED.
-                            if (num2 == 0)
+                            // the reply check below and is reported as TXT_FAILED.
+                            if (reply == 0)
                             {
                                 UpdateInfoWindowText("  " + res_man.GetString("TXT_OK", cul) + "\r\n");
                             }
@@ -976,7 +976,7 @@ namespace SelteRio
                                 return result;
                             }
                         }
-                        if (num2 == 0 && appClass.isDAVINAHostConfigureOK)
+                        if (reply == 0 && appClass.isDAVINAHostConfigureOK)
                         {
                             if (appClass.currentApplication.Contains("text"))
                             {
@@ -986,10 +986,10 @@ namespace SelteRio
                             {
                                 UpdateInfoWindowText(res_man.GetString("TXT_TRANSFERRING", cul) + appClass.currentApplication + res_man.GetString("TXT_SW_PLEASE_WAIT", cul));
                             }
-                            bool flag = false;
+                            bool sent = false;
                             if (flashType == s19Type.s19)
                             {
-                                flag = SendS19(FirmwareName);
+                                sent = SendS19(FirmwareName);
                                 // After the menu firmware has been sent, the next flash is marked
                                 // to erase the device table first, except on the advanced form.
                                 if (appClass.currentApplication.ToLower().Contains("menu") && !appClass.isAdvanced512Form)
@@ -999,13 +999,13 @@ namespace SelteRio
                             }
                             else if (flashType == s19Type.Lookup)
                             {
-                                flag = SendS19PartBinary(FirmwareName);
+                                sent = SendS19PartBinary(FirmwareName);
                             }
                             else if (flashType == s19Type.Text)
                             {
-                                flag = SendS19Text(FirmwareName);
+                                sent = SendS19Text(FirmwareName);
                             }
-                            if (flag)
+                            if (sent)
                             {
                                 UpdateInfoWindowText("  " + res_man.GetString("TXT_OK", cul) + "\r\n");
                                 if (appClass.currentApplication.Contains("text"))
@@ -1016,14 +1016,14 @@ namespace SelteRio
                                 {
                                     UpdateInfoWindowText(res_man.GetString("TXT_VERIFYING", cul) + appClass.currentApplication + res_man.GetString("TXT_SW_PLEASE_WAIT", cul));
                                 }
-                                num2 = DACommsWrapper._S19FlashReview();
-                                if (num2 == 0)
+                                reply = DACommsWrapper._S19FlashReview();
+                                if (reply == 0)
                                 {
                                     if (appClass.isMenuApplication)
                                     {
-                                        num2 = DACommsWrapper._S19ReFlash();
+                                        reply = DACommsWrapper._S19ReFlash();
                                     }
-                                    if (num2 == 0)
+                                    if (reply == 0)
                                     {
                                         UpdateInfoWindowText("  " + res_man.GetString("TXT_OK", cul) + "\r\n");
                                     }
@@ -1032,7 +1032,7 @@ namespace SelteRio
                                         UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
                                         result = false;
                                     }
-                                    if (appClass.isMenuApplication && num2 == 0)
+                                    if (appClass.isMenuApplication && reply == 0)
                                     {
                                         if (appClass.currentApplication.Contains("text"))
                                         {
@@ -1049,13 +1049,13 @@ namespace SelteRio
                                             progressBar1.Value = 0.0;
                                             progressBar1.Maximum = 20.0;
                                         }, null);
-                                        // The condition num3 > 20 means 21 one-second ticks, about
+                                        // The condition ticks > 20 means 21 one-second ticks, about
                                         // 21 s, against a maximum of 20. The value may go past 20,
                                         // but WPF clamps it to Maximum.
-                                        int num3 = 0;
+                                        int ticks = 0;
                                         while (true)
                                         {
-                                            if (num3 > 20)
+                                            if (ticks > 20)
                                             {
                                                 break;
                                             }
@@ -1064,7 +1064,7 @@ namespace SelteRio
                                             {
                                                 progressBar1.Value += 1.0;
                                             }, null);
-                                            num3++;
+                                            ticks++;
                                         }
                                         if (appClass.isMenuApplication)
                                         {
@@ -1127,9 +1127,9 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string message2 = ex2.Message;
+                string message2 = ex.Message;
                 result = false;
             }
             return result;
@@ -1142,14 +1142,14 @@ namespace SelteRio
         /// </summary>
         private void btnEna_Click(object sender, RoutedEventArgs e)
         {
-            bool flag = false;
+            bool isDoIP = false;
             // Only these three part numbers take the DoIP path, and only when RNDIS is in use. All
             // others use Enable or Disable.
             if (appClass.isRNDIS && (appClass.PartNumber == "BRATAVIK00010" || appClass.PartNumber == "DAPN0338" || appClass.PartNumber == "DAPN0330"))
             {
-                flag = true;
+                isDoIP = true;
             }
-            if (flag)
+            if (isDoIP)
             {
                 appClass.winSCP.Connect();
             }
@@ -1157,7 +1157,7 @@ namespace SelteRio
             // and puts the button into the "Disable" state.
             if (btnEna.Content == null)
             {
-                if (flag)
+                if (isDoIP)
                 {
                     EnableDisableDoIP(true);
                 }
@@ -1169,7 +1169,7 @@ namespace SelteRio
             }
             else if (btnEna.Content.ToString() == "Enable")
             {
-                if (flag)
+                if (isDoIP)
                 {
                     EnableDisableDoIP(true);
                 }
@@ -1182,7 +1182,7 @@ namespace SelteRio
             }
             else if (btnEna.Content.ToString() == "Disable")
             {
-                if (flag)
+                if (isDoIP)
                 {
                     EnableDisableDoIP(false);
                 }
@@ -1193,7 +1193,7 @@ namespace SelteRio
                 UpdateInfoWindowText("Device disabled\r\n");
                 btnEna.Content = "Enable";
             }
-            if (flag)
+            if (isDoIP)
             {
                 appClass.winSCP.Disconnect();
             }
@@ -1205,23 +1205,22 @@ namespace SelteRio
         /// </summary>
         private void btnDownloadApp_Click(object sender, RoutedEventArgs e)
         {
-            byte[] array = null;
-            array = new byte[1024];
+            byte[] buffer = new byte[1024];
             Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog();
-            bool? flag = saveFileDialog.ShowDialog();
-            if (flag.GetValueOrDefault())
+            bool? dialogResult = saveFileDialog.ShowDialog();
+            if (dialogResult.GetValueOrDefault())
             {
                 string fileName = saveFileDialog.FileName;
             }
             // A cancelled or closed dialog gives null or false, and GetValueOrDefault treats both
             // as cancel.
-            if (!flag.GetValueOrDefault())
+            if (!dialogResult.GetValueOrDefault())
             {
                 return;
             }
             using (StreamWriter streamWriter = File.CreateText(saveFileDialog.FileName))
             {
-                streamWriter.Write(array);
+                streamWriter.Write(buffer);
             }
         }
 
