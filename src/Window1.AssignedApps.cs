@@ -233,7 +233,7 @@ namespace SelteRio
         private int GetApplicationSwNumFromS19()
         {
             int appSwNum = 0;
-            HexFile hex8 = null;
+            HexFile hexFile = null;
             try
             {
                 if (!String.IsNullOrEmpty(FirmwareName))
@@ -241,17 +241,17 @@ namespace SelteRio
                     // Set before the file is opened, so a failure further on leaves "N/A" rather
                     // than the previous file's name.
                     ApplicationSwName = "N/A";
-                    hex8 = HexFile.Create(FirmwareName);
-                    if (hex8 != null)
+                    hexFile = HexFile.Create(FirmwareName);
+                    if (hexFile != null)
                     {
-                        if (hex8.OpenHexFile(FirmwareName))
+                        if (hexFile.OpenHexFile(FirmwareName))
                         {
                             UInt32 addr;
                             byte[] buffer = new byte[500];
                             byte length;
                             String strApp = "N/A";
                             Int32 lineNo = 0;
-                            while (hex8.GetHexData(out addr, out buffer, out length))
+                            while (hexFile.GetHexData(out addr, out buffer, out length))
                             {
                                 lineNo++;
                                 if (lineNo == 1)
@@ -283,8 +283,8 @@ namespace SelteRio
                                     break; // read only the first record
                                 }
                             }
-                            hex8.CloseHexFile();
-                            hex8 = null;
+                            hexFile.CloseHexFile();
+                            hexFile = null;
                             // Set even when the tag is absent, so the caller always sees either
                             // the parsed name or "N/A".
                             ApplicationSwName = strApp; // always return the app name
@@ -295,9 +295,9 @@ namespace SelteRio
             catch
             {
                 // The hex file is closed on a read error as well.
-                if (hex8 != null)
+                if (hexFile != null)
                 {
-                    hex8.CloseHexFile();
+                    hexFile.CloseHexFile();
                 }
             }
             return appSwNum;
@@ -580,12 +580,12 @@ namespace SelteRio
                 #region add any selected versions that are not in the apps512 array
                 // Adds apps chosen in the available list that are not yet assigned. Apps with no
                 // selected version are skipped.
-                AppClass.STApps stavail2 = new AppClass.STApps();
+                AppClass.STApps availableApp = new AppClass.STApps();
 
                 for (int i = 0; i < ilAvailable.Count; i++)
                 {
                     bool bInsert = true;
-                    stavail2 = (AppClass.STApps)ilAvailable[i];
+                    availableApp = (AppClass.STApps)ilAvailable[i];
                     foreach (var theView in appClass.apps512)
                     {
                         AppClass.STApps stapps = new AppClass.STApps();
@@ -598,55 +598,55 @@ namespace SelteRio
 
                         }
 
-                        if (stavail2.Name == stapps.Name)
+                        if (availableApp.Name == stapps.Name)
                         {
                             bInsert = false;
                         }
                     }
                     if (bInsert)
                     {
-                        if (!String.IsNullOrEmpty(stavail2.SelectedVersion))
+                        if (!String.IsNullOrEmpty(availableApp.SelectedVersion))
                         {
-                            int selectedVer = Convert.ToInt32(stavail2.SelectedVersion.Remove(0, 1));
+                            int selectedVer = Convert.ToInt32(availableApp.SelectedVersion.Remove(0, 1));
 
-                            AppClass.App app2 = new AppClass.App();
-                            app2.Name = stavail2.Name;
-                            app2.trial = stavail2.trial;
-                            app2.Description = stavail2.Description;
+                            AppClass.App app = new AppClass.App();
+                            app.Name = availableApp.Name;
+                            app.trial = availableApp.trial;
+                            app.Description = availableApp.Description;
                             int avidx = 0;
                             String appver = String.Empty;
 
-                            for (int ver = 0; ver <= stavail2.avid.Length; ver++)
+                            for (int ver = 0; ver <= availableApp.avid.Length; ver++)
                             {
-                                if (Convert.ToInt32(stavail2.Version[ver].Remove(0, 1)) == selectedVer)
+                                if (Convert.ToInt32(availableApp.Version[ver].Remove(0, 1)) == selectedVer)
                                 {
-                                    avidx = stavail2.avid[ver];
-                                    appver = stavail2.Version[ver];
+                                    avidx = availableApp.avid[ver];
+                                    appver = availableApp.Version[ver];
                                     break;
                                 }
                             }
 
-                            app2.isSelectedForUpdate = true;
-                            app2.selectedVersionNumber = appver;
+                            app.isSelectedForUpdate = true;
+                            app.selectedVersionNumber = appver;
                             if (appClass.DADevice == AppClass.DADeviceType.DOIP_VCI)
                             {
-                                app2.appNumber = stavail2.appNumber;
-                                app2.AppSwName = stavail2.AppSwName;
+                                app.appNumber = availableApp.appNumber;
+                                app.AppSwName = availableApp.AppSwName;
                             }
 
                             AppClass.App.AppVers av = new AppClass.App.AppVers();
                             av.VersionNumber = appver.Remove(0, 1);
                             av.avid = avidx;
 
-                            app2.appver.Add(av.VersionNumber, av);
+                            app.appver.Add(av.VersionNumber, av);
 
-                            if (!appClass.apps512Added.ContainsKey(app2.Name))
+                            if (!appClass.apps512Added.ContainsKey(app.Name))
                             {
-                                appClass.apps512Added.Add(app2.Name, app2);
+                                appClass.apps512Added.Add(app.Name, app);
                                 // Adding an app back cancels a pending deletion of it.
-                                if (appClass.apps512ForDeletion.ContainsKey(app2.Name))
+                                if (appClass.apps512ForDeletion.ContainsKey(app.Name))
                                 {
-                                    appClass.apps512ForDeletion.Remove(app2.Name);
+                                    appClass.apps512ForDeletion.Remove(app.Name);
                                 }
                             }
 
@@ -718,14 +718,14 @@ namespace SelteRio
                     String sExc = exc.Message;
                 }
 
-                foreach (var theView2 in appClass.apps512)
+                foreach (var theView in appClass.apps512)
                 {
-                    if (theView2.Value.isSelectedForUpdate)
+                    if (theView.Value.isSelectedForUpdate)
                     {
                         for (int index = 0; index < lbxAssigned.Items.Count; index++)
                         {
                             AppClass.STApps list = (AppClass.STApps)lbxAssigned.Items[index];
-                            if (theView2.Key == list.Name)
+                            if (theView.Key == list.Name)
                             {
                             }
                         }
@@ -788,11 +788,11 @@ namespace SelteRio
                         // "daapphub_v1.4.2.zip" gives "1.4.2" and then 142.
                         String latestVersion = dataZip.Substring(aPath.Length, 5);
 
-                        int latestVer2 = Convert.ToInt32(latestVersion.Replace(".", String.Empty));
+                        int latestVer = Convert.ToInt32(latestVersion.Replace(".", String.Empty));
                         String currentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                         currentVersion = currentVersion.Substring(0, currentVersion.Length - 2);
-                        int currentVer2 = Convert.ToInt32(currentVersion.Replace(".", String.Empty));
-                        if (latestVer2 > currentVer2)
+                        int currentVer = Convert.ToInt32(currentVersion.Replace(".", String.Empty));
+                        if (latestVer > currentVer)
                         {
                             MessageBoxResult mbr = MessageBox.Show(res_man.GetString("TXT_NEW_VERSION_AVAIL", cul) + latestVersion + res_man.GetString("TXT_FOR_DOWNLOAD", cul) + "\n\n" + res_man.GetString("TXT_DOWNLOAD_IT", cul), "DA App Hub", MessageBoxButton.YesNo, MessageBoxImage.Asterisk);
                             if (mbr == MessageBoxResult.Yes)
