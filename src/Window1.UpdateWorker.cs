@@ -699,11 +699,11 @@ namespace SelteRio
                         // result is retried.
                         int counted_loop = 0;
                         appClass.Application = "DAVINA2";
-                        int result2 = -1;
+                        int ftdiResult = -1;
 
-                        while (result2 < 0)
+                        while (ftdiResult < 0)
                         {
-                            result2 = SetFTDI(0);
+                            ftdiResult = SetFTDI(0);
 
                             // The check comes after the call, so the 51st attempt is still made
                             // before the loop gives up.
@@ -716,7 +716,7 @@ namespace SelteRio
 
                         // Only 0 counts as connected. A positive code ends the loop but is
                         // reported as a failure with its code.
-                        if (result2 == 0)
+                        if (ftdiResult == 0)
                         {
                             // Gives the handset time to finish starting before the first
                             // connection is treated as fresh.
@@ -743,7 +743,7 @@ namespace SelteRio
                         }
                         else
                         {
-                            UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + " (error code " + result2.ToString() + ")\r\n");
+                            UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + " (error code " + ftdiResult.ToString() + ")\r\n");
                         }
 
                         if (appClass.is512Disconnected)
