@@ -534,9 +534,8 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -710,9 +709,8 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -886,9 +884,8 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
                 result = false;
             }
             return result;
@@ -1127,9 +1124,8 @@ namespace SelteRio
                     string message = ex.Message;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message2 = ex.Message;
                 result = false;
             }
             return result;

@@ -92,9 +92,8 @@ namespace SelteRio
                                                 // version is then skipped after a failure message.
                                                 appClass.S19File = _WebService.GetAppS19Data(avApp.Value.avid);
                                             }
-                                            catch (Exception exc)
+                                            catch (Exception)
                                             {
-                                                string aa = exc.Message;
                                                 UpdateInfoWindowText(res_man.GetString("TXT_REMOVING", cul) + appClass.currentApplication + res_man.GetString("TXT_REMOVING_PLEASE_WAIT", cul) + "  " + res_man.GetString("TXT_FAILED", cul) + "\r\n");
                                                 isRemovalOk = false;
                                             }
@@ -266,9 +265,8 @@ namespace SelteRio
                                             {
                                                 appClass.S19File = _WebService.GetAppS19Data(avApp.Value.avid); //Get S19 from ID
                                             }
-                                            catch (Exception exc)
+                                            catch (Exception)
                                             {
-                                                string aa = exc.Message;
                                             }
 
                                             if (appClass.S19File != string.Empty)
@@ -495,9 +493,8 @@ namespace SelteRio
                                         UpdateInfoWindowText("  " + res_man.GetString(eraseSessionOk ? "TXT_OK" : "TXT_FAILED", cul) + "\r\n");
 
                                     }
-                                    catch (Exception exc)
+                                    catch (Exception)
                                     {
-                                        string eee = exc.Message;
                                     }
 
                                     // " data" is appended below, so progress shows "XML text
@@ -542,9 +539,8 @@ namespace SelteRio
                                         appClass.S19File = StrS19;
                                         FlashPlatformXML(s, false);
                                     }
-                                    catch (Exception exc)
+                                    catch (Exception)
                                     {
-                                        String xxx = exc.Message.ToString();
                                     }
                                 }
                             }
@@ -589,9 +585,8 @@ namespace SelteRio
                                     appClass.S19File = StrS19;
                                     FlashPDIPlus(s, false);
                                 }
-                                catch (Exception exc)
+                                catch (Exception)
                                 {
-                                    String xxx = exc.Message.ToString();
                                 }
                             }
 
@@ -634,9 +629,8 @@ namespace SelteRio
                                     appClass.S19File = StrS19;
                                     FlashAirCompressorReplacement(s, false);
                                 }
-                                catch (Exception exc)
+                                catch (Exception)
                                 {
-                                    String xxx = exc.Message.ToString();
                                 }
                             }
                             
@@ -759,9 +753,8 @@ namespace SelteRio
                             appClass.isDeviceUpdated = true;
                         }
                     }
-                    catch (Exception exc)
+                    catch (Exception)
                     {
-                        string abcde = exc.Message;
                         UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
                         if (appClass.isDAVINAHostConfigureOK)
                         {
@@ -832,9 +825,8 @@ namespace SelteRio
                 Flash(s);
 
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                string aa = exc.Message;
             }
 
             #endregion text
@@ -873,9 +865,8 @@ namespace SelteRio
                 appClass.S19File = StrLookup;
                 Flash(s);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                string aa = exc.Message;
             }
             #endregion text index
 
@@ -913,9 +904,8 @@ namespace SelteRio
                 appClass.S19File = StrLookup;
                 Flash(s);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                string aa = exc.Message;
             }
             #endregion text character
 
@@ -958,9 +948,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text DTC
 
@@ -998,9 +987,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text DTC index
 
@@ -1039,9 +1027,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text DTC type
 
@@ -1079,9 +1066,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text DTC type index
 
@@ -1120,9 +1106,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text ECU
 
@@ -1160,9 +1145,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion text ECU index
             }
@@ -1206,9 +1190,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion menu text
             }
@@ -1251,9 +1234,8 @@ namespace SelteRio
                     appClass.S19File = StrLookup;
                     Flash(s);
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion application text
             }
@@ -1305,9 +1287,8 @@ namespace SelteRio
                     // stays set, and the next run requests the live-data text again.
                     appClass.text.isLiveDataTextUpdateReq = false;
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string aa = exc.Message;
                 }
                 #endregion live data text
             }
