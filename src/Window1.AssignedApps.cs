@@ -476,10 +476,10 @@ namespace SelteRio
 
                     int avidx = 0;
                     string appVer = String.Empty;
-                    foreach (var apps512 in theView.Value.appver)
+                    foreach (var version in theView.Value.appver)
                     {
-                        appVer = (System.Convert.ToString(apps512.Key));
-                        avidx = apps512.Value.avid;
+                        appVer = (System.Convert.ToString(version.Key));
+                        avidx = version.Value.avid;
                     }
                     AppClass.App.AppVers av = new AppClass.App.AppVers();
                     av.VersionNumber = appVer;
@@ -501,9 +501,9 @@ namespace SelteRio
                     stapps.Name = theView.Key;
                     stapps.trial = theView.Value.trial;
                     String appver = String.Empty;
-                    foreach (var apps512 in theView.Value.appver)
+                    foreach (var version in theView.Value.appver)
                     {
-                        appver = (System.Convert.ToString(apps512.Key));
+                        appver = (System.Convert.ToString(version.Key));
 
                     }
 
@@ -592,9 +592,9 @@ namespace SelteRio
                         stapps.Name = theView.Key;
                         stapps.trial = theView.Value.trial;
                         String appver = String.Empty;
-                        foreach (var apps512 in theView.Value.appver)
+                        foreach (var version in theView.Value.appver)
                         {
-                            appver = (System.Convert.ToString(apps512.Key));
+                            appver = (System.Convert.ToString(version.Key));
 
                         }
 
@@ -670,7 +670,7 @@ namespace SelteRio
                         stapps.trial = theView.Value.trial;
                         int avid2 = 0;
                         string[] appver2 = null;
-                        foreach (var apps512 in theView.Value.appver)
+                        foreach (var version in theView.Value.appver)
                         {
                             avid2++;
                         }
@@ -679,10 +679,10 @@ namespace SelteRio
                         int[] avid1 = new int[avid2];
                         avid2 = 0;
 
-                        foreach (var apps512 in theView.Value.appver)
+                        foreach (var version in theView.Value.appver)
                         {
-                            avid1[avid2] = apps512.Value.avid;
-                            appver2[avid2] = "V" + (System.Convert.ToString(apps512.Key));
+                            avid1[avid2] = version.Value.avid;
+                            appver2[avid2] = "V" + (System.Convert.ToString(version.Key));
 
                             stapps.Version512 = appver2[avid2];
                         }
@@ -845,10 +845,10 @@ namespace SelteRio
 
                     String appVer = String.Empty;
                     int avidx = 0;
-                    foreach (var apps512 in theView.Value.appver)
+                    foreach (var version in theView.Value.appver)
                     {
-                        appVer = (System.Convert.ToString(apps512.Key));
-                        avidx = apps512.Value.avid;
+                        appVer = (System.Convert.ToString(version.Key));
+                        avidx = version.Value.avid;
                     }
                     AppClass.App.AppVers av = new AppClass.App.AppVers();
                     av.VersionNumber = appVer;
@@ -867,7 +867,7 @@ namespace SelteRio
                     stapps.trial = theView.Value.trial;
                     int avid1 = 0;
                     String[] appver1 = null;
-                    foreach (var apps512 in theView.Value.appver)
+                    foreach (var version in theView.Value.appver)
                     {
                         avid1++;
                     }
@@ -875,10 +875,10 @@ namespace SelteRio
                     appver1 = new String[avid1];
                     int[] avid2 = new int[avid1];
                     avid1 = 0;
-                    foreach (var apps512 in theView.Value.appver)
+                    foreach (var version in theView.Value.appver)
                     {
-                        avid2[avid1] = apps512.Value.avid;
-                        appver1[avid1] = "V" + (System.Convert.ToString(apps512.Key));
+                        avid2[avid1] = version.Value.avid;
+                        appver1[avid1] = "V" + (System.Convert.ToString(version.Key));
 
                         stapps.Version512 = appver1[avid1];
                     }
@@ -926,7 +926,7 @@ namespace SelteRio
                         stapps.trial = theView.Value.trial;
                         int avid3 = 0;
                         String[] appver3 = null;
-                        foreach (var apps512 in theView.Value.appver)
+                        foreach (var version in theView.Value.appver)
                         {
                             avid3++;
                         }
@@ -935,10 +935,10 @@ namespace SelteRio
                         int[] avid1 = new int[avid3];
                         avid3 = 0;
 
-                        foreach (var apps512 in theView.Value.appver)
+                        foreach (var version in theView.Value.appver)
                         {
-                            avid1[avid3] = apps512.Value.avid;
-                            appver3[avid3] = "V" + (System.Convert.ToString(apps512.Key));
+                            avid1[avid3] = version.Value.avid;
+                            appver3[avid3] = "V" + (System.Convert.ToString(version.Key));
                             stapps.Version512 = appver3[avid3];
                         }
                         stapps.Version = appver3;
