@@ -478,7 +478,7 @@ namespace SelteRio
                     string appVer = String.Empty;
                     foreach (var version in theView.Value.appver)
                     {
-                        appVer = (System.Convert.ToString(version.Key));
+                        appVer = version.Key;
                         avidx = version.Value.avid;
                     }
                     AppClass.App.AppVers av = new AppClass.App.AppVers();
@@ -503,7 +503,7 @@ namespace SelteRio
                     String appver = String.Empty;
                     foreach (var version in theView.Value.appver)
                     {
-                        appver = (System.Convert.ToString(version.Key));
+                        appver = version.Key;
 
                     }
 
@@ -594,7 +594,7 @@ namespace SelteRio
                         String appver = String.Empty;
                         foreach (var version in theView.Value.appver)
                         {
-                            appver = (System.Convert.ToString(version.Key));
+                            appver = version.Key;
 
                         }
 
@@ -682,7 +682,7 @@ namespace SelteRio
                         foreach (var version in theView.Value.appver)
                         {
                             avid1[avid2] = version.Value.avid;
-                            appver2[avid2] = "V" + (System.Convert.ToString(version.Key));
+                            appver2[avid2] = "V" + version.Key;
 
                             stapps.Version512 = appver2[avid2];
                         }
@@ -847,7 +847,7 @@ namespace SelteRio
                     int avidx = 0;
                     foreach (var version in theView.Value.appver)
                     {
-                        appVer = (System.Convert.ToString(version.Key));
+                        appVer = version.Key;
                         avidx = version.Value.avid;
                     }
                     AppClass.App.AppVers av = new AppClass.App.AppVers();
@@ -878,7 +878,7 @@ namespace SelteRio
                     foreach (var version in theView.Value.appver)
                     {
                         avid2[avid1] = version.Value.avid;
-                        appver1[avid1] = "V" + (System.Convert.ToString(version.Key));
+                        appver1[avid1] = "V" + version.Key;
 
                         stapps.Version512 = appver1[avid1];
                     }
@@ -938,7 +938,7 @@ namespace SelteRio
                         foreach (var version in theView.Value.appver)
                         {
                             avid1[avid3] = version.Value.avid;
-                            appver3[avid3] = "V" + (System.Convert.ToString(version.Key));
+                            appver3[avid3] = "V" + version.Key;
                             stapps.Version512 = appver3[avid3];
                         }
                         stapps.Version = appver3;
