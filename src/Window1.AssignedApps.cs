@@ -529,7 +529,7 @@ namespace SelteRio
                                 if (!String.IsNullOrEmpty(stavail.SelectedVersion))
                                 {
                                     int selectedVer = Convert.ToInt32(stavail.SelectedVersion.Remove(0, 1));
-                                    int avid = (int)stavail.avid[0];
+                                    int avid = stavail.avid[0];
 
                                     AppClass.App app = new AppClass.App();
                                     app.Name = theView.Key;

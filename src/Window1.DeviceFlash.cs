@@ -212,7 +212,7 @@ namespace SelteRio
                 // Checks whether live data exists in the language stored in the registry. If that
                 // query returns at least one row, that language replaces the passed-in one;
                 // English and an empty result keep the argument.
-                string regLanguage = Get512LanguageFromReg().ToString().ToLower();
+                string regLanguage = Get512LanguageFromReg().ToLower();
                 if (regLanguage != "english")
                 {
                     dataSet = _WebService.GetTextS19Data(prefix + "livedata", regLanguage);
