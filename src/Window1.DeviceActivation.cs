@@ -57,16 +57,16 @@ namespace SelteRio
             System.Text.RegularExpressions.Regex emailValidator = new System.Text.RegularExpressions.Regex("^[_a-z0-9-]+(\\.[_a-z0-9-]+)*@[a-z0-9-]+(\\.[a-z0-9-]+)*(\\.[a-z0-9-]+)*(\\.[a-z]{2,4})$");
             if (this.txtNameText.Text == string.Empty)
             {
-                this.lblName.Foreground = (Brush)Brushes.Red;
+                this.lblName.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblName.Content;
                 ++errorCount;
             }
             else
-                this.lblName.Foreground = (Brush)Brushes.Black;
+                this.lblName.Foreground = Brushes.Black;
             if (this.txtEmailText.Text == string.Empty)
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Red;
+                this.lblEmail.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 this.lblEmailWarn1.Visibility = Visibility.Hidden;
                 this.lblEmailWarn2.Visibility = Visibility.Hidden;
@@ -76,7 +76,7 @@ namespace SelteRio
             }
             else if (!emailValidator.IsMatch(txtEmailText.Text.ToLower()))
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Red;
+                this.lblEmail.Foreground = Brushes.Red;
                 this.lblEmailWarn1.Visibility = Visibility.Visible;
                 this.lblEmailWarn2.Visibility = Visibility.Visible;
                 this.lblEmailWarn3.Visibility = Visibility.Visible;
@@ -87,20 +87,20 @@ namespace SelteRio
             }
             else if (this.txtEmailText.Text.ToLower() != this.txtReEnterEmailText.Text.ToLower())
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Red;
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Red;
+                this.lblEmail.Foreground = Brushes.Red;
+                this.lblReEnterEmail.Foreground = Brushes.Red;
                 this.lblEmailWarn1.Visibility = Visibility.Visible;
                 this.lblEmailWarn2.Visibility = Visibility.Visible;
                 this.lblEmailWarn3.Visibility = Visibility.Visible;
                 this.lblEmailWarn4.Visibility = Visibility.Visible;
-                this.lblEmailWarn1.Content = (object)("*" + res_man.GetString("TXT_EMAIL", cul));
+                this.lblEmailWarn1.Content = "*" + res_man.GetString("TXT_EMAIL", cul);
                 this.lblEmailWarn2.Content = res_man.GetString("TXT_MUST_MATCH", cul);
                 isRegistrationFormComplete = false;
             }
             else
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Black;
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Black;
+                this.lblEmail.Foreground = Brushes.Black;
+                this.lblReEnterEmail.Foreground = Brushes.Black;
                 this.lblEmailWarn1.Visibility = Visibility.Hidden;
                 this.lblEmailWarn2.Visibility = Visibility.Hidden;
                 this.lblEmailWarn3.Visibility = Visibility.Hidden;
@@ -111,7 +111,7 @@ namespace SelteRio
             // incomplete, since the first block already caught the mismatch.
             if (this.txtReEnterEmailText.Text == string.Empty)
             {
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Red;
+                this.lblReEnterEmail.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 this.lblEmailWarn3.Visibility = Visibility.Hidden;
                 this.lblEmailWarn4.Visibility = Visibility.Hidden;
@@ -120,7 +120,7 @@ namespace SelteRio
             }
             else if (!emailValidator.IsMatch(this.txtReEnterEmailText.Text.ToLower()))
             {
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Red;
+                this.lblReEnterEmail.Foreground = Brushes.Red;
                 this.lblEmailWarn3.Visibility = Visibility.Visible;
                 this.lblEmailWarn4.Visibility = Visibility.Visible;
                 this.lblEmailWarn3.Content = res_man.GetString("TXT_INVALID", cul);
@@ -128,17 +128,17 @@ namespace SelteRio
             }
             else if (this.txtEmailText.Text.ToLower() != this.txtReEnterEmailText.Text.ToLower())
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Red;
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Red;
+                this.lblEmail.Foreground = Brushes.Red;
+                this.lblReEnterEmail.Foreground = Brushes.Red;
                 this.lblEmailWarn3.Visibility = Visibility.Visible;
                 this.lblEmailWarn4.Visibility = Visibility.Visible;
-                this.lblEmailWarn3.Content = (object)("*" + res_man.GetString("TXT_EMAIL", cul));
+                this.lblEmailWarn3.Content = "*" + res_man.GetString("TXT_EMAIL", cul);
                 this.lblEmailWarn4.Content = res_man.GetString("TXT_MUST_MATCH", cul);
             }
             else
             {
-                this.lblEmail.Foreground = (Brush)Brushes.Black;
-                this.lblReEnterEmail.Foreground = (Brush)Brushes.Black;
+                this.lblEmail.Foreground = Brushes.Black;
+                this.lblReEnterEmail.Foreground = Brushes.Black;
                 this.lblEmailWarn1.Visibility = Visibility.Hidden;
                 this.lblEmailWarn2.Visibility = Visibility.Hidden;
                 this.lblEmailWarn3.Visibility = Visibility.Hidden;
@@ -146,86 +146,86 @@ namespace SelteRio
             }
             if (this.txtCompanyNameText.Text == string.Empty)
             {
-                this.lblCompanyName.Foreground = (Brush)Brushes.Red;
+                this.lblCompanyName.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblCompanyName.Content;
                 ++errorCount;
             }
             else
-                this.lblCompanyName.Foreground = (Brush)Brushes.Black;
+                this.lblCompanyName.Foreground = Brushes.Black;
             if (this.txtTelephoneText.Text == string.Empty)
             {
-                this.lblTelephone.Foreground = (Brush)Brushes.Red;
+                this.lblTelephone.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblTelephone.Content;
                 ++errorCount;
             }
             else
-                this.lblTelephone.Foreground = (Brush)Brushes.Black;
+                this.lblTelephone.Foreground = Brushes.Black;
             if (this.txtLine1Text.Text == string.Empty)
             {
-                this.lblLine1.Foreground = (Brush)Brushes.Red;
+                this.lblLine1.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblLine1.Content;
                 ++errorCount;
             }
             else
-                this.lblLine1.Foreground = (Brush)Brushes.Black;
+                this.lblLine1.Foreground = Brushes.Black;
             // Franchised installs take the town from the combo box and also require a dealer
             // selection; others take it from the free-text town box.
             if (this.appClass.isFranchised)
             {
                 if (this.cbxTownText.Text == string.Empty)
                 {
-                    this.lblTown.Foreground = (Brush)Brushes.Red;
+                    this.lblTown.Foreground = Brushes.Red;
                     isRegistrationFormComplete = false;
                     missingFields = missingFields + ", " + this.lblTown.Content;
                     ++errorCount;
                 }
                 else
-                    this.lblTown.Foreground = (Brush)Brushes.Black;
+                    this.lblTown.Foreground = Brushes.Black;
                 if (this.cbxDealerText.Text == string.Empty)
                 {
-                    this.lblPAGCode.Foreground = (Brush)Brushes.Red;
+                    this.lblPAGCode.Foreground = Brushes.Red;
                     isRegistrationFormComplete = false;
                     missingFields = missingFields + ", " + this.lblPAGCode.Content;
                     ++errorCount;
                 }
                 else
-                    this.lblPAGCode.Foreground = (Brush)Brushes.Black;
+                    this.lblPAGCode.Foreground = Brushes.Black;
             }
             else
             {
                 if (this.txtTownText.Text == string.Empty)
                 {
-                    this.lblTown.Foreground = (Brush)Brushes.Red;
+                    this.lblTown.Foreground = Brushes.Red;
                     isRegistrationFormComplete = false;
                     missingFields = missingFields + ", " + this.lblTown.Content;
                     ++errorCount;
                 }
                 else
-                    this.lblTown.Foreground = (Brush)Brushes.Black;
+                    this.lblTown.Foreground = Brushes.Black;
             }
             if (this.txtPostcodeText.Text == string.Empty)
             {
-                this.lblPostcode.Foreground = (Brush)Brushes.Red;
+                this.lblPostcode.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblPostcode.Content;
                 ++errorCount;
             }
             else
-                this.lblPostcode.Foreground = (Brush)Brushes.Black;
+                this.lblPostcode.Foreground = Brushes.Black;
             // SelectedIndex of -1 means nothing is chosen; the submit handler relies on this check
             // because it calls SelectedItem.ToString() without a null test.
             if (this.cbxCountryText.SelectedIndex == -1)
             {
-                this.lblCountry.Foreground = (Brush)Brushes.Red;
+                this.lblCountry.Foreground = Brushes.Red;
                 isRegistrationFormComplete = false;
                 missingFields = missingFields + ", " + this.lblCountry.Content;
                 ++errorCount;
             }
             else
-                this.lblCountry.Foreground = (Brush)Brushes.Black;
+                this.lblCountry.Foreground = Brushes.Black;
             return isRegistrationFormComplete;
         }
 
@@ -243,14 +243,14 @@ namespace SelteRio
             if (this.appClass.isRNDIS)
             {
                 this.appClass.isInActiveDevice = false;
-                this.UpdateDeviceInfo((object)this, (EventArgs)null);
+                this.UpdateDeviceInfo(this, null);
                 // Switching tabs is queued at Background priority so it happens after the
                 // device-info refresh above has been processed by the dispatcher.
                 if (this.appClass.PartNumber == "BRATAVIK00010" || this.appClass.PartNumber == "DAPN0330")
-                    this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Delegate)new SendOrPostCallback((i) =>
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new SendOrPostCallback((i) =>
                     {
                         this.tabPreferences.IsSelected = true;
-                    }), (object)null);
+                    }), null);
             }
             else
             {

@@ -174,8 +174,8 @@ namespace SelteRio
                             // If several rows come back, each one overwrites the last, so the last
                             // row wins.
                             tmp = (Byte[])rowView["Data"];
-                            _installScript = (String)rowView["InstallScript"].ToString();
-                            _uninstallScript = (String)rowView["UninstallScript"].ToString();
+                            _installScript = rowView["InstallScript"].ToString();
+                            _uninstallScript = rowView["UninstallScript"].ToString();
                         }
                     }
                 }

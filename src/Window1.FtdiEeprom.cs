@@ -896,7 +896,7 @@ namespace SelteRio
                 int iIterations = 0;
                 Boolean retVal = false;
 
-                retVal = (Boolean)GetSession(ref iSessionNumber);
+                retVal = GetSession(ref iSessionNumber);
 
                 iIterations = 0;
 
@@ -920,7 +920,7 @@ namespace SelteRio
                             break;
                         }
 
-                        iErase = (Boolean)EraseSession(this, null);
+                        iErase = EraseSession(this, null);
                         iIterations++;
                     }
 

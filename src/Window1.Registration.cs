@@ -527,7 +527,7 @@ namespace SelteRio
                         {
                             AppClass.STApps availApp = new AppClass.STApps();
 
-                            availApp.Name = (string)(entry.Key);
+                            availApp.Name = entry.Key;
                             availApp.trial = entry.Value.trial;
 
                             int count = 0;
@@ -541,7 +541,7 @@ namespace SelteRio
                             count = 0;
                             foreach (KeyValuePair<string, AppClass.App.AppVers> entry1 in entry.Value.appver)
                             {
-                                mstverz = (string)(entry1.Key);
+                                mstverz = entry1.Key;
                                 mavidk = entry1.Value.avid;
                                 count++;
                             }
@@ -724,7 +724,7 @@ namespace SelteRio
                         {
                             AppClass.STApps availApp = new AppClass.STApps();
 
-                            availApp.Name = (string)(entry.Key);
+                            availApp.Name = entry.Key;
                             availApp.trial = entry.Value.trial;
 
                             // The name from the dictionary key may already carry the trial suffix
@@ -745,7 +745,7 @@ namespace SelteRio
                             count = 0;
                             foreach (KeyValuePair<string, AppClass.App.AppVers> entry1 in entry.Value.appver)
                             {
-                                mstverz = (string)(entry1.Key);
+                                mstverz = entry1.Key;
                                 mavidk = entry1.Value.avid;
                                 count++;
                             }
@@ -845,7 +845,7 @@ namespace SelteRio
                 {
                     AppClass.STApps availApp = new AppClass.STApps();
 
-                    availApp.Name = (string)(entry.Key);
+                    availApp.Name = entry.Key;
                     availApp.trial = entry.Value.trial;
                     int iTopNVersions;
                     // DoIP apps with appNumber 0 show only their first version. All others show up
