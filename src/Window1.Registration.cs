@@ -193,8 +193,7 @@ namespace SelteRio
 
                     // Left 20, top 45, right 0, bottom 0. This is applied only in this branch, so
                     // other devices keep the XAML margin, and nothing shown here resets it.
-                    Thickness margin = new Thickness(20, 45, 0, 0);
-                    lblRegistrationTitle.Margin = margin;
+                    lblRegistrationTitle.Margin = new Thickness(20, 45, 0, 0);
                 }
                 else
                 {

@@ -231,8 +231,7 @@ namespace SelteRio
             timerInternet.Tick += new EventHandler(this.timerInternet_tick);
 
             // set widows title
-            string app = GetApplicationAss();
-            this.Title = app;            
+            this.Title = GetApplicationAss();
             //get domain name and host name
             appClass.domain = GetFQDN();
             appClass.hostname = GetHostName();
@@ -642,8 +641,7 @@ namespace SelteRio
                 }
                 svStack.Content = TrialStackPanel;
                 
-                Thickness thick = new Thickness(15, 0, 0, 0);
-                svStack.Margin = thick;
+                svStack.Margin = new Thickness(15, 0, 0, 0);
 
                 gridTrialApplications.Children.Add(svStack);
             }
