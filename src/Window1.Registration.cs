@@ -367,7 +367,7 @@ namespace SelteRio
         /// </summary>
         private List<AppClass.STApps> SelectApplications()
         {
-            List<AppClass.STApps> availableApps = new List<AppClass.STApps>();
+            List<AppClass.STApps> assignedApps = new List<AppClass.STApps>();
             try
             {
                 DataView dV = null;
@@ -432,17 +432,17 @@ namespace SelteRio
                     string pname = string.Empty;
                     string pnum = string.Empty;
                     AppClass.App availableApp = new AppClass.App();
-                    AppClass.App.AppVers avavail = new AppClass.App.AppVers();
+                    AppClass.App.AppVers appVer = new AppClass.App.AppVers();
 
                     // Rows are grouped by consecutive id, and each row contributes one version to
                     // the current app. When the id changes, the finished app is stored under its
                     // name before a new one starts.
                     foreach (DataRowView drview in dV)
                     {
-                        avavail = new AppClass.App.AppVers();
+                        appVer = new AppClass.App.AppVers();
                         if (availableApp.id == Convert.ToInt32(drview["id"]))
                         {
-                            avavail = new AppClass.App.AppVers();
+                            appVer = new AppClass.App.AppVers();
                         }
                         else
                         {
@@ -455,7 +455,7 @@ namespace SelteRio
                                     appClass.apps512.Add(availableApp.Name, availableApp);
                                 }
                                 availableApp = new AppClass.App();
-                                avavail = new AppClass.App.AppVers();
+                                appVer = new AppClass.App.AppVers();
                             }
                         }
                         availableApp.id = Convert.ToInt32(drview["id"]);
@@ -486,24 +486,24 @@ namespace SelteRio
                         {
                             availableApp.AppSwName = drview["Application_SW_Name"].ToString();
                         }
-                        avavail.avid = Convert.ToInt32(drview["avid"]);
-                        avavail.VersionNumber = drview["VersionNumber"].ToString();
-                        avavail.Comment = drview["Comment"].ToString();
-                        avavail.ReleaseDate = drview["ReleaseDate"].ToString();
+                        appVer.avid = Convert.ToInt32(drview["avid"]);
+                        appVer.VersionNumber = drview["VersionNumber"].ToString();
+                        appVer.Comment = drview["Comment"].ToString();
+                        appVer.ReleaseDate = drview["ReleaseDate"].ToString();
                         // Versions are keyed by version string, so a repeated version for the same
                         // app keeps its first row.
-                        if (!availableApp.appver.ContainsKey(avavail.VersionNumber))
+                        if (!availableApp.appver.ContainsKey(appVer.VersionNumber))
                         {
-                            availableApp.appver.Add(avavail.VersionNumber, avavail);
+                            availableApp.appver.Add(appVer.VersionNumber, appVer);
                         }
                        
                     }
 
                     // Flushes the last group, which the loop never stores because no following id
                     // change triggers it.
-                    if (!availableApp.appver.ContainsKey(avavail.VersionNumber))
+                    if (!availableApp.appver.ContainsKey(appVer.VersionNumber))
                     {
-                        availableApp.appver.Add(avavail.VersionNumber, avavail);
+                        availableApp.appver.Add(appVer.VersionNumber, appVer);
                     }
                     if (!appClass.apps512.ContainsKey(availableApp.Name))
                     {
@@ -513,11 +513,11 @@ namespace SelteRio
                         }
                     }
 
-                    avavail = new AppClass.App.AppVers();
+                    appVer = new AppClass.App.AppVers();
 
                     try
                     {
-                        AppClass.STApps DAIDApp = null;
+                        AppClass.STApps app2534 = null;
 
                         // Builds one STApps per stored app. The Version and avid arrays are sized
                         // to the version count, but only index 0 is filled, with the last version
@@ -535,28 +535,28 @@ namespace SelteRio
                                  count++;
                             }
 
-                            string mstverz = string.Empty;
-                            int mavidk = 0;
+                            string lastVersion = string.Empty;
+                            int lastAvid = 0;
                             count = 0;
                             foreach (KeyValuePair<string, AppClass.App.AppVers> entry1 in entry.Value.appver)
                             {
-                                mstverz = entry1.Key;
-                                mavidk = entry1.Value.avid;
+                                lastVersion = entry1.Key;
+                                lastAvid = entry1.Value.avid;
                                 count++;
                             }
-                            if (mstverz != string.Empty)
+                            if (lastVersion != string.Empty)
                             {
-                                availApp.Version512 = "V" + mstverz;
+                                availApp.Version512 = "V" + lastVersion;
                             }
-                            avavail.VersionNumber = mstverz;
-                            avavail.avid = mavidk;
+                            appVer.VersionNumber = lastVersion;
+                            appVer.avid = lastAvid;
                             // An app with no versions gives count 0, so index 0 throws. The inner
                             // catch then stops the whole binding, and lbxAssigned is not set.
                             availApp.avid = new int[count];
-                            availApp.avid[0] = mavidk;
+                            availApp.avid[0] = lastAvid;
 
                             availApp.Version = new string[count];
-                            availApp.Version[0] = mstverz;
+                            availApp.Version[0] = lastVersion;
 
                             if (appClass.DADevice == AppClass.DADeviceType.DOIP_VCI)
                             {
@@ -569,23 +569,23 @@ namespace SelteRio
                                 // kept.
                                 if (availApp.Name.ToLower().Contains("2534"))
                             {
-                                DAIDApp = availApp;
+                                app2534 = availApp;
                             }
                             else
                             {
-                                availableApps.Add(availApp);
+                                assignedApps.Add(availApp);
                             }
 
                         }
 
-                        // DAIDApp stays null, and nothing is appended, when no "2534" app was
+                        // app2534 stays null, and nothing is appended, when no "2534" app was
                         // found.
-                        if(DAIDApp != null)
+                        if(app2534 != null)
                         {
-                            availableApps.Add(DAIDApp);
+                            assignedApps.Add(app2534);
                         }
 
-                        lbxAssigned.ItemsSource = availableApps;
+                        lbxAssigned.ItemsSource = assignedApps;
                     }
                     catch (Exception ex)
                     {
@@ -600,7 +600,7 @@ namespace SelteRio
                 UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
             }
 
-            return availableApps;
+            return assignedApps;
         }
 
         /// <summary>
@@ -609,7 +609,7 @@ namespace SelteRio
         /// </summary>
         private List<AppClass.STApps> GetExistingApplications()
         {
-            List<AppClass.STApps> availableApps = new List<AppClass.STApps>();
+            List<AppClass.STApps> existingApps = new List<AppClass.STApps>();
             try
             {
                 DataView dV = null;
@@ -663,13 +663,13 @@ namespace SelteRio
                     string pname = string.Empty;
                     string pnum = string.Empty;
                     AppClass.App availableApp = new AppClass.App();
-                    AppClass.App.AppVers avavail = new AppClass.App.AppVers();
+                    AppClass.App.AppVers appVer = new AppClass.App.AppVers();
 
                     foreach (DataRowView drview in dV)
                     { 
                         if (availableApp.id == Convert.ToInt32(drview["id"]))
                         {
-                            avavail = new AppClass.App.AppVers();
+                            appVer = new AppClass.App.AppVers();
                         }
                         else
                         {
@@ -680,7 +680,7 @@ namespace SelteRio
                                     appClass.apps512Existing.Add(availableApp.Name, availableApp);
                                 }
                                 availableApp = new AppClass.App();
-                                avavail = new AppClass.App.AppVers();
+                                appVer = new AppClass.App.AppVers();
                             }
                         }
                         availableApp.id = Convert.ToInt32(drview["id"]);
@@ -694,20 +694,20 @@ namespace SelteRio
                         pname = availableApp.pName = drview["pName"].ToString();
                         pnum = availableApp.pNum = drview["pNum"].ToString();
 
-                        avavail.avid = Convert.ToInt32(drview["avid"]);
-                        avavail.VersionNumber = drview["VersionNumber"].ToString();
-                        avavail.Comment = drview["Comment"].ToString();
-                        avavail.ReleaseDate = drview["ReleaseDate"].ToString();
-                        if (!availableApp.appver.ContainsKey(avavail.VersionNumber))
+                        appVer.avid = Convert.ToInt32(drview["avid"]);
+                        appVer.VersionNumber = drview["VersionNumber"].ToString();
+                        appVer.Comment = drview["Comment"].ToString();
+                        appVer.ReleaseDate = drview["ReleaseDate"].ToString();
+                        if (!availableApp.appver.ContainsKey(appVer.VersionNumber))
                         {
-                            availableApp.appver.Add(avavail.VersionNumber, avavail);
+                            availableApp.appver.Add(appVer.VersionNumber, appVer);
                         }
                         
                     }
 
-                    if (!availableApp.appver.ContainsKey(avavail.VersionNumber))
+                    if (!availableApp.appver.ContainsKey(appVer.VersionNumber))
                     {
-                        availableApp.appver.Add(avavail.VersionNumber, avavail);
+                        availableApp.appver.Add(appVer.VersionNumber, appVer);
                     }
                     if (!appClass.apps512Existing.ContainsKey(availableApp.Name))
                     {
@@ -739,30 +739,30 @@ namespace SelteRio
                                 count++;
                             }
 
-                            string mstverz = string.Empty;
-                            int mavidk = 0;
+                            string lastVersion = string.Empty;
+                            int lastAvid = 0;
                             count = 0;
                             foreach (KeyValuePair<string, AppClass.App.AppVers> entry1 in entry.Value.appver)
                             {
-                                mstverz = entry1.Key;
-                                mavidk = entry1.Value.avid;
+                                lastVersion = entry1.Key;
+                                lastAvid = entry1.Value.avid;
                                 count++;
                             }
-                            if (mstverz != string.Empty)
+                            if (lastVersion != string.Empty)
                             {
-                                availApp.Version512 = "V" + mstverz;
+                                availApp.Version512 = "V" + lastVersion;
                             }
                             // The version keys are the plain numbers, for example "12", and are
                             // taken as they are.
-                            avavail.VersionNumber = mstverz;
-                            avavail.avid = mavidk;
+                            appVer.VersionNumber = lastVersion;
+                            appVer.avid = lastAvid;
                             availApp.avid = new int[count];
-                            availApp.avid[0] = mavidk;
+                            availApp.avid[0] = lastAvid;
 
                             availApp.Version = new string[count];
-                            availApp.Version[0] = mstverz;
+                            availApp.Version[0] = lastVersion;
 
-                            availableApps.Add(availApp);
+                            existingApps.Add(availApp);
                         }
 
                     }
@@ -778,7 +778,7 @@ namespace SelteRio
                 string tex = ex.Message;
             }
 
-            return availableApps;
+            return existingApps;
         }
 
         /// <summary>
@@ -792,9 +792,9 @@ namespace SelteRio
             {
                 // The first entry containing "menu" decides the flags and ends the scan. An entry
                 // with a null name also ends it and clears RTC support.
-                for (int DAA = 0; DAA < lbxAssigned.Items.Count; DAA++)
+                for (int i = 0; i < lbxAssigned.Items.Count; i++)
                 {
-                    AppClass.STApps s = (AppClass.STApps)lbxAssigned.Items[DAA];
+                    AppClass.STApps s = (AppClass.STApps)lbxAssigned.Items[i];
 
                     if (s.Name != null)
                     {
@@ -839,7 +839,7 @@ namespace SelteRio
                     }
                 }
 
-                AppClass.STApps DAIDApp = null;
+                AppClass.STApps app2534 = null;
                 foreach (KeyValuePair<string, AppClass.App> entry in appClass.apps)
                 {
                     AppClass.STApps availApp = new AppClass.STApps();
@@ -870,12 +870,12 @@ namespace SelteRio
                         count++;
                     }
 
-                    string[] apps512 = new string[count];
+                    string[] versions = new string[count];
                     int[] avids = new int[count];
                     count = 0;
                     foreach (KeyValuePair<string, AppClass.App.AppVers> entry1 in entry.Value.appver)
                     {
-                        apps512[count] = "V" + System.Convert.ToString(entry1.Key);
+                        versions[count] = "V" + System.Convert.ToString(entry1.Key);
                         avids[count] = entry1.Value.avid;
                         // Stops after filling index iTopNVersions-1, so the arrays are never
                         // written past their length.
@@ -885,7 +885,7 @@ namespace SelteRio
                         }
                         count++;
                     }
-                    availApp.Version = apps512;
+                    availApp.Version = versions;
                     availApp.avid = avids;
                     if (appClass.DADevice == AppClass.DADeviceType.DOIP_VCI)
                     {
@@ -895,7 +895,7 @@ namespace SelteRio
 
                     if (availApp.Name.ToLower().Contains("2534"))
                     {
-                        DAIDApp = availApp;
+                        app2534 = availApp;
                     }
                     else
                     {
@@ -909,10 +909,10 @@ namespace SelteRio
                     }
                 }
 
-                // DAIDApp stays null, and nothing is appended, when no "2534" app exists.
-                if (DAIDApp != null)
+                // app2534 stays null, and nothing is appended, when no "2534" app exists.
+                if (app2534 != null)
                 {
-                    availableApps.Add(DAIDApp);
+                    availableApps.Add(app2534);
                 }
 
                 lbxAvailable.ItemsSource = availableApps;
