@@ -188,11 +188,11 @@ namespace SelteRio
         /// </summary>
         private void GetFTDI_EEPROM_DeviceInfo(bool GetInfo)
         {
-            uint test = 0;
+            uint numDevices = 0;
             FTD2XX_NET.FTDI.FT_STATUS ftStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
             FTD2XX_NET.FTDI myFtdiDevice = new FTD2XX_NET.FTDI();
 
-            ftStatus = myFtdiDevice.GetNumberOfDevices(ref test);
+            ftStatus = myFtdiDevice.GetNumberOfDevices(ref numDevices);
 
             // Check status
             if (ftStatus == FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -200,7 +200,7 @@ namespace SelteRio
                 //only display num devices if caller = GetInfo
                 if (GetInfo)
                 {
-                    UpdateInfoWindowText("Number of FTDI devices: " + test.ToString() + "\r\n");
+                    UpdateInfoWindowText("Number of FTDI devices: " + numDevices.ToString() + "\r\n");
 
                     UpdateInfoWindowText("");
                 }
@@ -214,7 +214,7 @@ namespace SelteRio
 
                 return;
             }
-            if (test == 0)
+            if (numDevices == 0)
             {
                 if (GetInfo)
                 {
@@ -223,17 +223,17 @@ namespace SelteRio
             }
             else
             {
-                FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] deviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[test];
+                FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] deviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[numDevices];
 
                 // Populate our device list
                 ftStatus = myFtdiDevice.GetDeviceList(deviceList);
 
                 //check if its our device you want to configure.
-                uint index = CheckFtdiDeviceList(deviceList, test);
+                uint index = CheckFtdiDeviceList(deviceList, numDevices);
 
                 // CheckFtdiDeviceList returns an index at or past the count when none of the
                 // listed devices matches, and then nothing is opened.
-                if (index < test)
+                if (index < numDevices)
                 {
                     //then create a ftdi device
                     ftStatus = myFtdiDevice.OpenBySerialNumber(deviceList[index].SerialNumber);
@@ -956,13 +956,13 @@ namespace SelteRio
                                 // Only the first 200 characters are stored hex-encoded and get
                                 // converted; the rest is already plain. Data shorter than 200
                                 // characters throws and skips the reload through the catch.
-                                String Str1 = sXmlText.Substring(0, 200);
-                                String Str2 = sXmlText.Substring(200, sXmlText.Length - 200);
+                                String hexPart = sXmlText.Substring(0, 200);
+                                String plainPart = sXmlText.Substring(200, sXmlText.Length - 200);
 
-                                Str1 = HexToString(Str1);
+                                hexPart = HexToString(hexPart);
 
                                 // Only the last row is kept, as each row overwrites the text.
-                                sXmlText = Str1 + Str2;
+                                sXmlText = hexPart + plainPart;
                             }
                         }
 
@@ -1094,15 +1094,15 @@ namespace SelteRio
                                                     {
                                                         foreach (DataRowView dr in dv)
                                                         {
-                                                            AppClass.Adverts adverts = new AppClass.Adverts();
-                                                            adverts.image = (byte[])dr["Image"];
-                                                            adverts.text = dr["Text"].ToString();
-                                                            adverts.title = dr["Title"].ToString();
+                                                            AppClass.Adverts advert = new AppClass.Adverts();
+                                                            advert.image = (byte[])dr["Image"];
+                                                            advert.text = dr["Text"].ToString();
+                                                            advert.title = dr["Title"].ToString();
                                                             // Keys follow row order from 0, so the rotation
                                                             // index can walk them in sequence.
                                                             if (!appClass.adverts.ContainsKey(count))
                                                             {
-                                                                appClass.adverts.Add(count, adverts);
+                                                                appClass.adverts.Add(count, advert);
                                                             }
                                                             count++;
                                                         }
@@ -1151,12 +1151,12 @@ namespace SelteRio
                                                 }
 
 
-                                                BitmapImage i = new BitmapImage();
-                                                i.BeginInit();
-                                                i.StreamSource = this.stream;
-                                                i.EndInit();
+                                                BitmapImage bitmap = new BitmapImage();
+                                                bitmap.BeginInit();
+                                                bitmap.StreamSource = this.stream;
+                                                bitmap.EndInit();
 
-                                                advertImage1.Source = i;
+                                                advertImage1.Source = bitmap;
 
                                                 // The index wraps to 0 after the last banner;
                                                 // example: with 3 banners it goes 0, 1, 2, 0.
