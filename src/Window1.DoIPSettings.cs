@@ -34,10 +34,10 @@ namespace SelteRio
                 // RTC supported if any of the assigned apps is a menu app
                 for (int i = 0; i < lbxAssigned.Items.Count; i++)
                 {
-                    AppClass.STApps item1 = (AppClass.STApps)lbxAssigned.Items[i];
-                    if (item1.AppSwName != null)
+                    AppClass.STApps item = (AppClass.STApps)lbxAssigned.Items[i];
+                    if (item.AppSwName != null)
                     {
-                        if (item1.AppSwName.Contains("-menu-"))
+                        if (item.AppSwName.Contains("-menu-"))
                         {
                             appClass.isBRATAVIK = true;
                             appClass.isRTCSupported = true;
@@ -149,7 +149,7 @@ namespace SelteRio
         /// </summary>
         byte[] WebGetPackageData(int ID, ref string installScript, ref string uninstallScript)
         {
-            Byte[] tmp = null;
+            Byte[] packageData = null;
             string _installScript = String.Empty;
             string _uninstallScript = String.Empty;
 
@@ -173,7 +173,7 @@ namespace SelteRio
                         {
                             // If several rows come back, each one overwrites the last, so the last
                             // row wins.
-                            tmp = (Byte[])rowView["Data"];
+                            packageData = (Byte[])rowView["Data"];
                             _installScript = rowView["InstallScript"].ToString();
                             _uninstallScript = rowView["UninstallScript"].ToString();
                         }
@@ -184,7 +184,7 @@ namespace SelteRio
             installScript = _installScript;
             uninstallScript = _uninstallScript;
 
-            return tmp;
+            return packageData;
         }
 
         private static string ShellQuoteEscape(string text)
@@ -564,10 +564,10 @@ namespace SelteRio
                         {
                             // Only the first matching line is used. The key prefix is stripped, so
                             // "Name=Home" gives "Home".
-                            string[] mountpoints = cmdResult.Split(new char[] { '\n'});
-                            if (mountpoints.Length >= 1)
+                            string[] lines = cmdResult.Split(new char[] { '\n'});
+                            if (lines.Length >= 1)
                             {
-                                string trimmed = mountpoints[0].Trim();
+                                string trimmed = lines[0].Trim();
                                 appClass.wifiConfig.Name = trimmed.Remove(0, key.Length);
                             }
                         }
@@ -584,10 +584,10 @@ namespace SelteRio
                         {
                             if (!String.IsNullOrEmpty(cmdResult))
                             {
-                                string[] mountpoints = cmdResult.Split(new char[] { '\n' });
-                                if (mountpoints.Length >= 1)
+                                string[] lines = cmdResult.Split(new char[] { '\n' });
+                                if (lines.Length >= 1)
                                 {
-                                    string trimmed = mountpoints[0].Trim();
+                                    string trimmed = lines[0].Trim();
                                     appClass.wifiConfig.Security = trimmed.Remove(0, key.Length);
                                 }
                             }
@@ -603,10 +603,10 @@ namespace SelteRio
                         {
                             if (!String.IsNullOrEmpty(cmdResult))
                             {
-                                string[] mountpoints = cmdResult.Split(new char[] { '\n' });
-                                if (mountpoints.Length >= 1)
+                                string[] lines = cmdResult.Split(new char[] { '\n' });
+                                if (lines.Length >= 1)
                                 {
-                                    string trimmed = mountpoints[0].Trim();
+                                    string trimmed = lines[0].Trim();
                                     appClass.wifiConfig.Passphrase = trimmed.Remove(0, key.Length);
                                 }
                             }
@@ -915,8 +915,8 @@ namespace SelteRio
                 if (!String.IsNullOrEmpty(curip) && !String.IsNullOrEmpty(newip) && (curip != newip))
                 {
                     // Do nothing if SSH can't be established
-                    bool isSSHConnected = appClass.winSCP.IsConnected();
-                    if (isSSHConnected)
+                    bool ok = appClass.winSCP.IsConnected();
+                    if (ok)
                     {
                         // Use this to set file system to read/write if read-only
                         bool isReadWrite = false;
@@ -927,8 +927,8 @@ namespace SelteRio
 
                         if (appClass.isReadOnlyFS && !isReadWrite)
                         {
-                            isSSHConnected = appClass.winSCP.DoCommand("mount -o remount,rw /");
-                            if (isSSHConnected)
+                            ok = appClass.winSCP.DoCommand("mount -o remount,rw /");
+                            if (ok)
                             {
                                 isReadWrite = true;
                             }
@@ -937,7 +937,7 @@ namespace SelteRio
                                 UpdateInfoWindowText(res_man.GetString("TXT_FAILED", cul) + "\r\n");
                             }
                         }
-                        if (isSSHConnected)
+                        if (ok)
                         {
                             // Only the first three octets are replaced, for example "192.168.7"
                             // becomes "192.168.9". This leaves each host number in the files as it
@@ -948,24 +948,24 @@ namespace SelteRio
 
                             // Update
                             string cmd = "sed -i 's/" + SedPatternEscape(curip_minus_end) + "/" + SedReplacementEscape(newip_minus_end) + "/g' " + interfacesFile;
-                            isSSHConnected = appClass.winSCP.DoCommand(cmd);
-                            bool isInterfacesUpdated = isSSHConnected;
-                            if (isSSHConnected && appClass.domain.ToLower().Contains("corp-lan.example"))
+                            ok = appClass.winSCP.DoCommand(cmd);
+                            bool isInterfacesUpdated = ok;
+                            if (ok && appClass.domain.ToLower().Contains("corp-lan.example"))
                             {
                                 Trace.WriteLine("Updated interfaces file OK.");
                             }
 
                             // Update
                             cmd = "sed -i 's/" + SedPatternEscape(curip_minus_end) + "/" + SedReplacementEscape(newip_minus_end) + "/g' " + dnsmasqFile;
-                            isSSHConnected = appClass.winSCP.DoCommand(cmd);
-                            if (isSSHConnected && appClass.domain.ToLower().Contains("corp-lan.example"))
+                            ok = appClass.winSCP.DoCommand(cmd);
+                            if (ok && appClass.domain.ToLower().Contains("corp-lan.example"))
                             {
                                 Trace.WriteLine("Updated SoftAp0 file OK.");
                             }
 
                             appClass.winSCP.DoCommand("sync");
 
-                            ret = isInterfacesUpdated && isSSHConnected;
+                            ret = isInterfacesUpdated && ok;
                         }
 
                         if (appClass.isReadOnlyFS && isReadWrite)
@@ -1089,9 +1089,9 @@ namespace SelteRio
                 ret = appClass.winSCP.IsConnected();
                 if (ret)
                 {
-                    string path = "i2cget -y 1 0x50 0xFE";
+                    string cmd = "i2cget -y 1 0x50 0xFE";
                     string szCmdOutput = null;
-                    ret = appClass.winSCP.DoCommandOutput(path, out szCmdOutput);
+                    ret = appClass.winSCP.DoCommandOutput(cmd, out szCmdOutput);
                     if (ret)
                     {
                         // This is a read only; unlike EnableDisableDoIP, the GPIO pin is not
