@@ -746,21 +746,21 @@ namespace SelteRio
                             // Reset so that only an Active value of 1 from the service counts as
                             // registered.
                             returnID = 0;
-                            DataSet ds1;
+                            DataSet ds;
                             if (appClass.isAWSDatabase)
-                                ds1 = _WebServiceAWS.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim(), null);
+                                ds = _WebServiceAWS.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim(), null);
                             else
-                                ds1 = _WebService.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim());
+                                ds = _WebService.SetActiveDeviceStatus(appClass.ptbid, txtNameText.Text.Trim(), txtEmailText.Text.Trim(), txtCompanyNameText.Text.Trim(), string.Empty, string.Empty, txtTelephoneText.Text.Trim(), string.Empty, txtLine1Text.Text.Trim(), txtLine2Text.Text.Trim(), town.Trim(), txtCountyText.Text.Trim(), txtPostcodeText.Text.Trim(), cbxCountryText.SelectedItem.ToString().Trim());
 
-                            System.Data.DataView dataView1 = null;
-                            System.Data.DataTable table1 = null;
-                            if (ds1 != null)
-                                table1 = ds1.Tables[0];
-                            if (table1 != null)
-                                dataView1 = table1.DefaultView;
-                            if (dataView1 != null)
+                            System.Data.DataView dataView = null;
+                            System.Data.DataTable table = null;
+                            if (ds != null)
+                                table = ds.Tables[0];
+                            if (table != null)
+                                dataView = table.DefaultView;
+                            if (dataView != null)
                             {
-                                foreach (System.Data.DataRowView dataRowView in dataView1)
+                                foreach (System.Data.DataRowView dataRowView in dataView)
                                     returnID = Convert.ToInt32(dataRowView["Active"]);
                             }
 
