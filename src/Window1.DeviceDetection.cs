@@ -87,7 +87,7 @@ namespace SelteRio
         /// </summary>
         private void timerInternet_tick(object sender, EventArgs e)
         {
-            AppClass.InternetConnectionState state = InternetGetConnectedState(ref Description, 0) ? AppClass.InternetConnectionState.INTERNET_CONNECTION_ONLINE : AppClass.InternetConnectionState.INTERNET_CONNECTION_OFFLINE;
+            AppClass.InternetConnectionState state = InternetGetConnectedState(ref connectionFlags, 0) ? AppClass.InternetConnectionState.INTERNET_CONNECTION_ONLINE : AppClass.InternetConnectionState.INTERNET_CONNECTION_OFFLINE;
             if (state == appClass.InternetStatus)
             {
                 return;

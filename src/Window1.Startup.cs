@@ -54,7 +54,7 @@ namespace SelteRio
         private System.Windows.Forms.Timer timerInternet = null;
         private PDF pdf = new PDF();
         private bool isDebug = false;
-        private ConnectionState Description = 0;
+        private ConnectionState connectionFlags = 0;
 
         private BackgroundWorker BworkerThreadDoIPDongle = null;
         private BackgroundWorker BworkerThreadDoIPVCI = null;
@@ -208,7 +208,7 @@ namespace SelteRio
             appClass.InternetStatus = AppClass.InternetConnectionState.INTERNET_CONNECTION_OFFLINE;
             // This is a single check at startup. timerInternet repeats the check every second
             // after this.
-            if (InternetGetConnectedState(ref Description, 0))
+            if (InternetGetConnectedState(ref connectionFlags, 0))
             {
                 appClass.InternetStatus = AppClass.InternetConnectionState.INTERNET_CONNECTION_ONLINE;
             }
