@@ -257,46 +257,46 @@ namespace SelteRio
             Run run12 = new Run(res_man.GetString("TXT_DOWNLOADPAGE", cul) + ".");
             Run run13 = new Run(".\n\n  "+res_man.GetString("TXT_SW_DOWNLOAD_USERGUIDES",cul));
 
-            Hyperlink link21 = new Hyperlink(run12);
-            link21.NavigateUri = new Uri("http://www.vendor.example/pages/downloads");
-            link21.RequestNavigate += this.Hyperlink_RequestNavigate;
+            Hyperlink downloadsLink = new Hyperlink(run12);
+            downloadsLink.NavigateUri = new Uri("http://www.vendor.example/pages/downloads");
+            downloadsLink.RequestNavigate += this.Hyperlink_RequestNavigate;
 
             // The e-mail link has no NavigateUri. It opens the mail client through its Click
             // handler instead.
             Hyperlink email = new Hyperlink(run08);            
             email.Click += this.HyperlinkEmail_Click;
 
-            Hyperlink link3 = new Hyperlink(run11);
-            link3.NavigateUri = new Uri("http://www.vendor.example/collections/servicetools");
-            link3.RequestNavigate += this.Hyperlink_RequestNavigate;
+            Hyperlink serviceToolsLink = new Hyperlink(run11);
+            serviceToolsLink.NavigateUri = new Uri("http://www.vendor.example/collections/servicetools");
+            serviceToolsLink.RequestNavigate += this.Hyperlink_RequestNavigate;
 
-            Hyperlink link4 = new Hyperlink(run02);
-            link4.NavigateUri = new Uri("http://www.vendor.example");
-            link4.RequestNavigate += this.Hyperlink_RequestNavigate;
+            Hyperlink websiteLink = new Hyperlink(run02);
+            websiteLink.NavigateUri = new Uri("http://www.vendor.example");
+            websiteLink.RequestNavigate += this.Hyperlink_RequestNavigate;
 
-            Hyperlink link5 = new Hyperlink(run04);
-            link5.NavigateUri = new Uri("http://www.vendor.example/pages/contact-us");
-            link5.RequestNavigate += this.Hyperlink_RequestNavigate;
+            Hyperlink officeLink = new Hyperlink(run04);
+            officeLink.NavigateUri = new Uri("http://www.vendor.example/pages/contact-us");
+            officeLink.RequestNavigate += this.Hyperlink_RequestNavigate;
 
-            Hyperlink link6 = new Hyperlink(run06);
-            link6.NavigateUri = new Uri("http://www.vendor.example/pages/contact-us");
-            link6.RequestNavigate += this.Hyperlink_RequestNavigate;
+            Hyperlink salesEnquiryLink = new Hyperlink(run06);
+            salesEnquiryLink.NavigateUri = new Uri("http://www.vendor.example/pages/contact-us");
+            salesEnquiryLink.RequestNavigate += this.Hyperlink_RequestNavigate;
 
             // Clearing first means the inlines from the XAML are replaced rather than added to.
             tbPurchase.Inlines.Clear();
             tbPurchase.Inlines.Add(run01);
-            tbPurchase.Inlines.Add(link4);
+            tbPurchase.Inlines.Add(websiteLink);
             tbPurchase.Inlines.Add(run03);
-            tbPurchase.Inlines.Add(link5);
+            tbPurchase.Inlines.Add(officeLink);
             tbPurchase.Inlines.Add(run05);
-            tbPurchase.Inlines.Add(link6);
+            tbPurchase.Inlines.Add(salesEnquiryLink);
             tbPurchase.Inlines.Add(run07);
             tbPurchase.Inlines.Add(email);
             tbPurchase.Inlines.Add(run09);
             tbPurchase.Inlines.Add(run10);
-            tbPurchase.Inlines.Add(link3);
+            tbPurchase.Inlines.Add(serviceToolsLink);
             tbPurchase.Inlines.Add(run13);
-            tbPurchase.Inlines.Add(link21);
+            tbPurchase.Inlines.Add(downloadsLink);
             
             appClass.previousDevice = string.Empty;
         }
