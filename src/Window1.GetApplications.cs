@@ -308,7 +308,7 @@ namespace SelteRio
                                 {
                                     dView = dTable.DefaultView;
                                     // Only the AWS results are sorted by Name. The grouping by id
-                                    // at line 322 relies on equal ids staying next to each other.
+                                    // below relies on equal ids staying next to each other.
                                     if (appClass.isAWSDatabase) { dView.Sort = "Name";  }
                                 } // end if (dTable != null)
 
