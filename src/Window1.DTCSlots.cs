@@ -431,9 +431,9 @@ namespace SelteRio
                     }
                 }
 
-                DataView dataView2 = null;
-                DataTable dataTable2 = null;
-                DataSet ds2;
+                DataView appsData = null;
+                DataTable appsTable = null;
+                DataSet appsSet;
                 // The DoIP web-service lookup is used only for RNDIS devices with part number
                 // BRATAVIK00010. Every other device goes through GetAppAndVersionByProduct on
                 // _WebService.
@@ -448,32 +448,32 @@ namespace SelteRio
                             // then serial number.
                             string wmi_vds_serial = appClass.PartNumber + "-" + appClass.SerialNumber;
                             if (appClass.isAWSDatabase)
-                                ds2 = _WebServiceAWS.GetAppAndVersionByProductDoIP(wmi_vds_serial, appClass.VersionString, appClass.Application);
+                                appsSet = _WebServiceAWS.GetAppAndVersionByProductDoIP(wmi_vds_serial, appClass.VersionString, appClass.Application);
                             else
-                                ds2 = _WebService.GetAppAndVersionByProductDoIP(wmi_vds_serial, appClass.VersionString, appClass.Application);
+                                appsSet = _WebService.GetAppAndVersionByProductDoIP(wmi_vds_serial, appClass.VersionString, appClass.Application);
                         }
                         else
                         {
                             if (appClass.isAWSDatabase)
-                                ds2 = _WebServiceAWS.GetAppAndVersionByProductDoIP(appClass.SerialNumber, appClass.DeviceID, appClass.Application);
+                                appsSet = _WebServiceAWS.GetAppAndVersionByProductDoIP(appClass.SerialNumber, appClass.DeviceID, appClass.Application);
                             else
-                                ds2 = _WebService.GetAppAndVersionByProductDoIP(appClass.SerialNumber, appClass.DeviceID, appClass.Application);
+                                appsSet = _WebService.GetAppAndVersionByProductDoIP(appClass.SerialNumber, appClass.DeviceID, appClass.Application);
                         }
                     }
                     else
-                        ds2 = _WebService.GetAppAndVersionByProduct(appClass.SerialNumber, appClass.DeviceID);
+                        appsSet = _WebService.GetAppAndVersionByProduct(appClass.SerialNumber, appClass.DeviceID);
                 }
                 else
                 {
-                    ds2 = _WebService.GetAppAndVersionByProduct(appClass.SerialNumber, appClass.DeviceID);
+                    appsSet = _WebService.GetAppAndVersionByProduct(appClass.SerialNumber, appClass.DeviceID);
                 }
-                if (ds2 != null)
-                    dataTable2 = ds2.Tables[0];
-                if (dataTable2 != null)
-                    dataView2 = dataTable2.DefaultView;
-                if (dataView2 != null)
+                if (appsSet != null)
+                    appsTable = appsSet.Tables[0];
+                if (appsTable != null)
+                    appsData = appsTable.DefaultView;
+                if (appsData != null)
                 {
-                    foreach (DataRowView dr in dataView2)
+                    foreach (DataRowView dr in appsData)
                     {
                         // The DTC application version comes from the "JLR_512_DTC_ReadClear" row,
                         // and on RNDIS devices also from the "jlr-dtc-doip-vci" row. The last
@@ -536,7 +536,7 @@ namespace SelteRio
                 // flag byte, then one more skipped byte. After that come zero-terminated ECU name,
                 // distance, description and status strings.
                 int dtcCounter = 37;
-                int aaa = 0;
+                int dtcIndex = 0;
                 
                 // The last 12 bytes of the buffer are never read as a record start. The separator
                 // check near the end of the loop also re-tests this bound before moving on.
@@ -560,7 +560,7 @@ namespace SelteRio
                     dtcCounter++;
                     // Keep the raw suffix in hex. The 0xFF branch below needs it again after the
                     // "-XX" form is rewritten.
-                    string temp = appClass.dtcInfo[slotNum].data[dtcCounter].ToString("X2");
+                    string suffixHex = appClass.dtcInfo[slotNum].data[dtcCounter].ToString("X2");
                     data.dtcNumber = data.dtcNumber + "-" + appClass.dtcInfo[slotNum].data[dtcCounter].ToString("X2");
 
                     dtcCounter++;
@@ -571,9 +571,9 @@ namespace SelteRio
                     {
                         data.dtcNumber = DTCPCBUReverse(data.dtcNumber);
                         data.dtcNumber = "0x" + data.dtcNumber.Substring(0, 4);
-                        if (temp != "00")
+                        if (suffixHex != "00")
                         {
-                            data.dtcNumber = data.dtcNumber + temp;
+                            data.dtcNumber = data.dtcNumber + suffixHex;
                         }
                     }
 
@@ -753,7 +753,7 @@ namespace SelteRio
                     }
                     // Keys run 0, 1, 2... for each decode. The slot's dtcData is cleared after
                     // printing so that the next decode of the slot can add key 0 again.
-                    appClass.dtcInfo[slotNum].dtcData.Add((int)aaa, data);
+                    appClass.dtcInfo[slotNum].dtcData.Add((int)dtcIndex, data);
 
 
                     // The next record is present only if the expected separator follows the
@@ -781,7 +781,7 @@ namespace SelteRio
                             break;
                     }
 
-                    aaa++;
+                    dtcIndex++;
                 } //end of large dtc while loop
 
             }
