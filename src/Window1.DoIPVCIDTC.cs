@@ -48,11 +48,11 @@ namespace SelteRio
         {
             byte[] memblocks = new byte[300];
             byte a =0;
-            int bytesleft, i, bytesread, j;
+            int bytesleft, i, bytesread, slotMask;
             int[] t = new int[5];
             byte[] fileInfo = new byte[23];
 
-            j = 0;
+            slotMask = 0;
             i = 0;
             // The dictionary is rebuilt on each read, so slots left over from an earlier device or
             // read are dropped.
@@ -79,22 +79,22 @@ namespace SelteRio
                     }
 
                     string srcfile = DTCsave_path + filter;     // DTCsave0, DTCsave1, DTCsave2, etc
-                    string zipfile = DTCsave_folder + @"\";     // DTCsave0, DTCsave1, DTCsave2, etc
+                    string destfolder = DTCsave_folder + @"\";     // DTCsave0, DTCsave1, DTCsave2, etc
 
-                    ret = appClass.winSCP.CopyBinFileToLocal(zipfile, srcfile, null);
+                    ret = appClass.winSCP.CopyBinFileToLocal(destfolder, srcfile, null);
                     if (!ret)
                     {
                         UpdateInfoWindowText("USB error 8" + "\r\n");
                     }
                     else
                     {
-                        j = 0;
+                        slotMask = 0;
                         string fname = DTCsave_folder + @"\DTCsave0";
                         if (File.Exists(fname))
                         {
-                            // Bit n of j is set only when DTCsave n was copied. The loop below
+                            // Bit n of slotMask is set only when DTCsave n was copied. The loop below
                             // visits only slots whose bit is set.
-                            j |= 0x01;
+                            slotMask |= 0x01;
                             FileInfo file = new FileInfo(fname);
                             t[0] = (int)file.Length;
                             AppClass.DTCInfo dtcinfo = new AppClass.DTCInfo();
@@ -107,7 +107,7 @@ namespace SelteRio
                         string fname1 = DTCsave_folder + @"\DTCsave1";
                         if (File.Exists(fname1))
                         {
-                            j |= 0x02;
+                            slotMask |= 0x02;
                             FileInfo file1 = new FileInfo(fname1);
                             t[1] = (int)file1.Length;
                             AppClass.DTCInfo dtcinfo = new AppClass.DTCInfo();
@@ -118,7 +118,7 @@ namespace SelteRio
                         string fname2 = DTCsave_folder + @"\DTCsave2";
                         if (File.Exists(fname2))
                         {
-                            j |= 0x04;
+                            slotMask |= 0x04;
                             FileInfo file2 = new FileInfo(fname2);
                             t[2] = (int)file2.Length;
                             AppClass.DTCInfo dtcinfo = new AppClass.DTCInfo();
@@ -129,7 +129,7 @@ namespace SelteRio
                         string fname3 = DTCsave_folder + @"\DTCsave3";
                         if (File.Exists(fname3))
                         {
-                            j |= 0x08;
+                            slotMask |= 0x08;
                             FileInfo file3 = new FileInfo(fname3);
                             t[3] = (int)file3.Length;
                             AppClass.DTCInfo dtcinfo = new AppClass.DTCInfo();
@@ -140,7 +140,7 @@ namespace SelteRio
                         string fname4 = DTCsave_folder + @"\DTCsave4";
                         if (File.Exists(fname4))
                         {
-                            j |= 0x10;
+                            slotMask |= 0x10;
                             FileInfo file4 = new FileInfo(fname4);
                             t[4] = (int)file4.Length;
                             AppClass.DTCInfo dtcinfo = new AppClass.DTCInfo();
@@ -153,7 +153,7 @@ namespace SelteRio
                     a = 0;
                     while (a < 5)
                     {
-                        if ((j & (0x1 << a))== (0x1 << a))
+                        if ((slotMask & (0x1 << a))== (0x1 << a))
                         {
                             string newfname = DTCsave_folder + @"\DTCsave" + a.ToString();
                             FileStream fs = File.OpenRead(newfname);
@@ -394,7 +394,7 @@ namespace SelteRio
                     dtcdata.dtcNumber = DTCPCBU(BytesToString(hexnumber));
                     dtcptr++;
 
-                    string dtcnum2 = appClass.dtcInfo[slotNum].data[dtcptr].ToString("X2");
+                    string suffixHex = appClass.dtcInfo[slotNum].data[dtcptr].ToString("X2");
 
                     dtcdata.dtcNumber = dtcdata.dtcNumber + "-" + appClass.dtcInfo[slotNum].data[dtcptr].ToString("X2");
                     dtcptr++;
@@ -406,9 +406,9 @@ namespace SelteRio
                         //hex dtc number as display on the CBBU
                         dtcdata.dtcNumber = "0x" + dtcdata.dtcNumber.Substring(0, 4);
 
-                        if (dtcnum2 != "00")
+                        if (suffixHex != "00")
                         {
-                            dtcdata.dtcNumber = dtcdata.dtcNumber + dtcnum2;
+                            dtcdata.dtcNumber = dtcdata.dtcNumber + suffixHex;
                         }
                     }
 
@@ -423,15 +423,15 @@ namespace SelteRio
                     // Each string is scanned twice: once to measure its length up to the
                     // terminator, then after rewinding, to copy it.
                     dtcptr = dtcptr - z;
-                    byte[] ecuNumber = new byte[z];
+                    byte[] resultBytes = new byte[z];
                     z = 0;
                     while (appClass.dtcInfo[slotNum].data[dtcptr] != 0)
                     {
-                        ecuNumber[z] = appClass.dtcInfo[slotNum].data[dtcptr];
+                        resultBytes[z] = appClass.dtcInfo[slotNum].data[dtcptr];
                         dtcptr++;
                         z++;
                     }
-                    dtcdata.ecuName = BytesToAscii(ecuNumber);
+                    dtcdata.ecuName = BytesToAscii(resultBytes);
                     dtcptr = dtcptr + 1;
 
                     z = 0;
@@ -442,16 +442,16 @@ namespace SelteRio
                     }
                     dtcptr = dtcptr - z;
 
-                    ecuNumber = new byte[z];
+                    resultBytes = new byte[z];
                     z = 0;
                     while (appClass.dtcInfo[slotNum].data[dtcptr] != 0)
                     {
-                        ecuNumber[z] = appClass.dtcInfo[slotNum].data[dtcptr];
+                        resultBytes[z] = appClass.dtcInfo[slotNum].data[dtcptr];
                         dtcptr++;
                         z++;
                     }
 
-                    dtcdata.distance = BytesToAscii(ecuNumber);
+                    dtcdata.distance = BytesToAscii(resultBytes);
                     dtcptr = dtcptr + 1;
 
                     // A zero distance is shown as dashes rather than as 0.
@@ -491,15 +491,15 @@ namespace SelteRio
                         dtcptr = dtcptr - z;
                     }
 
-                    ecuNumber = new byte[z];
+                    resultBytes = new byte[z];
                     z = 0;
 
                     if (appClass.isChinese)
                     {
                         while (appClass.dtcInfo[slotNum].data[dtcptr] != 0 || appClass.dtcInfo[slotNum].data[dtcptr + 1] != 0)
                         {
-                            ecuNumber[z] = appClass.dtcInfo[slotNum].data[dtcptr];
-                            ecuNumber[z + 1] = appClass.dtcInfo[slotNum].data[dtcptr + 1];
+                            resultBytes[z] = appClass.dtcInfo[slotNum].data[dtcptr];
+                            resultBytes[z + 1] = appClass.dtcInfo[slotNum].data[dtcptr + 1];
                             dtcptr = dtcptr + 2;
                             z = z + 2;
                         }
@@ -508,7 +508,7 @@ namespace SelteRio
                     {
                         while (appClass.dtcInfo[slotNum].data[dtcptr] != 0)
                         {
-                            ecuNumber[z] = appClass.dtcInfo[slotNum].data[dtcptr];
+                            resultBytes[z] = appClass.dtcInfo[slotNum].data[dtcptr];
                             dtcptr++;
                             z++;
                         }
@@ -517,11 +517,11 @@ namespace SelteRio
                     if (appClass.isChinese)
                     {
                         dtcptr = dtcptr + 2;
-                        dtcdata.dtcDescription = BytesToAsciiUnicode(ecuNumber);
+                        dtcdata.dtcDescription = BytesToAsciiUnicode(resultBytes);
                     }
                     else
                     {
-                        dtcdata.dtcDescription = BytesToAscii(ecuNumber);
+                        dtcdata.dtcDescription = BytesToAscii(resultBytes);
                         dtcptr = dtcptr + 1;
                     }
 
@@ -533,15 +533,15 @@ namespace SelteRio
                     }
                     dtcptr = dtcptr - z;
 
-                    ecuNumber = new byte[z];
+                    resultBytes = new byte[z];
                     z = 0;
                     while (appClass.dtcInfo[slotNum].data[dtcptr] != 0)
                     {
-                        ecuNumber[z] = appClass.dtcInfo[slotNum].data[dtcptr];
+                        resultBytes[z] = appClass.dtcInfo[slotNum].data[dtcptr];
                         dtcptr++;
                         z++;
                     }
-                    dtcdata.dtcStatus = BytesToAscii(ecuNumber);
+                    dtcdata.dtcStatus = BytesToAscii(resultBytes);
                     // increment size of data no need fot it, end of data marked with a zero                 
 
                     if(appClass.isChinese)
