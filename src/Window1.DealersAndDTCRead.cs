@@ -429,10 +429,10 @@ namespace SelteRio
             // through the pointer.
             byte[] ReceiveBytes_dtc = new byte[300];
             byte index;
-            int block_end, i = 0, block, j, DTC_Offset = 0, DTC_OffsetBit = 0;
+            int block_end, i = 0, block, j, slotMask = 0, baseAddress = 0;
             int[] block_ends = new int[5] { 0, 0, 0, 0, 0 };
-            DTC_Offset = 0;
-            DTC_OffsetBit = 0;
+            slotMask = 0;
+            baseAddress = 0;
             try
             {
                 if (appClass.isListDevicesOK == false)
@@ -501,25 +501,25 @@ namespace SelteRio
                         }
                         else
                         {
-                            DTC_Offset = ReceiveBytes_dtc[3];
-                            DTC_OffsetBit = ReceiveBytes_dtc[4];
+                            slotMask = ReceiveBytes_dtc[3];
+                            baseAddress = ReceiveBytes_dtc[4];
                             // Bytes 4 and 5 form a 16-bit value that is then shifted up 16.
                             // Example: 0x01,0x02 gives 0x01020000 as the base flash address.
-                            DTC_OffsetBit <<= 8;
-                            DTC_OffsetBit += ReceiveBytes_dtc[5];
-                            DTC_OffsetBit <<= 16;
+                            baseAddress <<= 8;
+                            baseAddress += ReceiveBytes_dtc[5];
+                            baseAddress <<= 16;
                         }
                     }
 
                     index = (byte)(slotNum - 1);
                     // Bit (slotNum-1) of the mask byte marks the slot as present. Example: mask
                     // 0x05 means slots 1 and 3 are used.
-                    if ((DTC_Offset & (1 << index)) == (1 << index))
+                    if ((slotMask & (1 << index)) == (1 << index))
                     {
                         block_end = appClass.dtcInfo[index + 1].block_end;
                         // Each slot occupies its own 64 KiB region, so slot 3 starts at base +
                         // 2*65536.
-                        block = DTC_OffsetBit + (index * 65536);
+                        block = baseAddress + (index * 65536);
                         while (block_end > 0)
                         {
                             ReceiveBytes_dtc[0] = 0x61; //a
@@ -587,11 +587,11 @@ namespace SelteRio
         {
             byte[] ReceiveBytes_dtc = new byte[300];
             byte index;
-            int block_end, block, j, DTC_Offset = 0, DTC_OffsetBit = 0;
+            int block_end, block, j, slotMask = 0, baseAddress = 0;
             int[] block_ends = new int[5] { 0, 0, 0, 0, 0 };
             byte[] data = new byte[23];
-            DTC_Offset = 0;
-            DTC_OffsetBit = 0;
+            slotMask = 0;
+            baseAddress = 0;
             // The dictionary is replaced before any USB work, so a failed read leaves it empty.
             appClass.dtcInfo = new Dictionary<int, AppClass.DTCInfo>();
 
@@ -654,11 +654,11 @@ namespace SelteRio
                         }
                         else
                         {
-                            DTC_Offset = ReceiveBytes_dtc[3];
-                            DTC_OffsetBit = ReceiveBytes_dtc[4];
-                            DTC_OffsetBit <<= 8;
-                            DTC_OffsetBit += ReceiveBytes_dtc[5];
-                            DTC_OffsetBit <<= 16;
+                            slotMask = ReceiveBytes_dtc[3];
+                            baseAddress = ReceiveBytes_dtc[4];
+                            baseAddress <<= 8;
+                            baseAddress += ReceiveBytes_dtc[5];
+                            baseAddress <<= 16;
                             if ((ReceiveBytes_dtc[3] & 0x01) == 0x01)
                             {
                                 // Slot n's length is a big-endian 16-bit value at reply bytes
@@ -718,12 +718,12 @@ namespace SelteRio
 
                     while (index < 5)
                     {
-                        if ((DTC_Offset & (1 << index)) == (1 << index))
+                        if ((slotMask & (1 << index)) == (1 << index))
                         {
                             // Only a 52-byte header is requested per slot. One pass is enough,
                             // because block_end is set to 0 after the first reply.
                             block_end = 52;
-                            block = DTC_OffsetBit + (index * 65536);
+                            block = baseAddress + (index * 65536);
                             while (block_end > 0)
                             {
                                 ReceiveBytes_dtc[0] = 0x61; //a
@@ -783,15 +783,15 @@ namespace SelteRio
         /// </summary>
         public static string BytesToString(byte[] bytes)
         {
-            string mac = "";
+            string hex = "";
 
             for (int i = 0; i < bytes.Length; i++)
             {
                 // display byte in hex format with leading 0 always having 2 characters
-                mac += bytes[i].ToString("X2");
+                hex += bytes[i].ToString("X2");
             }
 
-            return mac;
+            return hex;
         }
 
         /// <summary>
@@ -896,11 +896,11 @@ namespace SelteRio
                         // The lookup uses the raw VIN, before "?" is replaced. A registration
                         // found by the lookup is filled in only if the box is still empty, so text
                         // the user typed is never overwritten.
-                        string sdtc1 = LoadVehicleXML(BytesToAscii(VIN));
-                        if (sdtc1 != string.Empty)
+                        string storedReg1 = LoadVehicleXML(BytesToAscii(VIN));
+                        if (storedReg1 != string.Empty)
                         {
                             if (txtSlot1Registration.Text == string.Empty)
-                                txtSlot1Registration.Text = sdtc1;
+                                txtSlot1Registration.Text = storedReg1;
                         }
 
                         appClass.dtcInfo[1].vin = txtSlot1VIN.Text.Replace("?", "x");
@@ -923,11 +923,11 @@ namespace SelteRio
                                                 
                         txtSlot2Registration.IsEnabled = true;
                         txtSlot2Registration.IsReadOnly = false;
-                        string sdtc2 = LoadVehicleXML(BytesToAscii(VIN));
-                        if(sdtc2 != string.Empty)
+                        string storedReg2 = LoadVehicleXML(BytesToAscii(VIN));
+                        if(storedReg2 != string.Empty)
                         {
                             if (txtSlot2Registration.Text == string.Empty)
-                                txtSlot2Registration.Text = sdtc2;
+                                txtSlot2Registration.Text = storedReg2;
                         }
                         appClass.dtcInfo[2].vin = txtSlot2VIN.Text.Replace("?", "x");
 
@@ -949,11 +949,11 @@ namespace SelteRio
                         txtSlot3Registration.IsEnabled = true;
                         txtSlot3Registration.IsReadOnly = false;
 
-                        string sdtc3 = LoadVehicleXML(BytesToAscii(VIN));
-                        if (sdtc3 != string.Empty)
+                        string storedReg3 = LoadVehicleXML(BytesToAscii(VIN));
+                        if (storedReg3 != string.Empty)
                         {
                             if (txtSlot3Registration.Text == string.Empty)
-                                txtSlot3Registration.Text = sdtc3;
+                                txtSlot3Registration.Text = storedReg3;
                         }
 
                         appClass.dtcInfo[3].vin = txtSlot3VIN.Text.Replace("?", "x");
@@ -975,11 +975,11 @@ namespace SelteRio
                         }
                         txtSlot4Registration.IsEnabled = true;
                         txtSlot4Registration.IsReadOnly = false;
-                        string sdtc4 = LoadVehicleXML(BytesToAscii(VIN));
-                        if (sdtc4 != string.Empty)
+                        string storedReg4 = LoadVehicleXML(BytesToAscii(VIN));
+                        if (storedReg4 != string.Empty)
                         {
                             if (txtSlot4Registration.Text == string.Empty)
-                                txtSlot4Registration.Text = sdtc4;
+                                txtSlot4Registration.Text = storedReg4;
                         }
 
                         appClass.dtcInfo[4].vin = txtSlot4VIN.Text.Replace("?", "x");
@@ -1001,11 +1001,11 @@ namespace SelteRio
                         txtSlot5Registration.IsEnabled = true;
                         txtSlot5Registration.IsReadOnly = false;
 
-                        string sdtc5 = LoadVehicleXML(BytesToAscii(VIN));
-                        if (sdtc5 != string.Empty)
+                        string storedReg5 = LoadVehicleXML(BytesToAscii(VIN));
+                        if (storedReg5 != string.Empty)
                         {
                             if (txtSlot5Registration.Text == string.Empty)
-                                txtSlot5Registration.Text = sdtc5;
+                                txtSlot5Registration.Text = storedReg5;
                         }
 
                         appClass.dtcInfo[5].vin = txtSlot5VIN.Text.Replace("?", "x");
