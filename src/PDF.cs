@@ -49,28 +49,28 @@ namespace SelteRio
             String install_dir = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ValteLio Ltd\\DA App Hub\\Lang";
             String install_dir_32_64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\ValteLio Ltd\\DA App Hub\\Lang";
 
-            String rm = String.Empty;
+            String cultureName = String.Empty;
             try
             {
-                rm = (Microsoft.Win32.Registry.GetValue(install_dir, "cul", "not_found") ?? "not_found").ToString();
+                cultureName = (Microsoft.Win32.Registry.GetValue(install_dir, "cul", "not_found") ?? "not_found").ToString();
 
-                if (rm == "not_found")
+                if (cultureName == "not_found")
                 {
-                    rm = (Microsoft.Win32.Registry.GetValue(install_dir_32_64, "cul", "not_found") ?? "not_found").ToString();
+                    cultureName = (Microsoft.Win32.Registry.GetValue(install_dir_32_64, "cul", "not_found") ?? "not_found").ToString();
                 }
-                if (rm == "not_found")
+                if (cultureName == "not_found")
                 {
-                    rm = "en-US";
+                    cultureName = "en-US";
                 }
             }
             catch (Exception ex)
             {
                 Trace.WriteLine("PDF() exception: " + ex.ToString());
-                rm = "en-US";
-                Trace.WriteLine("PDF() can't get culture, default to " + rm);
+                cultureName = "en-US";
+                Trace.WriteLine("PDF() can't get culture, default to " + cultureName);
             }
             // GetCultureInfo throws for an unrecognised culture name stored in the registry.
-            cul = System.Globalization.CultureInfo.GetCultureInfo(rm);  // set current UI language as rm (read from registry)
+            cul = System.Globalization.CultureInfo.GetCultureInfo(cultureName);  // set current UI language as cultureName (read from registry)
 
             res_man = new System.Resources.ResourceManager("SelteRio.Strings", System.Reflection.Assembly.GetExecutingAssembly());   // declare Resource manager to access to specific cultureinfo
         }
@@ -175,39 +175,39 @@ namespace SelteRio
         /// 15, so a 3-line description gives a 45-point-high row. The row is shaded, grey or
         /// transparent; isShaded wins over isGrey.
         /// </summary>
-        private void DrawGridLines(XGraphics gfx, double horizontalPosition, double penWidth, bool isShaded, bool isGrey, int numLines)
+        private void DrawGridLines(XGraphics gfx, double verticalPosition, double penWidth, bool isShaded, bool isGrey, int numLines)
         {
             XPen xPen = new XPen(XColors.Black, penWidth);
 
             // Moves the box up one point so the text, which DrawText offsets by 2, sits inside the
             // cell border.
-            horizontalPosition--;
+            verticalPosition--;
             int verticalHeight = numLines * 15;
 
             // Grid lines
             if (isShaded)
             {
-                gfx.DrawRectangle(xPen, XBrushes.LightGray, 49, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.LightGray, 124, horizontalPosition, 50, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.LightGray, 174, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.LightGray, 249, horizontalPosition, 240, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.LightGray, 489, horizontalPosition, 60, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.LightGray, 49, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.LightGray, 124, verticalPosition, 50, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.LightGray, 174, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.LightGray, 249, verticalPosition, 240, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.LightGray, 489, verticalPosition, 60, verticalHeight);
             }
             else if (isGrey)
             {
-                gfx.DrawRectangle(xPen, XBrushes.Gray, 49, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Gray, 124, horizontalPosition, 50, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Gray, 174, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Gray, 249, horizontalPosition, 240, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Gray, 489, horizontalPosition, 60, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Gray, 49, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Gray, 124, verticalPosition, 50, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Gray, 174, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Gray, 249, verticalPosition, 240, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Gray, 489, verticalPosition, 60, verticalHeight);
             }
             else
             {
-                gfx.DrawRectangle(xPen, XBrushes.Transparent, 49, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Transparent, 124, horizontalPosition, 50, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Transparent, 174, horizontalPosition, 75, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Transparent, 249, horizontalPosition, 240, verticalHeight);
-                gfx.DrawRectangle(xPen, XBrushes.Transparent, 489, horizontalPosition, 60, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Transparent, 49, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Transparent, 124, verticalPosition, 50, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Transparent, 174, verticalPosition, 75, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Transparent, 249, verticalPosition, 240, verticalHeight);
+                gfx.DrawRectangle(xPen, XBrushes.Transparent, 489, verticalPosition, 60, verticalHeight);
             }
         }
 
