@@ -208,7 +208,7 @@ namespace SelteRio
                     }
                 }
             }
-            catch (Exception ex1) { string str = ex1.Message; }
+            catch (Exception ex) { string str = ex.Message; }
         }
 
         /// <summary>
@@ -567,7 +567,7 @@ namespace SelteRio
                 //read the encoded DTC information ok
                 lblDTCInformation.Content = res_man.GetString("TXT_READ_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_OK", cul);
             }
-            catch (Exception ex1) { lblDTCInformation.Content = res_man.GetString("TXT_READ_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_ERROR", cul); }
+            catch (Exception ex) { lblDTCInformation.Content = res_man.GetString("TXT_READ_SAVED_DTC", cul) + slotNum.ToString() + res_man.GetString("TXT_INFORMATION_ERROR", cul); }
             finally
             {
                 // The adapter is always reset and both flags cleared, even after an exception, so

@@ -56,9 +56,9 @@ namespace SelteRio
                     }
                 }
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                string msg = ex0.Message;
+                string msg = ex.Message;
             }
             return sLongDescription;
         }
@@ -169,15 +169,15 @@ namespace SelteRio
                 {
                     DACommsWrapper._ResetDevice();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    string msg = ex1.Message;
+                    string msg = ex.Message;
                     ok = false;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string msg = ex2.Message;
+                string msg = ex.Message;
                 ok = false;
             }
             finally
@@ -276,9 +276,9 @@ namespace SelteRio
                                     {
                                         DACommsWrapper._ResetDevice();
                                     }
-                                    catch (Exception ex1)
+                                    catch (Exception ex)
                                     {
-                                        string msg = ex1.Message;
+                                        string msg = ex.Message;
                                         bok = false;
                                     }
                                     // A zero size counts as success with nothing to upload. The
@@ -489,15 +489,15 @@ namespace SelteRio
                 {
                     DACommsWrapper._ResetDevice();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    string msg = ex1.Message;
+                    string msg = ex.Message;
                     bok = false;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string msg = ex2.Message;
+                string msg = ex.Message;
                 bok = false;
             }
             finally
@@ -599,14 +599,14 @@ namespace SelteRio
                 {
                     DACommsWrapper._ResetDevice();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    string msg = ex1.Message;
+                    string msg = ex.Message;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string msg = ex2.Message;
+                string msg = ex.Message;
             }
             finally
             {
