@@ -753,7 +753,7 @@ namespace SelteRio
                     }
                     // Keys run 0, 1, 2... for each decode. The slot's dtcData is cleared after
                     // printing so that the next decode of the slot can add key 0 again.
-                    appClass.dtcInfo[slotNum].dtcData.Add((int)dtcIndex, data);
+                    appClass.dtcInfo[slotNum].dtcData.Add(dtcIndex, data);
 
 
                     // The next record is present only if the expected separator follows the

@@ -393,7 +393,7 @@ namespace SelteRio
                                             // array. This keeps slicing from the front until no
                                             // more than one slice is left.
                                             byte[] arrTemp2 = new byte[xferbyte.Count() - max_byte_length_in_webservice];
-                                            Buffer.BlockCopy(xferbyte, (int)max_byte_length_in_webservice, arrTemp2, 0, (int)xferbyte.Count() - (int)max_byte_length_in_webservice);
+                                            Buffer.BlockCopy(xferbyte, (int)max_byte_length_in_webservice, arrTemp2, 0, xferbyte.Count() - (int)max_byte_length_in_webservice);
 
                                             xferbyte = arrTemp2;
                                         }
