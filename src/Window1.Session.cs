@@ -367,9 +367,6 @@ namespace SelteRio
                                     // runs only once, on the final packet.
                                     started = 1;
 
-                                    byte[] arrXferByte = new byte[xferbyte.Count()];
-                                    arrXferByte = xferbyte;
-
                                     // Each call to WriteSessionFile sends at most this many bytes.
                                     // Larger sessions are sent in slices of this size, and the
                                     // last slice is sent with the final flag set.
