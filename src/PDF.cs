@@ -46,17 +46,17 @@ namespace SelteRio
             appClass = AppClass.Instance;
 
             // read computer language setting
-            String install_dir = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ValteLio Ltd\\DA App Hub\\Lang";
-            String install_dir_32_64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\ValteLio Ltd\\DA App Hub\\Lang";
+            String langKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ValteLio Ltd\\DA App Hub\\Lang";
+            String langKeyWow6432 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\ValteLio Ltd\\DA App Hub\\Lang";
 
             String cultureName = String.Empty;
             try
             {
-                cultureName = (Microsoft.Win32.Registry.GetValue(install_dir, "cul", "not_found") ?? "not_found").ToString();
+                cultureName = (Microsoft.Win32.Registry.GetValue(langKey, "cul", "not_found") ?? "not_found").ToString();
 
                 if (cultureName == "not_found")
                 {
-                    cultureName = (Microsoft.Win32.Registry.GetValue(install_dir_32_64, "cul", "not_found") ?? "not_found").ToString();
+                    cultureName = (Microsoft.Win32.Registry.GetValue(langKeyWow6432, "cul", "not_found") ?? "not_found").ToString();
                 }
                 if (cultureName == "not_found")
                 {
