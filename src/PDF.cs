@@ -227,7 +227,7 @@ namespace SelteRio
             string imagePath = AppDomain.CurrentDomain.BaseDirectory + "\\Images\\DA.BMP";
             DrawImage(gfx, 0, imagePath, 400, 30);
 
-            XFont boldFont = new XFont("Arial", 12, XFontStyleEx.Underline);
+            XFont underlineFont = new XFont("Arial", 12, XFontStyleEx.Underline);
             
             try
             {
